@@ -79,7 +79,7 @@ namespace HurricaneDifficulty
             Projectile = PrefabAPI.InstantiateClone(EchoSurvivorModule.Load<GameObject>("RoR2/Base/Commando/FMJRamping.prefab"),
                 "ResonatorsEchoUncertainRoundProjectile", true);
             var controller = Projectile.GetComponent<RoR2.Projectile.ProjectileController>();
-            controller.procCoefficient = EchoReloadAbility.RoundProcCoefficient;
+            controller.procCoefficient = EchoRoundFireState.ProcCoefficient;
             // The ghost is cloned and replaced rather than edited in place, so the shared source
             // ghost never gains EchoRoundGhostVisual.
             var ghost = PrefabAPI.InstantiateClone(NativeProjectileGhost.Load(controller), "ResonatorsEchoUncertainRoundGhost", false);

@@ -46,7 +46,7 @@ internal static class EclipseLevelSelection {
     /// Skips screens belonging to the Pantheon front menu or a non-vanilla lobby context.
     /// </summary>
     internal static bool IsEclipseScreen(EclipseRunScreenController screen) =>
-        screen && screen.isActiveAndEnabled && Pantheon.PantheonLobbyUI.Context == Pantheon.PantheonLobbyContext.Vanilla
+        screen && screen.isActiveAndEnabled && Pantheon.PantheonLobbyUI.Context == Pantheon.PantheonLobbyContext.None
         && !((Component)screen).GetComponent<Pantheon.PantheonFrontMenu>();
 
     /// <summary>

@@ -237,7 +237,7 @@ namespace HurricaneDifficulty
         {
             orig(bar);
             if (Active && !PersonalMode && bar.source && bar.source.teamIndex == TeamIndex.Player && bar.fillRectTransform)
-                bar.fillRectTransform.anchorMax = new Vector2(Curve.Fraction(Shared), 1);
+                bar.fillRectTransform.anchorMax = new UnityEngine.Vector2(Curve.Fraction(Shared), 1);
         }
 
         private static void SharedChanged(uint before)

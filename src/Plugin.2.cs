@@ -832,7 +832,7 @@ namespace HurricaneDifficulty
             string resourceName,
             string textureName,
             Color32? edgeBackground,
-            byte edgeColorTolerance)
+            byte edgeColorTolerance = 10)
         {
             // A missing resource throws with its name rather than returning a null sprite.
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName)

@@ -1,4 +1,3 @@
-using HurricaneDifficulty.Percepts;
 using EntityStates;
 using EntityStates.FalseSonBoss;
 using MonoMod.Cil;

@@ -1,7 +1,5 @@
 using EntityStates;
 using EntityStates.BrotherMonster;
-using HurricaneDifficulty.Combat;
-using HurricaneDifficulty.Percepts;
 using RoR2;
 using RoR2.Navigation;
 using UnityEngine;

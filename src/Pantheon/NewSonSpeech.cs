@@ -195,7 +195,7 @@ namespace HurricaneDifficulty.Pantheon
             return true;
         }
 
-        internal (NewSonSpeechCue cue, int phase) Tick(float now)
+        internal (NewSonSpeechCue Cue, int Phase) Tick(float now)
         {
             // Expired requests are removed before the cooldown check, so they cannot play late
             // once the gap ends.

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using EntityStates.FalseSonBoss;
-using HurricaneDifficulty.Percepts;
 using RoR2;
 using RoR2.Navigation;
 using UnityEngine;

@@ -6,8 +6,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using EntityStates.PrimeMeridian;
-using HurricaneDifficulty.Pantheon.Ui;
-using HurricaneDifficulty.Pantheon.Effects;
 using HurricaneDifficulty.Routes;
 using R2API;
 using RoR2;

@@ -1,6 +1,5 @@
 using System;
 using EntityStates;
-using HurricaneDifficulty.Runtime;
 using R2API;
 using RoR2;
 using RoR2.Skills;

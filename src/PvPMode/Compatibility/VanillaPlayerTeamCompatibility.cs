@@ -809,7 +809,6 @@ namespace PvPMode.Compatibility
             }
 
             // Skip targets that are already alive.
-            if (PvPMode.Config.PvPConfig.CurrentMatchMode == PvPMode.Config.MatchMode.VanillaMultiplayer)
             {
                 CharacterBody alreadyAlive = targetMaster.GetBody();
                 if (alreadyAlive is not null

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using PvPMode.Config;
-using PvPMode.Infrastructure;
 using RoR2;
 using RoR2.Networking;
 using UnityEngine;

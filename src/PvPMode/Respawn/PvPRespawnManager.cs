@@ -123,8 +123,8 @@ namespace PvPMode.Respawn
             var deadline = (run ? run.fixedTime : Time.fixedTime) + delay;
             var pending = new PendingRespawn(++nextGeneration, deadline);
             PendingRespawns[victim] = pending;
-            // The countdown is only shown to clients in the timed deathmatch mode.
-            if (PvPConfig.CurrentMatchMode == PvPMode.Config.PvPMatchMode.DeathmatchTimed)
+            // The countdown, with the lives left, is only shown to clients in the limited-lives mode.
+            if (PvPConfig.CurrentMatchMode == PvPConfig.MatchModeKind.LimitedLives)
             {
                 SendCountdown(victim, true, deadline);
             }

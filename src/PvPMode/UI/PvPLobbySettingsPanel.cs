@@ -827,10 +827,10 @@ namespace PvPMode.UI
             AddDynamicFloatRow(content, "PRITANOR_PVP_SETTINGS_RESPAWN_DELAY",
                 () => PvPMode.Config.PvPConfig.CurrentRespawnDelaySeconds,
                 value => {
-                    if (PvPMode.Config.PvPConfig.CurrentMatchMode == PvPMode.Config.PvPConfig.MatchModeKind.Limited)
+                    if (PvPMode.Config.PvPConfig.CurrentMatchMode == PvPMode.Config.PvPConfig.MatchModeKind.LimitedLives)
                         PvPMode.Config.PvPConfig.LimitedLivesRespawnDelaySeconds.Value = value;
                     else PvPMode.Config.PvPConfig.RespawnDelaySeconds.Value = value;
-                }, 5f, 0.5f, () => PvPMode.Config.PvPConfig.CurrentMatchMode == PvPMode.Config.PvPConfig.MatchModeKind.Limited ? 180f : 60f, SecondsText);
+                }, 5f, 0.5f, () => PvPMode.Config.PvPConfig.CurrentMatchMode == PvPMode.Config.PvPConfig.MatchModeKind.LimitedLives ? 180f : 60f, SecondsText);
             AddFloatRow(content, "PRITANOR_PVP_SETTINGS_RESPAWN_PROTECTION",
                 PvPMode.Config.PvPConfig.RespawnInvulnerabilitySeconds, 0.5f, 0f, 15f, SecondsText);
 

@@ -1,0 +1,4 @@
+namespace HurricaneDifficulty.DuelPantheon
+{
+    internal enum DuelOutcome { None, Challengers, Boss, Draw }
+}
