@@ -39,6 +39,41 @@ namespace HurricaneDifficulty {
             IsEnabledForCurrentRun() && IsCurrentSceneMeridian() &&
             AnyParticipatingPlayerHasConcordSeed();
 
+        internal static void Register(ManualLogSource logger) {
+            if(installed)return;
+            installed=true;
+            log=logger;
+            RegisterLanguageTokens();
+            ExpansionDef=ScriptableObject.CreateInstance<ExpansionDef>();
+            ExpansionDef.name="ResonatorsOfTheSoul";
+            ExpansionDef.nameToken=ExpansionNameToken;
+            ExpansionDef.descriptionToken=ExpansionDescriptionToken;
+            ExpansionDef.iconSprite=Plugin.LoadEmbeddedSprite(ExpansionIconResourceName,"texResonatorsExpansionIcon");
+            // The locked-expansion icon is the vanilla one, so the rule row looks like the game's.
+            ExpansionDef.disabledIconSprite=LoadAddressable<ExpansionDef>(VanillaExpansionAddress).disabledIconSprite;
+            if(!ContentAddition.AddExpansionDef(ExpansionDef))
+                throw new InvalidOperationException("Resonators expansion registration failed.");
+            ItemDef=ScriptableObject.CreateInstance<ItemDef>();
+            ItemDef.name="ResonatorsConcordSeed";
+            ItemDef.nameToken=ItemNameToken;
+            ItemDef.pickupToken=ItemPickupToken;
+            ItemDef.descriptionToken=ItemDescriptionToken;
+            ItemDef.loreToken=ItemLoreToken;
+            // A route item that never drops: it is only granted at Meridian.
+            SetDeprecatedTier(ItemDef,ItemTier.NoTier);
+            ItemDef.pickupIconSprite=Plugin.LoadEmbeddedSprite(ItemIconResourceName,"texConcordSeed");
+            ItemDef.pickupModelPrefab=CreatePickupModel();
+            ItemDef.canRemove=false;
+            if(!ResonatorsItemContent.Register(ItemDef))
+                throw new InvalidOperationException("Concord Seed registration failed.");
+            RoR2Application.onLoad+=OnRoR2Loaded;
+            NetworkUser.onNetworkUserLoadedSceneServer+=OnNetworkUserLoadedSceneServer;
+            Inventory.onInventoryChangedGlobal+=OnInventoryChanged;
+            Stage.onServerStageBegin+=OnServerStageBegin;
+            On.RoR2.ExpansionManagement.ExpansionCatalog.SetExpansions+=
+                ExpansionCatalog_SetExpansions;
+        }
+
         internal static void Uninstall() {
             if(!installed)return;
             installed=false;

@@ -49,6 +49,36 @@ namespace HurricaneDifficulty {
         static bool damageHook;
         internal static ItemDef Item { get; private set; }
 
+        internal static void Register(ManualLogSource logger) {
+            log=logger;
+            ItemDef template=Addressables.LoadAssetAsync<ItemDef>(
+                "RoR2/Base/SlowOnHit/SlowOnHit.asset").WaitForCompletion();
+            Item=ScriptableObject.CreateInstance<ItemDef>();
+            Item.name="ResonatorsCryogenicCondenser";Item.nameToken="RESONATORS_CONDENSER_NAME";
+            Item.pickupToken="RESONATORS_CONDENSER_PICKUP";Item.descriptionToken="RESONATORS_CONDENSER_DESCRIPTION";
+            Item.loreToken="RESONATORS_CONDENSER_LORE";
+            typeof(ItemDef).GetField("deprecatedTier",System.Reflection.BindingFlags.NonPublic|
+                System.Reflection.BindingFlags.Instance).SetValue(Item,ItemTier.Tier2);
+            // The pickup borrows the icon of the item whose material the model is built from.
+            Item.pickupIconSprite=NativeAssets.Icon(template);
+            Item.pickupModelPrefab=CryogenicCondenserModel.Create();
+            Item.canRemove=true;Item.tags=new[]{ItemTag.Damage,ItemTag.Utility};
+            if(!ResonatorsItemContent.Register(Item))
+                throw new System.InvalidOperationException("Cryogenic Condenser registration failed.");
+            Add("NAME","Cryogenic Condenser","低温冷凝器");
+            Add("PICKUP","Chance on hit to chill enemies with Frost. Deal more damage to frozen enemies.",
+                "命中时有几率以霜冻冷却敌人。对冰冻的敌人造成更多伤害。");
+            Add("DESCRIPTION","<style=cIsUtility>25%</style> chance on hit to apply <style=cIsUtility>Frost</style>. "+
+                "Deal <style=cIsDamage>30%</style> <style=cStack>(+15% per stack)</style> more damage to <style=cIsUtility>frozen</style> enemies.",
+                "命中时有 <style=cIsUtility>25%</style> 几率施加<style=cIsUtility>霜冻</style>。"+
+                "对<style=cIsUtility>冰冻</style>的敌人造成 <style=cIsDamage>30%</style><style=cStack>（每层 +15%）</style>额外伤害。");
+            Add("LORE","Keep it cold. Everything breaks cleaner that way.","保持低温。这样一切都碎得更干净。");
+            On.RoR2.GlobalEventManager.OnHitEnemy+=OnHit;
+            IL.RoR2.HealthComponent.TakeDamageProcess+=PatchDamage;
+            RoR2Application.onLoad+=Audit;
+            Run.onRunStartGlobal+=AuditRun;
+        }
+
         internal static void Uninstall() {
             On.RoR2.GlobalEventManager.OnHitEnemy-=OnHit;
             IL.RoR2.HealthComponent.TakeDamageProcess-=PatchDamage;

@@ -42,6 +42,37 @@ namespace HurricaneDifficulty {
                 InventoryChanged(body.inventory);
         }
 
+        internal static void Register(ManualLogSource logger) {
+            log = logger;
+            ItemDef template = UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<ItemDef>("RoR2/Base/SlowOnHit/SlowOnHit.asset").WaitForCompletion();
+            Item = ScriptableObject.CreateInstance<ItemDef>();
+            Item.name = "ResonatorsMillionthPotato"; Item.nameToken = "RESONATORS_MILLIONTH_POTATO_NAME";
+            Item.pickupToken = "RESONATORS_MILLIONTH_POTATO_PICKUP"; Item.descriptionToken = "RESONATORS_MILLIONTH_POTATO_DESCRIPTION";
+            Item.loreToken = "RESONATORS_MILLIONTH_POTATO_LORE";
+            // Growth with an Eclipse-curse downside: a lunar item.
+            typeof(ItemDef).GetField("deprecatedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(Item, ItemTier.Lunar);
+            // The pickup borrows the icon of the item whose material the model is built from.
+            Item.pickupIconSprite = NativeAssets.Icon(template);
+            Item.pickupModelPrefab = MillionthPotatoModel.Create();
+            Item.canRemove = true; Item.tags = new[] { ItemTag.Utility };
+            if (!ResonatorsItemContent.Register(Item))
+                throw new InvalidOperationException("500 Millionth Potato registration failed.");
+            Growth = ScriptableObject.CreateInstance<BuffDef>();
+            Growth.name = "ResonatorsMillionthPotatoGrowth"; Growth.canStack = true; Growth.iconSprite = Item.pickupIconSprite;
+            Growth.buffColor = new Color(0.88f, 0.64f, 0.2f);
+            if (!ContentAddition.AddBuffDef(Growth))
+                throw new InvalidOperationException("500 Millionth Potato buff registration failed.");
+            Add("NAME", "500 Millionth Potato", "第五亿个土豆");
+            Add("PICKUP", "Grow stronger every minute you hold it. <style=cDeath>Carry the weight of Eclipse.</style>", "持有的每一分钟都让你更强。<style=cDeath>背负日蚀之重。</style>");
+            Add("DESCRIPTION", "Every minute held grows you by <style=cIsUtility>0.25</style> <style=cStack>(+0.25 per stack)</style> Irradiant Pearls' worth of stats. <style=cDeath>Adds 1 (+1 per stack) layer of the Eclipse curse.</style>", "每持有一分钟，获得相当于 <style=cIsUtility>0.25</style><style=cStack>（每层 +0.25）</style>颗辐照珍珠的属性。<style=cDeath>附加 1 层（每层 +1）日蚀诅咒。</style>");
+            Add("LORE", "Five hundred million before it, and not one of them grew like this.", "在它之前有五亿个，没有一个长成这样。");
+            MillionthPotatoHooks.Install();
+            Inventory.onInventoryChangedGlobal += InventoryChanged;
+            CharacterBody.onBodyStartGlobal += BodyStarted;
+            RoR2Application.onLoad += Audit;
+        }
+
         internal static void Uninstall() {
             MillionthPotatoHooks.Uninstall();
             Inventory.onInventoryChangedGlobal -= InventoryChanged;

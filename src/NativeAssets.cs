@@ -36,7 +36,7 @@ namespace HurricaneDifficulty {
         /// <summary>
         /// Unlike the Icon overloads, a null item is not checked here.
         /// </summary>
-        internal static GameObject Model(ItemDef item) {
+        internal static GameObject Model(this ItemDef item) {
             return Load(item.pickupModelPrefab, item.pickupModelReference);
         }
 

@@ -56,6 +56,12 @@ namespace HurricaneDifficulty
         }
 
         /// <summary>
+        /// The yaw, in degrees, that the mode currently holds for this rig.
+        /// </summary>
+        private static float ReadYaw(CameraModes.CameraModePlayerBasic mode, CameraRigController rig) =>
+            ((CameraModes.CameraModePlayerBasic.InstanceData)mode.FindInstanceData(rig)).yaw;
+
+        /// <summary>
         /// Feeds look input into a basic player camera mode. Before an owner is set the yaw follows
         /// the summon's aim (backward, 180°). After the owner is applied, a look input of 7 should
         /// set yaw to 7°, an empty input should keep it at 7°, and another viewer should not count

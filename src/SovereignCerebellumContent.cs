@@ -25,6 +25,37 @@ namespace HurricaneDifficulty
         internal static ItemDef Item;
         internal static BuffDef EncounterBuff;
 
+        /// <summary>
+        /// Creates the route item and its encounter buff, then joins the recipe provider.
+        /// </summary>
+        internal static void Install()
+        {
+            ItemDef template = Addressables.LoadAssetAsync<ItemDef>("RoR2/DLC3/Items/MasterBattery/MasterBattery.asset").WaitForCompletion();
+            Item = ScriptableObject.CreateInstance<ItemDef>();
+            Item.name = "ResonatorsSovereignCerebellum";
+            Item.nameToken = "RESONATORS_SOVEREIGN_CEREBELLUM_NAME";
+            Item.pickupToken = "RESONATORS_SOVEREIGN_CEREBELLUM_PICKUP";
+            Item.descriptionToken = "RESONATORS_SOVEREIGN_CEREBELLUM_DESCRIPTION";
+            Item.loreToken = "RESONATORS_SOVEREIGN_CEREBELLUM_LORE";
+            // NoTier: it is only crafted, never dropped.
+            typeof(ItemDef).GetField("deprecatedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .SetValue(Item, ItemTier.NoTier);
+            Item.pickupIconSprite = NativeAssets.Icon(template);
+            Item.canRemove = true;
+            if (!ResonatorsItemContent.Register(Item)) throw new InvalidOperationException("Sovereign Cerebellum registration failed.");
+            EncounterBuff = ScriptableObject.CreateInstance<BuffDef>();
+            EncounterBuff.name = "ResonatorsAbsoluteSuperEgo";
+            EncounterBuff.canStack = false;
+            EncounterBuff.isHidden = true;
+            if (!ContentAddition.AddBuffDef(EncounterBuff)) throw new InvalidOperationException("Absolute Super Ego buff registration failed.");
+            Add("RESONATORS_SOVEREIGN_CEREBELLUM_NAME", "Sovereign Cerebellum", "至高小脑");
+            Add("RESONATORS_SOVEREIGN_CEREBELLUM_PICKUP", "Trade it to a Solus vendor to open the way to the Absolute Super Ego.", "将其交给索卢斯商人，开启通往绝对超我的道路。");
+            Add("RESONATORS_SOVEREIGN_CEREBELLUM_DESCRIPTION", "Trade it at a <style=cIsUtility>Solus vendor</style> to open a portal to the <style=cIsUtility>Solus Web</style>, where a harder <style=cIsHealth>Solus Heart</style> waits and drops are doubled.", "在<style=cIsUtility>索卢斯商人</style>处交易，开启通往<style=cIsUtility>索卢斯之网</style>的传送门。那里有更强的<style=cIsHealth>索卢斯之心</style>，掉落翻倍。");
+            Add("RESONATORS_SOVEREIGN_CEREBELLUM_LORE", "It still thinks it is in charge.", "它仍以为自己说了算。");
+            ContentManager.collectContentPackProviders += Collect;
+            RoR2Application.onLoad += Audit;
+        }
+
         internal static void Uninstall()
         {
             ContentManager.collectContentPackProviders -= Collect;

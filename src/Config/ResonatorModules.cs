@@ -32,6 +32,14 @@ namespace HurricaneDifficulty.Config
         internal static bool PvPActive => Active.PvP;
         internal static string LobbyCommandStages => Lobby.CommandStages;
 
+        /// <summary>
+        /// Every switch, in the order the options page shows them.
+        /// </summary>
+        internal static ConfigEntryBase[] Entries => new ConfigEntryBase[]
+        {
+            difficulties, artifacts, pvp, ButianVariantsEnabled, CommandTooltipsEnabled, commandStages
+        };
+
         private static State Active => frozen ?? Lobby;
 
         /// <summary>

@@ -96,6 +96,11 @@ namespace HurricaneDifficulty.Pantheon
             }
         }
 
+        private static void GoldTitanManagerCalcTitanPowerAndBestTeam(On.RoR2.GoldTitanManager.orig_CalcTitanPowerAndBestTeam orig, out int totalItemCount, out TeamIndex teamIndex)
+        {
+            orig(out totalItemCount, out teamIndex);
+        }
+
         private static void ItemStealControllerStartSteal(On.RoR2.ItemStealController.orig_StartSteal orig, ItemStealController self, System.Func<CharacterMaster, bool> filter)
         {
             // Masters that hold a Lunar Aurelionite body, or any gold ally master during phase

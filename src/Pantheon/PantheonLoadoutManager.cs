@@ -1101,7 +1101,7 @@ namespace HurricaneDifficulty.Pantheon
                 Ready = reader.ReadBoolean();
                 ReadyCount = reader.ReadInt32();
                 PlayerCount = reader.ReadInt32();
-                int count = Math.Min(MaxEntries, reader.ReadUInt16());
+                int count = Math.Min(MaxEntries, (int)reader.ReadUInt16());
                 Entries = new LoadoutStateEntry[count];
                 for (int index = 0; index < count; index++)
                     Entries[index] = new LoadoutStateEntry

@@ -1,0 +1,11 @@
+// Stand-in for MonoMod's generated IL.* hook events, written from this plugin's calls.
+using MonoMod.Cil;
+namespace IL.RoR2
+{
+    public static class GlobalEventManager
+    {
+        public static event ILContext.Manipulator OnCharacterDeath;
+        public static event ILContext.Manipulator OnCharacterHitGroundServer;
+        public static event ILContext.Manipulator OnHitEnemy;
+    }
+}

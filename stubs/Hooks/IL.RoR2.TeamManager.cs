@@ -1,0 +1,10 @@
+// Stand-in for MonoMod's generated IL.* hook events, written from this plugin's calls.
+using MonoMod.Cil;
+namespace IL.RoR2
+{
+    public static class TeamManager
+    {
+        public static event ILContext.Manipulator GiveTeamExperience;
+        public static event ILContext.Manipulator SetTeamExperience;
+    }
+}

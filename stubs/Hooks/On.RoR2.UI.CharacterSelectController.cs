@@ -1,0 +1,17 @@
+// Stand-in for MonoMod's generated On.* hook events, written from this plugin's calls.
+using RoR2;
+using RoR2.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+namespace On.RoR2.UI
+{
+    public static class CharacterSelectController
+    {
+        public delegate void orig_Awake(global::RoR2.UI.CharacterSelectController self);
+        public delegate void hook_Awake(orig_Awake orig, global::RoR2.UI.CharacterSelectController self);
+        public static readonly StandIn.HookList<orig_Awake> Awake_Hooks = new StandIn.HookList<orig_Awake>();
+        public static event hook_Awake Awake { add => Awake_Hooks.Add(value); remove => Awake_Hooks.Remove(value); }
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for Risk of Rain 2 (RoR2.Scripts.GameBehaviors), written from this plugin's calls.
+using UnityEngine;
+
+namespace RoR2.Scripts.GameBehaviors
+{
+    public class IronHaulerController : MonoBehaviour
+    {
+        private void FixedUpdate() { }
+    }
+}
