@@ -7,6 +7,7 @@ using RoR2;
 using UnityEngine;
 
 Paths.ConfigPath = Path.Combine(Directory.GetCurrentDirectory(), "config");
+new GameObject("RoR2Application").AddComponent<RoR2Application>();
 var console = new GameObject("Console").AddComponent<RoR2.Console>();
 var manager = new GameObject("BepInEx_Manager");
 manager.AddComponent<HurricaneDifficulty.Plugin>();

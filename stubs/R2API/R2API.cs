@@ -82,7 +82,7 @@ namespace R2API
         public static readonly Dictionary<TeamIndex, TeamBehavior> TeamBehaviors = new Dictionary<TeamIndex, TeamBehavior>();
 
         // The game's teams plus the added ones.
-        public static int TeamCount => (int)TeamIndex.Count + TeamBehaviors.Count;
+        public static int TeamCount => (int)TeamIndex.Void + 1 + TeamBehaviors.Count;
 
         // Hands out the next index after the game's teams and registers the def in RoR2.TeamCatalog.
         public static TeamIndex RegisterTeam(TeamDef teamDef, TeamBehavior behavior)
@@ -162,9 +162,8 @@ namespace R2API
         public static GameObject InstantiateClone(this GameObject g, string nameToSet, bool registerNetwork = true)
         {
             if (!g) throw new ArgumentNullException(nameof(g));
-            GameObject clone = UnityEngine.Object.Instantiate(g);
+            var clone = (GameObject)UnityEngine.Cloner.Clone(g, null, false, null, null, asPrefab: true);
             clone.name = nameToSet;
-            clone.SetActive(false);
             if (registerNetwork && !NetworkedPrefabs.Contains(clone)) NetworkedPrefabs.Add(clone);
             return clone;
         }
@@ -174,6 +173,7 @@ namespace R2API
         {
             var prefab = new GameObject(name);
             prefab.SetActive(false);
+            prefab.prefab = true;
             if (registerNetwork)
             {
                 if (!prefab.GetComponent<NetworkIdentity>()) prefab.AddComponent<NetworkIdentity>();

@@ -276,7 +276,7 @@ namespace RoR2
     public static class BodyCatalog
     {
         private static readonly StandInCatalog<GameObject> catalog = new StandInCatalog<GameObject>(
-            () => R2API.ContentAddition.BodyPrefabs,
+            () => StandIn.AssetTable.NativeBodies.Concat(R2API.ContentAddition.BodyPrefabs),
             (prefab, i) => { CharacterBody body = prefab.GetComponent<CharacterBody>(); if (body) body.bodyIndex = (BodyIndex)i; });
 
         public static ResourceAvailability availability = new ResourceAvailability();

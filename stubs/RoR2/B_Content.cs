@@ -30,6 +30,7 @@ namespace RoR2
         {
             T def = ScriptableObject.CreateInstance<T>();
             def.name = name;
+            StandIn.AssetTable.Native(def);
             return def;
         }
     }

@@ -212,6 +212,7 @@ namespace RoR2
         {
             if (loadFinished) return;
             loadFinished = true;
+            StandIn.AssetTable.ConfigureGameStates();
             PickupCatalog.Init();
             RuleCatalog.Init();
             onLoad?.Invoke();

@@ -446,6 +446,7 @@ namespace RoR2
         public Interactability GetInteractability(Interactor activator)
         {
             if (!available) return Interactability.Disabled;
+            if (activator && activator.isRemoteOp && !allowRemoteOpInteraction) return Interactability.Disabled;
             return CanBeAffordedByInteractor(activator) ? Interactability.Available : Interactability.ConditionsNotMet;
         }
 

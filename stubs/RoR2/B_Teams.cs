@@ -15,7 +15,6 @@ namespace RoR2
         Monster = 2,
         Lunar = 3,
         Void = 4,
-        Count = 5
     }
 
     public class TeamDef

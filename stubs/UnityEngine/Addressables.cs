@@ -36,7 +36,7 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 
 namespace UnityEngine.AddressableAssets
 {
-    // Loads through StandIn.AssetTable: one live asset per address; locations are never found.
+    // Loads through StandIn.AssetTable: one live asset per address; an address the table builds has a location.
     public static class Addressables
     {
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
@@ -54,8 +54,20 @@ namespace UnityEngine.AddressableAssets
                 return new AsyncOperationHandle<TObject>(default, e);
             }
         }
-        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null) =>
-            new AsyncOperationHandle<IList<IResourceLocation>>(new List<IResourceLocation>(), null);
+        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
+        {
+            var locations = new List<IResourceLocation>();
+            string address = key?.ToString();
+            if (StandIn.AssetTable.Locates(address, type)) locations.Add(new Location(address));
+            return new AsyncOperationHandle<IList<IResourceLocation>>(locations, null);
+        }
+
+        private sealed class Location : IResourceLocation
+        {
+            public Location(string address) { InternalId = PrimaryKey = address; }
+            public string InternalId { get; }
+            public string PrimaryKey { get; }
+        }
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) { }
     }
 

@@ -92,7 +92,7 @@ namespace UnityEngine
             }
         }
 
-        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation)
+        internal static Object Clone(Object original, Transform parent, bool worldPositionStays, Vector3? position, Quaternion? rotation, bool asPrefab = false)
         {
             if (Object.IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject sourceGo = original as GameObject ?? (original as Component)?.gameObjectField;
@@ -128,6 +128,8 @@ namespace UnityEngine
             Transform rt = rootCopy.transform;
             rt.parentField = null;
             rootCopy.name = sourceGo.name + "(Clone)";
+            rootCopy.prefab = asPrefab;
+            rootCopy.selfActive = !asPrefab && (sourceGo.prefab || sourceGo.selfActive);
             if (position.HasValue) { rt.localPosition = position.Value; rt.localRotation = rotation ?? Quaternion.identity; }
             else if (worldPositionStays) { rt.localPosition = sourceGo.transform.position; rt.localRotation = sourceGo.transform.rotation; rt.localScale = sourceGo.transform.lossyScale; }
             if (parent != null && !parent.destroyed)

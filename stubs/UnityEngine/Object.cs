@@ -138,6 +138,8 @@ namespace UnityEngine
         internal static readonly List<GameObject> live = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         internal bool selfActive = true;
+        // A prefab root: an asset outside the scene, kept inactive; Instantiate gives an active copy.
+        internal bool prefab;
         internal int sceneHandle = SceneManager.ActiveHandle;
         private Transform transformField;
 
