@@ -361,7 +361,7 @@ namespace HurricaneDifficulty
             var cursor = new MonoMod.Cil.ILCursor(il);
             // The patch requires a 9999f literal followed directly by Mathf.Min, and throws when
             // that pattern is absent rather than emitting at the wrong place.
-            if (!cursor.TryGotoNext(MonoMod.Cil.MoveType.AfterLabel, i => MonoMod.Cil.ILPatternMatchingExt.MatchLdcR4(i, 9999f)) ||
+            if (!cursor.TryGotoNext(MonoMod.Cil.MoveType.After, i => MonoMod.Cil.ILPatternMatchingExt.MatchLdcR4(i, 9999f)) ||
                 !MonoMod.Cil.ILPatternMatchingExt.MatchCallOrCallvirt(cursor.Next, "UnityEngine.Mathf", "Min"))
                 throw new InvalidOperationException("Infinity: missing Simulacrum ambient cap before Mathf.Min.");
             emit(cursor);

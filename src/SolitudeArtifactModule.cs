@@ -97,12 +97,12 @@ namespace HurricaneDifficulty
         private static void Conversion(ILContext il)
         {
             ILCursor c = new(il);
-            if (!c.TryGotoNext(MoveType.AfterLabel,
+            if (!c.TryGotoNext(MoveType.After,
                 i => i.MatchCallOrCallvirt(out var m) && m.Name == "get_Count",
                 i => i.OpCode == OpCodes.Conv_R4,
                 i => i.OpCode == OpCodes.Div))
                 throw new InvalidOperationException("Solitude could not locate the shared gold-to-XP divisor in " + il.Method.Name);
-            // The cursor sits on the three-instruction match; stepping back two puts the emit
+            // The cursor sits after the three-instruction match; stepping back two puts the emit
             // after the count call and before the float conversion, so the delegate swaps the
             // shared player count for 1 and each player's gold converts to experience undivided.
             c.Index -= 2;

@@ -21,7 +21,8 @@ namespace HurricaneDifficulty
             item.descriptionToken = token + "DESCRIPTION";
             item.loreToken = "RESONATORS_UNBOUNDED_COVENANT_LORE";
             typeof(ItemDef).GetField("deprecatedTier", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(item, ItemTier.NoTier);
-            item.canRemove = false;
+            // Removable, so the King's item steal can take either form, as the audit expects.
+            item.canRemove = true;
             item.pickupIconSprite = NativeAssets.Icon(template);
             if (!ResonatorsItemContent.Register(item)) throw new System.InvalidOperationException(name + " registration failed.");
             Add(token + "NAME", noticed ? "Unbounded Covenant (Noticed)" : "Unbounded Covenant", noticed ? "无界之约（已察觉）" : "无界之约");

@@ -46,6 +46,8 @@ namespace EntityStates
     // The state of an EntityStateMachine. Its components are looked up on the machine's object.
     public class EntityState
     {
+        public EntityState() => StandIn.AssetTable.ConfigureState(this);
+
         public EntityStateMachine outer;
 
         public float age { get; set; }

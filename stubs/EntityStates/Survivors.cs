@@ -199,7 +199,17 @@ namespace EntityStates.Seeker
 
         public override void OnEnter() => On.EntityStates.Seeker.SojournBase.OnEnter_Hooks.Wrap(s => s.OnEnterPlain())(this);
 
-        private void OnEnterPlain() { base.OnEnter(); }
+        // The server spawns the vehicle where the body is and seats the body in it.
+        private void OnEnterPlain()
+        {
+            base.OnEnter();
+            GameObject prefab = vehiclePrefab?.gameObject;
+            if (!UnityEngine.Networking.NetworkServer.active || !prefab || !gameObject) return;
+            GameObject vehicle = UnityEngine.Object.Instantiate(prefab, transform.position, transform.rotation);
+            UnityEngine.Networking.NetworkServer.Spawn(vehicle);
+            RoR2.VehicleSeat seat = vehicle.GetComponent<RoR2.VehicleSeat>();
+            if (seat) seat.AssignPassenger(gameObject);
+        }
     }
 
     public class Sojourn : SojournBase

@@ -1,10 +1,12 @@
 // Stand-in for Risk of Rain 2 (RoR2.Achievements), written from this plugin's calls.
 namespace RoR2.Achievements
 {
-    // A client-side achievement of one local user; Grant marks it granted.
+    // A client-side achievement of one local user; Grant marks it granted, records it in the
+    // user's profile and reports it to the server once.
     public abstract class BaseAchievement
     {
         public LocalUser localUser;
+        public AchievementDef achievementDef;
         private bool serverTracked;
         private bool granted;
 
@@ -14,7 +16,15 @@ namespace RoR2.Achievements
 
         public void SetServerTracked(bool shouldTrack) { serverTracked = shouldTrack; }
 
-        public void Grant() { granted = true; }
+        public void Grant()
+        {
+            if (granted) return;
+            granted = true;
+            if (achievementDef == null || localUser == null) return;
+            UserProfile profile = localUser.userProfile;
+            if (profile != null && !profile.HasAchievement(achievementDef.identifier)) profile.achievementsList.Add(achievementDef.identifier);
+            if (localUser.currentNetworkUser) localUser.currentNetworkUser.CmdReportAchievement(achievementDef.nameToken);
+        }
     }
 
     // The server-side tracker of an achievement for one network user.

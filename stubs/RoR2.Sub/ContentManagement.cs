@@ -66,7 +66,8 @@ namespace RoR2.ContentManagement
         }
     }
 
-    // Keeps the collect event; the game's loading sequence (not simulated) would raise it.
+    // The game's content load: the collected providers run their three steps in order, and the
+    // packs they generate are what the catalogs are built from.
     public static class ContentManager
     {
         public delegate void AddContentPackProviderDelegate(IContentPackProvider contentPackProvider);
@@ -74,5 +75,27 @@ namespace RoR2.ContentManagement
         public delegate void CollectContentPackProvidersDelegate(AddContentPackProviderDelegate addContentPackProvider);
 
         public static event CollectContentPackProvidersDelegate collectContentPackProviders;
+
+        internal static List<ContentPack> LoadContentPacks()
+        {
+            var providers = new List<IContentPackProvider>();
+            collectContentPackProviders?.Invoke(providers.Add);
+            foreach (IContentPackProvider provider in providers) Run(provider.LoadStaticContentAsync(new LoadStaticContentAsyncArgs()));
+            var packs = new List<ContentPack>();
+            foreach (IContentPackProvider provider in providers)
+            {
+                var args = new GetContentPackAsyncArgs();
+                Run(provider.GenerateContentPackAsync(args));
+                packs.Add(args.output);
+            }
+            foreach (IContentPackProvider provider in providers) Run(provider.FinalizeAsync(new FinalizeAsyncArgs()));
+            return packs;
+        }
+
+        private static void Run(IEnumerator step)
+        {
+            while (step != null && step.MoveNext())
+                if (step.Current is IEnumerator inner) Run(inner);
+        }
     }
 }

@@ -23,6 +23,16 @@ namespace RoR2.Networking
         public static event Action<NetworkConnection> onServerConnectGlobal;
         public static event Action<NetworkConnection> onServerDisconnectGlobal;
         public static event Action<string> onServerSceneChangedGlobal;
+
+        public virtual void OnStartServer() => onStartServerGlobal?.Invoke();
+        public virtual void OnStartClient(NetworkClient newClient)
+        {
+            client = newClient;
+            onStartClientGlobal?.Invoke(newClient);
+        }
+        public virtual void OnServerDisconnect(NetworkConnection conn) => onServerDisconnectGlobal?.Invoke(conn);
+        public virtual void OnStopServer() => onStopServerGlobal?.Invoke();
+        public virtual void OnStopClient() => onStopClientGlobal?.Invoke();
     }
 
     public class NetworkedViewAngles : NetworkBehaviour { }

@@ -51,7 +51,7 @@ namespace RoR2.UI.LogBook
 
         public static class CommonAssets
         {
-            public static GameObject achievementEntryIcon;
+            public static GameObject achievementEntryIcon = (GameObject)StandIn.AssetTable.Load("RoR2/Base/UI/AchievementEntryIcon.prefab", typeof(GameObject));
             public static Texture wipIcon;
             public static Texture lockIcon;
         }

@@ -319,7 +319,24 @@ namespace RoR2.UI
     {
         public UnityEvent<MPButton, PickupDef> pickupBaseContentReady = new UnityEvent<MPButton, PickupDef>();
 
-        public void SetPickupOptions(PickupPickerController.Option[] options) => On.RoR2.UI.PickupPickerPanel.SetPickupOptions_Hooks.Wrap((self, o) => { })(this, options);
+        private readonly List<MPButton> buttons = new List<MPButton>();
+
+        // One button per option, kept for the next call; each is reported once it shows its pickup.
+        public void SetPickupOptions(PickupPickerController.Option[] options) => On.RoR2.UI.PickupPickerPanel.SetPickupOptions_Hooks.Wrap((self, o) => self.ShowOptions(o))(this, options);
+
+        private void ShowOptions(PickupPickerController.Option[] options)
+        {
+            options = options ?? new PickupPickerController.Option[0];
+            while (buttons.Count > options.Length) { Destroy(buttons[buttons.Count - 1].gameObject); buttons.RemoveAt(buttons.Count - 1); }
+            while (buttons.Count < options.Length)
+            {
+                GameObject button = new GameObject("PickupButton", typeof(RectTransform));
+                button.transform.SetParent(transform, false);
+                buttons.Add(button.AddComponent<MPButton>());
+            }
+            for (int i = 0; i < options.Length; i++)
+                pickupBaseContentReady?.Invoke(buttons[i], PickupCatalog.GetPickupDef(options[i].pickup.pickupIndex));
+        }
     }
 
     public class RemoteOperationDronePickerPanel : MonoBehaviour

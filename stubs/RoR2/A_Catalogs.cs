@@ -579,12 +579,15 @@ namespace RoR2
 
         public ColorCatalog.ColorIndex colorIndex;
         public string costStringFormatToken;
+        // What the cost type asks of the payer: nothing, unless the catalog gives it rules (Money: the wallet).
+        public Func<int, Interactor, bool> isAffordable = (cost, activator) => true;
+        public Action<PayCostContext, PayCostResults> payCost = (context, result) => { };
 
         public bool IsAffordable(int cost, Interactor activator) =>
-            On.RoR2.CostTypeDef.IsAffordable_Hooks.Wrap((self, c, a) => true)(this, cost, activator);
+            On.RoR2.CostTypeDef.IsAffordable_Hooks.Wrap((self, c, a) => self.isAffordable(c, a))(this, cost, activator);
 
         public void PayCost(PayCostContext context, PayCostResults result) =>
-            On.RoR2.CostTypeDef.PayCost_PayCostContext_PayCostResults_Hooks.Wrap((self, ctx, res) => { })(this, context, result);
+            On.RoR2.CostTypeDef.PayCost_PayCostContext_PayCostResults_Hooks.Wrap((self, ctx, res) => self.payCost(ctx, res))(this, context, result);
     }
 
     public static class CostTypeCatalog
@@ -594,8 +597,28 @@ namespace RoR2
         public static CostTypeDef GetCostTypeDef(CostTypeIndex costTypeIndex)
         {
             if (costTypeIndex == CostTypeIndex.None) return null;
-            if (!defs.TryGetValue(costTypeIndex, out CostTypeDef def)) defs[costTypeIndex] = def = new CostTypeDef();
+            if (!defs.TryGetValue(costTypeIndex, out CostTypeDef def)) defs[costTypeIndex] = def = Create(costTypeIndex);
             return def;
+        }
+
+        // Money is paid from the payer's master's wallet.
+        private static CostTypeDef Create(CostTypeIndex costTypeIndex)
+        {
+            var def = new CostTypeDef();
+            if (costTypeIndex != CostTypeIndex.Money) return def;
+            def.isAffordable = (cost, activator) => MasterOf(activator) is CharacterMaster master && master.money >= cost;
+            def.payCost = (context, result) =>
+            {
+                CharacterMaster master = context.activatorMaster;
+                if (master) master.money -= Math.Min(master.money, (uint)Math.Max(0, context.cost));
+            };
+            return def;
+        }
+
+        private static CharacterMaster MasterOf(Interactor activator)
+        {
+            CharacterBody body = activator ? activator.GetComponent<CharacterBody>() : null;
+            return body && body.master ? body.master : null;
         }
     }
 
@@ -630,7 +653,7 @@ namespace RoR2
         public class RecipeEntry
         {
             public PickupIndex result;
-            public PickupIndex[] ingredients = Array.Empty<PickupIndex>();
+            public RecipeIngredient[] ingredients = Array.Empty<RecipeIngredient>();
             public int amountToDrop = 1;
         }
 
@@ -638,14 +661,48 @@ namespace RoR2
 
         public static RecipeEntry[] GetAllRecipes() => recipes.ToArray();
 
-        // A recipe accepts the ingredients when they are the recipe's, in any order.
-        public static bool ValidateRecipe(RecipeEntry recipe, PickupIndex[] ingredients)
+        // Built at the end of the load from the craftable definitions of the content packs.
+        internal static void Init(IEnumerable<RoR2.ContentManagement.ContentPack> packs)
         {
-            if (recipe == null || ingredients == null || recipe.ingredients.Length != ingredients.Length) return false;
-            List<PickupIndex> left = recipe.ingredients.ToList();
-            foreach (PickupIndex ingredient in ingredients)
-                if (!left.Remove(ingredient)) return false;
-            return true;
+            recipes.Clear();
+            foreach (RoR2.ContentManagement.ContentPack pack in packs)
+                foreach (CraftableDef craftable in pack.craftableDefs)
+                    foreach (Recipe recipe in craftable.recipes)
+                        recipes.Add(new RecipeEntry { result = PickupOf(craftable.pickup), ingredients = recipe.ingredients, amountToDrop = recipe.amountToDrop });
+        }
+
+        private static PickupIndex PickupOf(UnityEngine.Object def) =>
+            def is ItemDef item ? PickupCatalog.FindPickupIndex(item.itemIndex)
+            : def is EquipmentDef equipment ? PickupCatalog.FindPickupIndex(equipment.equipmentIndex) : PickupIndex.none;
+
+        // A recipe accepts the ingredients when each fills its own slot: an asset slot takes that
+        // item or equipment, a tier slot an item of that tier with the required tags and none of
+        // the forbidden ones.
+        public static bool ValidateRecipe(RecipeEntry recipe, PickupIndex[] ingredients) =>
+            recipe != null && ingredients != null && recipe.ingredients.Length == ingredients.Length
+            && Fill(recipe.ingredients, ingredients, 0, new bool[ingredients.Length]);
+
+        private static bool Fill(RecipeIngredient[] slots, PickupIndex[] given, int slot, bool[] used)
+        {
+            if (slot == slots.Length) return true;
+            for (int i = 0; i < given.Length; i++)
+            {
+                if (used[i] || !Fits(slots[slot], given[i])) continue;
+                used[i] = true;
+                if (Fill(slots, given, slot + 1, used)) return true;
+                used[i] = false;
+            }
+            return false;
+        }
+
+        private static bool Fits(RecipeIngredient slot, PickupIndex pickup)
+        {
+            PickupDef def = PickupCatalog.GetPickupDef(pickup);
+            if (def == null) return false;
+            ItemDef item = ItemCatalog.GetItemDef(def.itemIndex);
+            if (slot.type == IngredientTypeIndex.Itemtier)
+                return item && item.tier == slot.itemTier && slot.requiredTags.All(item.ContainsTag) && !slot.forbiddenTags.Any(item.ContainsTag);
+            return slot.pickup && (slot.pickup == item || slot.pickup == EquipmentCatalog.GetEquipmentDef(def.equipmentIndex));
         }
     }
 
@@ -736,6 +793,32 @@ namespace RoR2
             if (def?.identifier == null) return;
             def.index = new AchievementIndex { intValue = defs.Count };
             defs[def.identifier] = def;
+        }
+
+        // The game's load: every [RegisterAchievement] class of the loaded assemblies becomes an
+        // achievement (tokens ACHIEVEMENT_<ID>_NAME/_DESCRIPTION), then the achievements are available.
+        public static void CollectAchievementDefs()
+        {
+            foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                Type[] types;
+                try { types = assembly.GetTypes(); }
+                catch (System.Reflection.ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+                foreach (Type type in types)
+                {
+                    if (!(Attribute.GetCustomAttribute(type, typeof(RegisterAchievementAttribute), false) is RegisterAchievementAttribute a)
+                        || GetAchievementDef(a.identifier) != null) continue;
+                    string token = "ACHIEVEMENT_" + a.identifier.ToUpperInvariant();
+                    Register(new AchievementDef
+                    {
+                        identifier = a.identifier, unlockableRewardIdentifier = a.unlockableRewardIdentifier,
+                        prerequisiteAchievementIdentifier = a.prerequisiteAchievementIdentifier, type = type,
+                        serverTrackerType = a.serverTrackerType, nameToken = token + "_NAME", descriptionToken = token + "_DESCRIPTION",
+                    });
+                }
+            }
+            onAchievementsRegistered?.Invoke();
+            availability.MakeAvailable();
         }
 
         public static AchievementDef GetAchievementDef(string achievementIdentifier) =>

@@ -304,6 +304,8 @@ namespace RoR2
 
         private void RecalculateStatsPlain()
         {
+            // The body takes its team's level at each recalculation.
+            if (TeamManager.instance && teamComponent) level = TeamManager.instance.GetTeamLevel(teamComponent.teamIndex);
             RecalculateStatsAPI.StatHookEventArgs args = RecalculateStatsAPI.Raise(this);
             float levelsAboveOne = Math.Max(0f, level - 1f) + args.levelFlatAdd;
             float oldMaxHealth = maxHealth;
@@ -423,8 +425,9 @@ namespace RoR2
             public void RemoveFlags(LimbFlags removedFlags) => flags &= ~removedFlags;
         }
 
-        public static Material ghostMaterial;
-        public static Material ghostParticleReplacementMaterial;
+        // The game loads its ghost materials at startup.
+        public static Material ghostMaterial = LegacyResourcesAPI.Load<Material>("Materials/matGhostEffect");
+        public static Material ghostParticleReplacementMaterial = LegacyResourcesAPI.Load<Material>("Materials/matGhostParticleReplacement");
 
         public CharacterBody body;
         public ItemDisplayRuleSet itemDisplayRuleSet;

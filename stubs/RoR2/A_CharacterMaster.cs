@@ -62,7 +62,7 @@ namespace RoR2
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation) =>
             SpawnBody(new SpawnBodyArgs { position = position, rotation = rotation });
 
-        // Plain: a live copy of bodyPrefab joined to this master.
+        // Plain: a live copy of bodyPrefab joined to this master, spawned on the network by the server.
         public CharacterBody SpawnBody(SpawnBodyArgs args) => On.RoR2.CharacterMaster.SpawnBody_SpawnBodyArgs_Hooks.Wrap((self, a) =>
         {
             if (!self.bodyPrefab) return null;
@@ -76,6 +76,7 @@ namespace RoR2
             }
             self.bodyInstanceObject = instance;
             instance.SetActive(true);
+            NetworkServer.Spawn(instance);
             if (body) self.OnBodyStart(body);
             return body;
         })(this, args);

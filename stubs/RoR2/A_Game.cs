@@ -78,8 +78,17 @@ namespace RoR2
             public NetworkUser subjectAsNetworkUser;
         }
 
+        // {0} is the subject's name, the parameters follow from {1}.
         public class SubjectFormatChatMessage : SubjectChatMessage
         {
+            public override string ConstructChatString()
+            {
+                string subject = subjectAsNetworkUser ? subjectAsNetworkUser.userName
+                    : subjectAsCharacterBody ? subjectAsCharacterBody.name : "";
+                object[] values = new object[] { subject }.Concat((paramTokens ?? new string[0]).Select(t => (object)Language.GetString(t))).ToArray();
+                try { return string.Format(Language.GetString(baseToken), values); }
+                catch (FormatException) { return Language.GetString(baseToken); }
+            }
         }
 
         public class NpcChatMessage : SimpleChatMessage

@@ -228,8 +228,16 @@ namespace RoR2
 
         public bool CanExecute() => On.RoR2.GenericSkill.CanExecute_Hooks.Wrap(self => self.IsReady())(this);
 
+        // As the game's SkillDef.OnExecute: the activation state, told its activating slot, is
+        // queued on the skill's machine at the skill's interrupt priority; then stock and body.
         public void OnExecute() => On.RoR2.GenericSkill.OnExecute_Hooks.Wrap(self =>
         {
+            if (self.skillDef && self.stateMachine)
+            {
+                EntityState next = EntityStateCatalog.InstantiateState(self.skillDef.activationState.stateType);
+                if (next is BaseSkillState skillState) skillState.activatorSkillSlot = self;
+                if (next != null) self.stateMachine.SetInterruptState(next, self.skillDef.interruptPriority);
+            }
             if (self.skillDef) self.DeductStock(self.skillDef.stockToConsume);
             if (self.characterBody) self.characterBody.OnSkillActivated(self);
         })(this);

@@ -83,7 +83,17 @@ namespace RoR2
                 self.hasStartedWave = true;
             })(this, monsterCard);
 
-        public void ResetEliteType() => On.RoR2.CombatDirector.ResetEliteType_Hooks.Wrap(self => { })(this);
+        private EliteTierDef currentActiveEliteTier;
+        private EliteDef currentActiveEliteDef;
+        private readonly Xoroshiro128Plus rng = new Xoroshiro128Plus(0);
+
+        // Plain: the last tier that may be selected for the card's elite rules, and an elite from it.
+        public void ResetEliteType() => On.RoR2.CombatDirector.ResetEliteType_Hooks.Wrap(self =>
+        {
+            SpawnCard.EliteRules rules = self.currentMonsterCard?.GetSpawnCard() is SpawnCard card ? card.eliteRules : SpawnCard.EliteRules.Default;
+            self.currentActiveEliteTier = eliteTiers.LastOrDefault(tier => tier != null && tier.CanSelect(rules));
+            self.currentActiveEliteDef = self.currentActiveEliteTier?.GetRandomAvailableEliteDef(self.rng);
+        })(this);
 
         public void OverrideNextBossCard(DirectorCard card, bool isBoss = true)
         {
@@ -223,6 +233,19 @@ namespace RoR2
         public ItemCountPair[] itemsToGrant = Array.Empty<ItemCountPair>();
         public Inventory inventoryToCopy;
         public Func<ItemIndex, bool> inventoryItemCopyFilter;
+
+        // The card's prefab is a master: it is summoned with its body, on the request's team.
+        protected override SpawnResult Spawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest spawnRequest)
+        {
+            CharacterMaster master = new MasterSummon
+            {
+                masterPrefab = prefab, position = position, rotation = rotation,
+                summonerBodyObject = spawnRequest?.summonerBodyObject, teamIndexOverride = spawnRequest?.teamIndexOverride,
+                ignoreTeamMemberLimit = spawnRequest != null && spawnRequest.ignoreTeamMemberLimit,
+                inventoryToCopy = inventoryToCopy, inventoryItemCopyFilter = inventoryItemCopyFilter,
+            }.Perform();
+            return new SpawnResult { spawnedInstance = master ? master.gameObject : null, spawnRequest = spawnRequest, position = position, rotation = rotation, success = master };
+        }
     }
 
     [Serializable]
@@ -237,6 +260,7 @@ namespace RoR2
         public bool orientToFloor = true;
         public bool slightlyRandomizeOrientation = true;
         public bool skipSpawnWhenSacrificeArtifactEnabledInteractable;
+        public float prismaticTrialSpawnChance = 1f;
     }
 
     public class CampDirector : MonoBehaviour
@@ -245,9 +269,37 @@ namespace RoR2
         public float baseInteractableCredit;
     }
 
+    public class DirectorCardCategorySelection : ScriptableObject
+    {
+        [Serializable]
+        public struct Category
+        {
+            public string name;
+            public DirectorCard[] cards;
+            public float selectionWeight;
+        }
+
+        public Category[] categories = Array.Empty<Category>();
+
+        // Each available card gets its category's weight, shared out by the cards' own weights.
+        public WeightedSelection<DirectorCard> GenerateDirectorCardWeightedSelection()
+        {
+            WeightedSelection<DirectorCard> selection = new WeightedSelection<DirectorCard>();
+            foreach (Category category in categories)
+            {
+                float total = category.cards?.Sum(card => card.selectionWeight) ?? 0;
+                if (total <= 0f) continue;
+                foreach (DirectorCard card in category.cards)
+                    if (card.IsAvailable()) selection.AddChoice(card, category.selectionWeight * card.selectionWeight / total);
+            }
+            return selection;
+        }
+    }
+
     public class ClassicStageInfo : MonoBehaviour
     {
         public static ClassicStageInfo instance { get; set; }
+        public DirectorCardCategorySelection interactableCategories;
         public int sceneDirectorInteractibleCredits = 200;
         public int sceneDirectorMonsterCredits = 20;
 
@@ -863,7 +915,8 @@ namespace RoR2
         public void AwardExperience(Vector3 origin, CharacterBody body, ulong amount) =>
             On.RoR2.ExperienceManager.AwardExperience_Hooks.Wrap((self, o, b, a) =>
             {
-                if (b && b.master) b.master.GiveExperience(a);
+                // The orb's experience is a pending award for the body's whole team.
+                if (b && b.teamComponent) self.AddPendingAward(Time.fixedTime, b.teamComponent.teamIndex, a);
             })(this, origin, body, amount);
 
         public void AddPendingAward(float awardTime, TeamIndex recipient, ulong awardAmount) =>
@@ -883,7 +936,8 @@ namespace RoR2
 
         public void OnKilledServer(DamageReport damageReport) => On.RoR2.DeathRewards.OnKilledServer_Hooks.Wrap((self, report) =>
         {
-            if (report?.attackerMaster) report.attackerMaster.GiveMoney(self.goldReward);
+            // The kill's gold is shared by the killer's team.
+            if (report != null && TeamManager.instance) TeamManager.instance.GiveTeamMoney(report.attackerTeamIndex, self.goldReward);
         })(this, damageReport);
     }
 

@@ -205,12 +205,14 @@ namespace RoR2
         {
             if (!bodyObject) return;
             currentPassengerBody = bodyObject.GetComponent<CharacterBody>();
+            if (currentPassengerBody) currentPassengerBody.currentVehicle = this;
             onPassengerEnter?.Invoke(bodyObject);
         }
 
         public void EjectPassenger(GameObject bodyObject)
         {
             if (!currentPassengerBody || currentPassengerBody.gameObject != bodyObject) return;
+            if (currentPassengerBody.currentVehicle == this) currentPassengerBody.currentVehicle = null;
             currentPassengerBody = null;
             onPassengerExit?.Invoke(bodyObject);
         }
@@ -451,7 +453,25 @@ namespace RoR2
             return count;
         }
 
-        public static CharacterBody TryToCreateGhost(CharacterBody targetBody, CharacterBody ownerBody, int duration) => null;
+        // Plain: on the server, an AI copy of the target's body (the master that spawns that body),
+        // summoned by the owner (its team) at the target's feet, holding the Ghost item and one
+        // HealthDecay stack per second of duration; null when there is no such master.
+        public static CharacterBody TryToCreateGhost(CharacterBody targetBody, CharacterBody ownerBody, int duration)
+        {
+            if (!NetworkServer.active || !targetBody) return null;
+            GameObject bodyPrefab = BodyCatalog.FindBodyPrefab(targetBody);
+            CharacterMaster ghost = new MasterSummon
+            {
+                masterPrefab = bodyPrefab ? StandIn.AssetTable.MasterFor(bodyPrefab) : null,
+                position = targetBody.footPosition,
+                rotation = targetBody.transform.rotation,
+                summonerBodyObject = ownerBody ? ownerBody.gameObject : null,
+            }.Perform();
+            if (!ghost) return null;
+            ghost.inventory.GiveItemPermanent(RoR2Content.Items.Ghost, 1);
+            ghost.inventory.GiveItemPermanent(RoR2Content.Items.HealthDecay, duration);
+            return ghost.GetBody();
+        }
 
         public static float Remap(float value, float inMin, float inMax, float outMin, float outMax) =>
             outMin + (value - inMin) / (inMax - inMin) * (outMax - outMin);

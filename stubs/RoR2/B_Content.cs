@@ -11,10 +11,24 @@ namespace RoR2
     // Creates each of the game's static content defs once, named after its field and registered in its catalog.
     internal static class StandInContent
     {
+        // The game's own content is in its catalogs once the game has loaded.
+        public static void LoadAll()
+        {
+            foreach (Type holder in new[] { typeof(RoR2Content), typeof(DLC1Content), typeof(DLC2Content), typeof(DLC3Content), typeof(CU8Content) })
+                foreach (Type content in holder.GetNestedTypes())
+                    System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(content.TypeHandle);
+        }
+
         public static ItemDef Item(string name) { ItemDef d = Named<ItemDef>(name); ItemCatalog.Register(d); return d; }
         public static BuffDef Buff(string name) { BuffDef d = Named<BuffDef>(name); BuffCatalog.Register(d); return d; }
         public static EquipmentDef Equipment(string name) { EquipmentDef d = Named<EquipmentDef>(name); EquipmentCatalog.Register(d); return d; }
-        public static EliteDef Elite(string name) { EliteDef d = Named<EliteDef>(name); EliteCatalog.Register(d); return d; }
+        public static EliteDef Elite(string name, EquipmentDef equipment = null)
+        {
+            EliteDef d = Named<EliteDef>(name);
+            d.eliteEquipmentDef = equipment;
+            EliteCatalog.Register(d);
+            return d;
+        }
         public static GameEndingDef Ending(string name) { GameEndingDef d = Named<GameEndingDef>(name); GameEndingCatalog.Register(d); return d; }
         public static SurvivorDef Survivor(string name) { SurvivorDef d = Named<SurvivorDef>(name); SurvivorCatalog.Register(d); return d; }
 
@@ -146,7 +160,7 @@ namespace RoR2
         public static class Elites
         {
             public static readonly EliteDef Earth = StandInContent.Elite("Earth");
-            public static readonly EliteDef Void = StandInContent.Elite("Void");
+            public static readonly EliteDef Void = StandInContent.Elite("Void", Equipment.EliteVoidEquipment);
         }
 
         public static class GameEndings
@@ -247,7 +261,7 @@ namespace RoR2
     public static class SurvivorCatalog
     {
         private static readonly StandInCatalog<SurvivorDef> catalog =
-            new StandInCatalog<SurvivorDef>(() => R2API.ContentAddition.SurvivorDefs, (d, i) => d.survivorIndex = (SurvivorIndex)i);
+            new StandInCatalog<SurvivorDef>(() => StandIn.AssetTable.NativeSurvivors.Concat(R2API.ContentAddition.SurvivorDefs), (d, i) => d.survivorIndex = (SurvivorIndex)i);
 
         public static SurvivorIndex Register(SurvivorDef survivorDef) => (SurvivorIndex)catalog.Register(survivorDef);
 

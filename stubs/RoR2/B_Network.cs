@@ -206,15 +206,20 @@ namespace RoR2
         public static bool isInSinglePlayer { get; set; } = true;
         public static bool isInLocalMultiPlayer { get; set; }
 
-        // The end of the game's load: the derived catalogs are built from what was added, then onLoad
-        // fires, once. Nothing calls it by itself; the harness decides when loading has finished.
+        // The end of the game's load: the content packs are loaded, the derived catalogs are built
+        // from what was added, then onLoad fires, once. Nothing calls it by itself; the harness decides when loading has finished.
         public static void FinishLoad()
         {
             if (loadFinished) return;
             loadFinished = true;
             StandIn.AssetTable.ConfigureGameStates();
+            StandInContent.LoadAll();
+            var packs = RoR2.ContentManagement.ContentManager.LoadContentPacks();
             PickupCatalog.Init();
+            CraftableCatalog.Init(packs);
             RuleCatalog.Init();
+            BodyCatalog.availability.MakeAvailable();
+            AchievementManager.CollectAchievementDefs();
             onLoad?.Invoke();
         }
 

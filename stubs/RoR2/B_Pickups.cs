@@ -338,10 +338,20 @@ namespace RoR2
         public string GetContextString(Interactor activator) =>
             global::On.RoR2.PickupPickerController.GetContextString_Hooks.Wrap((self, a) => Language.GetString(self.contextString))(this, activator);
 
+        // The menu closes for a participant whose body's aim origin is farther away than the cutoff.
         private void FixedUpdateServer() =>
-            global::On.RoR2.PickupPickerController.FixedUpdateServer_Hooks.Wrap(self => { })(this);
+            global::On.RoR2.PickupPickerController.FixedUpdateServer_Hooks.Wrap(self =>
+            {
+                CharacterMaster master = self.networkUIPromptController ? self.networkUIPromptController.currentParticipantMaster : null;
+                CharacterBody body = master ? master.GetBody() : null;
+                if (master && (!body || Vector3.Distance(body.aimOrigin, self.transform.position) > self.cutoffDistance))
+                    self.networkUIPromptController.SetParticipantMaster(null);
+            })(this);
 
         private void FixedUpdate() { if (NetworkServer.active) FixedUpdateServer(); }
+
+        // The Command artifact turns a dropped pickup into a choice among its group.
+        public void SetOptionsFromPickupForCommandArtifact(UniquePickup pickup) => SetOptionsServer(GetOptionsFromPickupState(pickup));
 
         private static Option[] GetOptionsFromPickupState(UniquePickup pickup) =>
             global::On.RoR2.PickupPickerController.GetOptionsFromPickupState_Hooks.Wrap(p =>
@@ -461,6 +471,12 @@ namespace RoR2
             global::On.RoR2.PurchaseInteraction.OnInteractionBegin_Hooks.Wrap((self, a) =>
             {
                 if (!self.CanBeAffordedByInteractor(a)) return;
+                CharacterBody body = a ? a.GetComponent<CharacterBody>() : null;
+                CostTypeCatalog.GetCostTypeDef(self.costType)?.PayCost(new CostTypeDef.PayCostContext
+                {
+                    activator = a, activatorBody = body, activatorMaster = body ? body.master : null,
+                    cost = self.cost, purchasedObject = self.gameObject
+                }, new CostTypeDef.PayCostResults());
                 self.onPurchase?.Invoke(a);
             })(this, activator);
 

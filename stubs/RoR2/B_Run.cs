@@ -32,7 +32,7 @@ namespace RoR2
         public Xoroshiro128Plus treasureRng = new Xoroshiro128Plus(5);
         public Xoroshiro128Plus spawnRng = new Xoroshiro128Plus(6);
 
-        public DifficultyIndex selectedDifficulty;
+        public DifficultyIndex selectedDifficulty { get; set; }
         public int stageClearCount;
         public int loopClearCount => stageClearCount / 5;
         public float difficultyCoefficient = 1f;
@@ -296,6 +296,13 @@ namespace RoR2
                         info.networkUser = player.networkUser;
                         info.name = player.networkUser ? player.networkUser.userName : null;
                         info.finalMessageToken = ending ? ending.endingTextToken : null;
+                        // The report keeps the master's item stacks as they stand at the end.
+                        Inventory inventory = player.master ? player.master.inventory : null;
+                        if (inventory)
+                        {
+                            info.itemStacks = new int[ItemCatalog.itemCount];
+                            for (int i = 0; i < info.itemStacks.Length; i++) info.itemStacks[i] = inventory.GetItemCountPermanent((ItemIndex)i);
+                        }
                     }
                     return info;
                 })(playerCharacterMasterController, gameEnding);
@@ -533,7 +540,9 @@ namespace RoR2
             RuleCategoryDef difficultyCategory = AddCategory("RULE_HEADER_DIFFICULTY", RuleCategoryType.StripVote);
             RuleDef difficulty = new RuleDef("Difficulty", "RULE_NAME_DIFFICULTY");
             List<KeyValuePair<DifficultyIndex, DifficultyDef>> difficulties = new List<KeyValuePair<DifficultyIndex, DifficultyDef>>();
-            foreach (DifficultyIndex index in new[] { DifficultyIndex.Easy, DifficultyIndex.Normal, DifficultyIndex.Hard })
+            // The game's three, then its Eclipse levels.
+            foreach (DifficultyIndex index in new[] { DifficultyIndex.Easy, DifficultyIndex.Normal, DifficultyIndex.Hard }
+                .Concat(Enumerable.Range(0, DifficultyIndex.Eclipse8 - DifficultyIndex.Eclipse1 + 1).Select(i => DifficultyIndex.Eclipse1 + i)))
             {
                 DifficultyDef def = DifficultyCatalog.GetDifficultyDef(index);
                 if (def != null) difficulties.Add(new KeyValuePair<DifficultyIndex, DifficultyDef>(index, def));
@@ -542,7 +551,7 @@ namespace RoR2
                 if (added.Value != null) difficulties.Add(added);
             foreach (KeyValuePair<DifficultyIndex, DifficultyDef> entry in difficulties.OrderBy(d => d.Value.scalingValue))
             {
-                RuleChoiceDef choice = difficulty.AddChoice(((int)entry.Key).ToString(), entry.Value);
+                RuleChoiceDef choice = difficulty.AddChoice(entry.Key.ToString(), entry.Value);
                 choice.difficultyIndex = entry.Key;
                 choice.tooltipNameToken = entry.Value.nameToken;
                 choice.tooltipBodyToken = entry.Value.descriptionToken;
@@ -570,8 +579,7 @@ namespace RoR2
                 on.artifactIndex = artifact.artifactIndex;
                 on.requiredExpansionDef = artifact.requiredExpansion;
                 on.requiredUnlockable = artifact.unlockableDef;
-                RuleChoiceDef off = rule.AddChoice("Off", artifact);
-                off.artifactIndex = artifact.artifactIndex;
+                rule.AddChoice("Off", artifact);
                 rule.MakeNewestChoiceDefault();
                 AddRule(rule, artifactRuleCategory);
             }

@@ -142,6 +142,7 @@ namespace RoR2
             global::On.RoR2.SceneDirector.Start_Hooks.Wrap(self =>
             {
                 self.rng = new Xoroshiro128Plus(Run.instance ? Run.instance.stageRng.nextUlong : 0UL);
+                if (ClassicStageInfo.instance) self.interactableCredit = ClassicStageInfo.instance.sceneDirectorInteractibleCredits;
                 if (NetworkServer.active) self.PopulateScene();
             })(this);
 
@@ -150,8 +151,26 @@ namespace RoR2
             {
                 onPrePopulateSceneServer?.Invoke(self);
                 self.PlaceTeleporterAndPlayerSpawnPoints();
+                self.PlaceInteractables();
                 onPostPopulateSceneServer?.Invoke(self);
             })(this);
+
+        // Plain: cards drawn from the stage's deck are placed, each paid from the credit, until the
+        // credit runs out or a draw or placement fails.
+        private void PlaceInteractables()
+        {
+            WeightedSelection<DirectorCard> deck = GenerateInteractableCardSelection();
+            while (interactableCredit > 0)
+            {
+                DirectorCard card = SelectCard(deck, interactableCredit);
+                if (card == null || !directorCore) break;
+                GameObject spawned = directorCore.TrySpawnObject(new DirectorSpawnRequest(card.GetSpawnCard(),
+                    new DirectorPlacementRule { placementMode = DirectorPlacementRule.PlacementMode.Random }, rng));
+                if (!spawned) break;
+                interactableCredit -= card.cost;
+                onSpawnInteractableServer?.Invoke(this, spawned, card);
+            }
+        }
 
         // Subscribers may replace the generation method before it runs.
         private void PlaceTeleporterAndPlayerSpawnPoints()
@@ -165,13 +184,19 @@ namespace RoR2
         private void DefaultPlayerSpawnPointGenerator() { }
 
         private WeightedSelection<DirectorCard> GenerateInteractableCardSelection() =>
-            global::On.RoR2.SceneDirector.GenerateInteractableCardSelection_Hooks.Wrap(self => new WeightedSelection<DirectorCard>())(this);
+            global::On.RoR2.SceneDirector.GenerateInteractableCardSelection_Hooks.Wrap(self =>
+                ClassicStageInfo.instance && ClassicStageInfo.instance.interactableCategories
+                    ? ClassicStageInfo.instance.interactableCategories.GenerateDirectorCardWeightedSelection()
+                    : new WeightedSelection<DirectorCard>())(this);
 
         private DirectorCard SelectCard(WeightedSelection<DirectorCard> deck, int maxCost) =>
             global::On.RoR2.SceneDirector.SelectCard_Hooks.Wrap((self, d, cost) =>
             {
-                if (d == null || d.Count == 0) return null;
-                return d.Evaluate(self.rng.nextNormalizedFloat);
+                // Only cards the credit can pay for are drawn.
+                WeightedSelection<DirectorCard> affordable = new WeightedSelection<DirectorCard>();
+                for (int i = 0; d != null && i < d.Count; i++)
+                    if (d.GetChoice(i).value.cost <= cost) affordable.AddChoice(d.GetChoice(i));
+                return affordable.Count == 0 ? null : affordable.Evaluate(self.rng.nextNormalizedFloat);
             })(this, deck, maxCost);
     }
 
@@ -186,7 +211,6 @@ namespace RoR2
         public int directorCreditCost;
         public bool occupyPosition;
         public EliteRules eliteRules;
-        public float prismaticTrialSpawnChance = 1f;
         public bool skipSpawnWhenSacrificeArtifactEnabled;
         public bool skipSpawnWhenDevotionArtifactEnabled;
         public int maxSpawnsPerStage = -1;
@@ -339,8 +363,14 @@ namespace RoR2
         [SerializeField]
         private SpawnGroup[] spawnGroups = Array.Empty<SpawnGroup>();
 
+        // Plain: each group fires its first minSpawnCount spawn points.
         private void DoSpawns() =>
-            global::On.RoR2.SceneObjectSpawnGroup.DoSpawns_Hooks.Wrap(self => { })(this);
+            global::On.RoR2.SceneObjectSpawnGroup.DoSpawns_Hooks.Wrap(self =>
+            {
+                foreach (SpawnGroup group in self.spawnGroups)
+                    for (int i = 0; group.spawnPoints != null && i < Math.Min(group.minSpawnCount, group.spawnPoints.Length); i++)
+                        if (group.spawnPoints[i]) group.spawnPoints[i].InstantiatePrefab();
+            })(this);
     }
 
     public class SceneObjectToggleGroup : NetworkBehaviour
@@ -366,7 +396,14 @@ namespace RoR2
                     if (group.objects != null) all.AddRange(group.objects);
                 self.allToggleableObjects = all.ToArray();
                 self.activations = new bool[all.Count];
-                for (int i = 0; i < self.activations.Length; i++) self.activations[i] = true;
+                // Plain: each group turns on its first minEnabled objects.
+                int start = 0;
+                foreach (GameObjectToggleGroup group in self.toggleGroups)
+                {
+                    int count = group.objects?.Length ?? 0;
+                    for (int i = 0; i < Math.Min(group.minEnabled, count); i++) self.activations[start + i] = true;
+                    start += count;
+                }
             })(this);
     }
 

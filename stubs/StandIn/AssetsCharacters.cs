@@ -43,18 +43,35 @@ namespace StandIn
 
         private static readonly Dictionary<string, CharacterSpec> Characters = new Dictionary<string, CharacterSpec>
         {
-            ["CommandoBody"] = new CharacterSpec { Skills = new[] { typeof(SteppedSkillDef), null, null, null }, Components = Survivor },
+            ["CommandoBody"] = new CharacterSpec
+            {
+                Skills = new[] { typeof(SteppedSkillDef), null, null, null },
+                // Commando's primary fires its pistols; Loader's utility charges its fist.
+                States = new[] { typeof(EntityStates.Commando.CommandoWeapon.FirePistol2), null, null, null },
+                Components = Survivor,
+                // The plugin lends Commando's camera settings to player bodies without their own.
+                Prefab = prefab => prefab.AddComponent<CameraTargetParams>().cameraParams = Shared("ccpStandard", Asset<CharacterCameraParams>),
+            },
             ["HuntressBody"] = new CharacterSpec { Components = Survivor },
             ["ToolbotBody"] = new CharacterSpec { Components = Survivor },
             ["RailgunnerBody"] = new CharacterSpec { Components = Survivor },
-            ["LoaderBody"] = new CharacterSpec { Components = Survivor, Model = model => { HitBoxGroup(model, "Punch"); HitBoxGroup(model, "PunchLollypop"); } },
+            ["LoaderBody"] = new CharacterSpec
+            {
+                States = new[] { null, null, typeof(EntityStates.Loader.ChargeFist), null },
+                Components = Survivor,
+                Model = model => { HitBoxGroup(model, "Punch"); HitBoxGroup(model, "PunchLollypop"); },
+            },
             ["SeekerBody"] = new CharacterSpec
             {
                 Components = Survivor,
                 Prefab = RequiresExpansion,
+                // Spirit Punch and Sojourn: the states the plugin's Resonator keeps from Seeker's primary and utility.
+                States = new[] { typeof(EntityStates.Seeker.SpiritPunch), null, typeof(EntityStates.Seeker.Sojourn), null },
                 ExtraSlots = new[] { "Passive" },
                 WeaponInitialState = typeof(EntityStates.Seeker.SeekerInitialWeaponState),
             },
+            // The Clay Dunestrider aims from high above its centre.
+            ["ClayBossBody"] = new CharacterSpec { Prefab = prefab => prefab.GetComponent<CharacterBody>().aimOriginTransform.localPosition = new Vector3(0f, 12f, 0f) },
             ["BrotherBody"] = new CharacterSpec
             {
                 States = new[] { null, null, null, typeof(EntityStates.BrotherMonster.EnterSkyLeap) },
@@ -76,6 +93,18 @@ namespace StandIn
                         GameObject silhouette = Child(model, name);
                         silhouette.AddComponent<RoR2.SolusWeb.ChipSilhouette>().projectileMuzzleTransforms = new[] { Child(silhouette, "Muzzle").transform };
                     }
+                },
+            },
+            // Mithrix's AI also drives his ultimate (UltEnterState), held back until he is hurt.
+            ["BrotherMaster"] = new CharacterSpec
+            {
+                Prefab = master =>
+                {
+                    var ult = master.AddComponent<AISkillDriver>();
+                    ult.customName = "CastUlt";
+                    ult.skillSlot = SkillSlot.Special;
+                    ult.requiredSkill = DefaultSkill("BrotherBody", "Ult", null, typeof(EntityStates.BrotherMonster.UltEnterState));
+                    ult.maxUserHealthFraction = 0.5f;
                 },
             },
             ["SeekerDisplay"] = new CharacterSpec { Prefab = RequiresExpansion },
@@ -203,7 +232,8 @@ namespace StandIn
             prefab.AddComponent<TeamComponent>();
             prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<InputBankTest>();
-            prefab.AddComponent<CharacterMotor>();
+            // The motor drives its body through the kinematic motor beside it.
+            prefab.AddComponent<CharacterMotor>().Motor = prefab.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
             prefab.AddComponent<CharacterDirection>();
             prefab.AddComponent<CapsuleCollider>();
             foreach (Type type in spec.Components) prefab.AddComponent(type);
@@ -294,6 +324,15 @@ namespace StandIn
             SpecOf(n).Prefab?.Invoke(prefab);
             return prefab;
         });
+
+        // The master that spawns this body: one the plugin added, or for one of the game's bodies
+        // built here, the game's "<Name>Master".
+        internal static GameObject MasterFor(GameObject bodyPrefab)
+        {
+            foreach (GameObject master in R2API.ContentAddition.MasterPrefabs)
+                if (master && master.GetComponent<CharacterMaster>() is CharacterMaster m && m && m.bodyPrefab == bodyPrefab) return master;
+            return builtBodies.Contains(bodyPrefab) ? Master(BaseNameOf(bodyPrefab.name) + "Master") : null;
+        }
 
         // ---- spawn cards ----
         // "cscBrother" -> a CharacterSpawnCard whose prefab is the master "BrotherMaster".

@@ -66,6 +66,27 @@ namespace StandIn
             }
         }
 
+        // The game's survivors (in its SurvivorCatalog whether or not an address of theirs was
+        // loaded): one per body built as a survivor's, i.e. a body that interacts.
+        private static readonly List<SurvivorDef> nativeSurvivors = new List<SurvivorDef>();
+
+        public static IEnumerable<SurvivorDef> NativeSurvivors
+        {
+            get
+            {
+                if (nativeSurvivors.Count == 0)
+                    foreach (KeyValuePair<string, CharacterSpec> character in Characters)
+                        if (character.Value.Components == Survivor && character.Key.EndsWith("Body", StringComparison.Ordinal))
+                        {
+                            var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+                            survivor.cachedName = BaseNameOf(character.Key);
+                            survivor.bodyPrefab = Body(character.Key);
+                            nativeSurvivors.Add(survivor);
+                        }
+                return nativeSurvivors.ToArray();
+            }
+        }
+
         // ---- entity state configurations ----
         // The game's load applies an EntityStateConfiguration to each state type: every asset field
         // of the state (SkillDef, prefab, pattern ...) then holds its asset.
@@ -80,6 +101,20 @@ namespace StandIn
                     foreach (FieldInfo field in type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.DeclaredOnly))
                         if (typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && !field.IsInitOnly && !(UnityEngine.Object)field.GetValue(null))
                             field.SetValue(null, StateFieldValue(type, field));
+        }
+
+        // After that load, a new state of one of the game's own types (as its constructor does in
+        // the game) gets its configuration's asset in each serialized asset-typed instance field,
+        // inherited ones included; a state type of a plugin has no configuration.
+        public static void ConfigureState(EntityStates.EntityState state)
+        {
+            Type type = state.GetType();
+            if (!statesConfigured || type.Assembly != typeof(EntityStates.EntityState).Assembly) return;
+            for (Type t = type; t != null && t != typeof(EntityStates.EntityState); t = t.BaseType)
+                foreach (FieldInfo field in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    if (typeof(UnityEngine.Object).IsAssignableFrom(field.FieldType) && field.IsDefined(typeof(SerializeField), true)
+                        && !(UnityEngine.Object)field.GetValue(state))
+                        field.SetValue(state, StateFieldValue(type, field));
         }
 
         // "EntityStates.TitanMonster.RechargeRocks" -> its configuration: the target type and one

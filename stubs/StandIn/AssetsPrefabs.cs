@@ -25,7 +25,7 @@ namespace StandIn
         // The command-essence cube: a pickup picker with its panel and a networked pickup display.
         internal static GameObject CommandCube(string name) => Shared(name, n =>
         {
-            GameObject prefab = Kit(n, typeof(NetworkIdentity), typeof(PickupPickerController), typeof(PickupIndexNetworker));
+            GameObject prefab = Kit(n, typeof(NetworkIdentity), typeof(NetworkUIPromptController), typeof(PickupPickerController), typeof(PickupIndexNetworker));
             prefab.GetComponent<PickupPickerController>().panelPrefab = Prefab("PickupPickerPanel");
             GameObject display = Child(prefab, "PickupDisplay");
             PickupDisplay pickupDisplay = display.AddComponent<PickupDisplay>();
@@ -34,11 +34,12 @@ namespace StandIn
             return prefab;
         });
 
-        // "iscVoidChest" -> an InteractableSpawnCard whose prefab is the networked "VoidChest".
+        // "iscVoidChest" -> an InteractableSpawnCard whose prefab is the networked "VoidChest"; the
+        // teleporter's carries its TeleporterInteraction.
         internal static InteractableSpawnCard InteractableCard(string name) => Shared(name, n =>
         {
             var card = Asset<InteractableSpawnCard>(n);
-            card.prefab = Shared(n.Substring(3), Networked());
+            card.prefab = Shared(n.Substring(3), n == "iscTeleporter" ? Networked(typeof(TeleporterInteraction)) : Networked());
             return card;
         });
 

@@ -31,8 +31,8 @@ namespace StandIn
             return button;
         }
 
-        // The settings carousel row: a button with an image, a carousel with two arrow buttons and
-        // a localized label.
+        // The settings carousel row: a button with an image, a carousel with two arrow buttons (laid
+        // out in the row, so each has a LayoutElement) and a localized label.
         internal static GameObject Carousel(string name) => Shared(name, n =>
         {
             GameObject row = UIPrefab(n);
@@ -40,7 +40,9 @@ namespace StandIn
             var carousel = row.AddComponent<CarouselController>();
             carousel.leftArrowButton = ImageButton<MPButton>(UIChild(row, "ArrowLeft"));
             carousel.rightArrowButton = ImageButton<MPButton>(UIChild(row, "ArrowRight"));
-            GameObject label = UIChild(row, "Label");
+            carousel.leftArrowButton.gameObject.AddComponent<LayoutElement>();
+            carousel.rightArrowButton.gameObject.AddComponent<LayoutElement>();
+            GameObject label = UIChild(row, "ButtonText");
             label.AddComponent<HGTextMeshProUGUI>();
             label.AddComponent<LanguageTextMeshController>();
             GameObject text = UIChild(row, "CurrentOptionLabel");

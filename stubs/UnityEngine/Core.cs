@@ -129,6 +129,8 @@ namespace UnityEngine
             rt.parentField = null;
             rootCopy.name = sourceGo.name + "(Clone)";
             rootCopy.prefab = asPrefab;
+            // A copy without a parent goes into the active scene, as Unity places it.
+            rootCopy.sceneHandle = UnityEngine.SceneManagement.SceneManager.ActiveHandle;
             rootCopy.selfActive = !asPrefab && (sourceGo.prefab || sourceGo.selfActive);
             if (position.HasValue) { rt.localPosition = position.Value; rt.localRotation = rotation ?? Quaternion.identity; }
             else if (worldPositionStays) { rt.localPosition = sourceGo.transform.position; rt.localRotation = sourceGo.transform.rotation; rt.localScale = sourceGo.transform.lossyScale; }

@@ -318,7 +318,9 @@ namespace UnityEngine
     public class Component : Object
     {
         internal GameObject gameObjectField;
-        public GameObject gameObject => IsNull(this) ? throw new NullReferenceException("The object of type " + GetType().Name + " has been destroyed.") : gameObjectField;
+        // A component destroyed during the current step still answers gameObject and transform:
+        // Unity's Destroy takes effect only after the frame, while == null already tells it is gone.
+        public GameObject gameObject => gameObjectField;
         public Transform transform => gameObject.transform;
         internal override string GetName() => gameObjectField != null ? gameObjectField.name : base.GetName();
         internal override void SetName(string value) { if (gameObjectField != null) gameObjectField.name = value; else base.SetName(value); }

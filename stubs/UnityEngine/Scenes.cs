@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.SceneManagement and UnityEngine.Events, written from this plugin's calls.
+// Stand-in for UnityEngine.SceneManagement and UnityEngine.Events (with the editor's UnityEventTools), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,17 +83,19 @@ namespace UnityEngine.Events
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
     public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
 
+    // Persistent calls (the ones a scene or prefab is saved with) run before the runtime listeners.
     [Serializable]
     public abstract class UnityEventBase
     {
         [NonSerialized] internal List<Delegate> listeners = new List<Delegate>();
+        [NonSerialized] internal List<Delegate> persistentCalls = new List<Delegate>();
         internal void Add(Delegate d) { if (d != null) listeners.Add(d); }
         internal void Remove(Delegate d) { int i = listeners.LastIndexOf(d); if (i >= 0) listeners.RemoveAt(i); }
         public void RemoveAllListeners() => listeners.Clear();
-        public int GetPersistentEventCount() => 0;
-        public Object GetPersistentTarget(int index) => null;
-        public string GetPersistentMethodName(int index) => null;
-        internal Delegate[] Snapshot() => listeners.ToArray();
+        public int GetPersistentEventCount() => persistentCalls.Count;
+        public Object GetPersistentTarget(int index) => persistentCalls[index].Target as Object;
+        public string GetPersistentMethodName(int index) => persistentCalls[index].Method.Name;
+        internal Delegate[] Snapshot() => persistentCalls.Concat(listeners).ToArray();
     }
 
     [Serializable]
@@ -126,5 +128,17 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
         public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
         public void Invoke(T0 arg0, T1 arg1, T2 arg2) { foreach (UnityAction<T0, T1, T2> a in Snapshot()) a(arg0, arg1, arg2); }
+    }
+}
+
+namespace UnityEditor.Events
+{
+    // How a persistent call gets into an event: the editor's tool, as a scene is authored.
+    public static class UnityEventTools
+    {
+        public static void AddPersistentListener(UnityEngine.Events.UnityEvent unityEvent, UnityEngine.Events.UnityAction call)
+        {
+            if (call != null) unityEvent.persistentCalls.Add(call);
+        }
     }
 }

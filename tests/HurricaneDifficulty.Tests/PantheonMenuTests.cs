@@ -1,0 +1,102 @@
+using System.Linq;
+using HurricaneDifficulty.Pantheon;
+using RoR2;
+using RoR2.UI;
+using RoR2.UI.MainMenu;
+using TMPro;
+using UnityEditor.Events;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace HurricaneDifficulty.Tests;
+
+public class PantheonMenuTests
+{
+    private static T Labelled<T>(Transform parent, string name, string token) where T : Component
+    {
+        var owner = new GameObject(name, typeof(RectTransform));
+        owner.transform.SetParent(parent, false);
+        var label = new GameObject("Label", typeof(RectTransform));
+        label.transform.SetParent(owner.transform, false);
+        label.AddComponent<HGTextMeshProUGUI>();
+        label.AddComponent<LanguageTextMeshController>().token = token;
+        return owner.AddComponent<T>();
+    }
+
+    /// <summary>The Eclipse menu of the eclipseworld scene: its labels, survivor bar, medal and start button.</summary>
+    private static EclipseRunScreenController EclipseMenu(Scene scene)
+    {
+        var overlay = new GameObject("EclipseRunScreen", typeof(RectTransform));
+        SceneManager.MoveGameObjectToScene(overlay, scene);
+        var controller = overlay.AddComponent<EclipseRunScreenController>();
+        controller.survivorName = Labelled<RectTransform>(overlay.transform, "SurvivorName", "").GetComponentInChildren<LanguageTextMeshController>();
+        controller.eclipseDifficultyName = Labelled<RectTransform>(overlay.transform, "DifficultyName", "").GetComponentInChildren<LanguageTextMeshController>();
+        controller.eclipseDifficultyDescription = Labelled<RectTransform>(overlay.transform, "DifficultyDescription", "").GetComponentInChildren<LanguageTextMeshController>();
+        Labelled<CharacterSelectBarController>(overlay.transform, "SurvivorBar", "");
+        Labelled<EclipseDifficultyMedalDisplay>(overlay.transform, "Medal", "");
+        UnityEventTools.AddPersistentListener(Labelled<MPButton>(overlay.transform, "Start", "ECLIPSE_GAMEMODE_START").onClick, controller.BeginGamemode);
+        return controller;
+    }
+
+    private static void Press(GameObject overlay, string row, bool next) =>
+        (next ? RowCarousel(overlay, row).rightArrowButton : RowCarousel(overlay, row).leftArrowButton).onClick.Invoke();
+
+    private static CarouselController RowCarousel(GameObject overlay, string row) =>
+        overlay.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row)
+            .GetComponentInChildren<CarouselController>(true);
+
+    [Fact]
+    public void MainMenuOpensThePantheonFrontMenuWhichShowsTheRecordAndLaunchesTheChosenRun()
+    {
+        using var host = new PantheonHost();
+        if (!RoR2Application.instance) new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+        survivor.cachedName = "MenuTester";
+        host.SignIn(survivor, 0x77);
+        PantheonCompletionRecords.MarkCurrentSurvivorCompleted(PantheonChallenge.Storm, PantheonGameVariant.Elite, SoulSuppression.Might);
+        Scene eclipseWorld = default;
+        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> loaded = (scene, mode) => eclipseWorld = scene;
+        SceneManager.sceneLoaded += loaded;
+        try
+        {
+            var screen = new GameObject("ExtraGameModes").AddComponent<BaseMainMenuScreen>();
+            var menu = new GameObject("MainMenu").AddComponent<MainMenuController>();
+            menu.extraGameModeMenuScreen = screen;
+            MPButton pantheon = Labelled<MPButton>(screen.transform, "Pantheon", PantheonModule.GameModeNameToken);
+            MPButton duel = Labelled<MPButton>(screen.transform, "Duel", "RESONATORS_DUEL_NAME");
+            MPButton archive = Labelled<MPButton>(screen.transform, "Archive", PantheonModule.TrialArchiveNameToken);
+            screen.OnEnter(menu);
+            PantheonHost.Send(screen.GetComponent<PantheonMenuInjector>(), "Start");
+            Assert.Equal(new[] { pantheon, archive, duel }, screen.GetComponentsInChildren<MPButton>());
+
+            pantheon.onClick.Invoke();
+            Assert.Equal(PantheonLobbyContext.Pantheon, PantheonLobbyUI.Context);
+            SceneManager.LoadScene("eclipseworld", LoadSceneMode.Additive);
+            EclipseRunScreenController eclipse = EclipseMenu(eclipseWorld);
+            PantheonHost.Frames(2, false, RoR2Application.instance);
+            GameObject overlay = eclipse.gameObject;
+            Assert.True(overlay.GetComponent<PantheonFrontMenu>());
+            Assert.False(overlay.GetComponentInChildren<EclipseDifficultyMedalDisplay>(true).gameObject.activeSelf);
+
+            Press(overlay, "万神殿", true);
+            Press(overlay, "游戏模式", true);
+            Press(overlay, SoulSuppression.Armament.GetDisplayName(), false);
+            Assert.Equal("完成记录：已完成\n已完成压制：威能压制", eclipse.eclipseDifficultyDescription.GetComponent<TMP_Text>().text);
+
+            overlay.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "Start").onClick.Invoke();
+            PantheonRunController run = host.StartRun(PantheonModule.GameModePrefabName);
+            Assert.Equal((PantheonChallenge.Storm, PantheonGameVariant.Elite, SoulSuppression.Armament, false),
+                (run.Challenge, run.GameVariant, run.Suppressions, run.IsPractice));
+        }
+        finally
+        {
+            SceneManager.sceneLoaded -= loaded;
+            SceneManager.LoadScene("title", LoadSceneMode.Additive);
+            PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
+            PantheonRecordTests.Forget("0000000000000077.MenuTester.PantheonOfStorms.Elite");
+            Object.Destroy(survivor);
+        }
+    }
+}
