@@ -1043,8 +1043,11 @@ namespace RoR2
             return difficulty >= DifficultyIndex.Eclipse1 && difficulty <= DifficultyIndex.Eclipse8 ? difficulty - DifficultyIndex.Eclipse1 + 1 : 0;
         }
 
-        public static int GetLocalUserSurvivorCompletedEclipseLevel(LocalUser localUser, SurvivorDef survivorDef) => 0;
-        public static int GetNetworkUserSurvivorCompletedEclipseLevel(NetworkUser networkUser, SurvivorDef survivorDef) => 0;
+        public static int GetLocalUserSurvivorCompletedEclipseLevel(LocalUser localUser, SurvivorDef survivorDef) => CompletedLevel(localUser?.userProfile, survivorDef);
+        public static int GetNetworkUserSurvivorCompletedEclipseLevel(NetworkUser networkUser, SurvivorDef survivorDef) => CompletedLevel(networkUser ? networkUser.userProfile : null, survivorDef);
+
+        private static int CompletedLevel(UserProfile profile, SurvivorDef survivorDef) =>
+            profile != null && survivorDef && profile.completedEclipseLevels.TryGetValue(survivorDef, out int level) ? level : 0;
 
         public override void OverrideRuleChoices(RuleChoiceMask mustInclude, RuleChoiceMask mustExclude, ulong runSeed) =>
             On.RoR2.EclipseRun.OverrideRuleChoices_Hooks.Wrap((self, include, exclude, seed) => self.BaseOverrideRuleChoices(include, exclude, seed))(this, mustInclude, mustExclude, runSeed);

@@ -174,6 +174,8 @@ namespace RoR2
         public ulong saveID;
         public readonly List<string> achievementsList = new List<string>();
         public readonly HashSet<string> viewedViewables = new HashSet<string>();
+        // The highest Eclipse level the profile has completed with each survivor.
+        public readonly Dictionary<SurvivorDef, int> completedEclipseLevels = new Dictionary<SurvivorDef, int>();
         public Stats.StatSheet statSheet = new Stats.StatSheet();
         private SurvivorDef survivorPreference;
 

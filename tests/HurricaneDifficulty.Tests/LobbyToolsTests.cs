@@ -222,13 +222,15 @@ public class LobbyToolsTests
             screen.UpdateDisplayedSurvivor();
             var buttons = screenObject.GetComponentsInChildren<MPButton>();
             Assert.Equal(8, buttons.Length);
-            // Nothing is completed yet: only the first level can be picked; a locked medal is refused.
-            Assert.True(buttons[0].interactable);
-            Assert.False(buttons[2].interactable);
-            Assert.Equal("RESONATORS_ECLIPSE_LOCKED", buttons[2].GetComponent<TooltipProvider>().bodyToken);
-            buttons[2].onClick.Invoke();
-            buttons[0].onClick.Invoke();
-            Assert.Equal(DifficultyCatalog.GetDifficultyDef(EclipseRun.GetEclipseDifficultyIndex(1)).nameToken, screen.eclipseDifficultyName.token);
+            // Level 2 completed: levels up to 3 can be picked; a locked medal is refused.
+            profile.completedEclipseLevels[profile.GetSurvivorPreference()] = 2;
+            screen.UpdateDisplayedSurvivor();
+            Assert.True(buttons[2].interactable);
+            Assert.False(buttons[3].interactable);
+            Assert.Equal("RESONATORS_ECLIPSE_LOCKED", buttons[3].GetComponent<TooltipProvider>().bodyToken);
+            buttons[3].onClick.Invoke();
+            buttons[1].onClick.Invoke();
+            Assert.Equal(DifficultyCatalog.GetDifficultyDef(EclipseRun.GetEclipseDifficultyIndex(2)).nameToken, screen.eclipseDifficultyName.token);
             screen.BeginGamemode();
 
             NetworkServer.active = true;
@@ -236,7 +238,7 @@ public class LobbyToolsTests
             var include = new RuleChoiceMask();
             var exclude = new RuleChoiceMask();
             run.OverrideRuleChoices(include, exclude, 0UL);
-            var chosen = RuleCatalog.FindChoiceDef("Difficulty." + EclipseRun.GetEclipseDifficultyIndex(1));
+            var chosen = RuleCatalog.FindChoiceDef("Difficulty." + EclipseRun.GetEclipseDifficultyIndex(2));
             Assert.All(chosen.ruleDef.choices, choice =>
             {
                 Assert.Equal(choice == chosen, include[choice]);
