@@ -121,7 +121,7 @@ namespace HurricaneDifficulty.Pantheon
 
         internal void TriggerMithrixLeap()
         {
-            if (!NetworkServer.active || !eventController || eventController.meridianEventState != MeridianEventState.BossFight || !mithrixGhost) return;
+            if (!NetworkServer.active || !eventController || eventController.meridianEventState != MeridianEventState.SecondPhase || !mithrixGhost) return;
             var body = mithrixGhost.GetBody();
             var machine = body ? EntityStateMachine.FindByCustomName(body.gameObject, "Body") : null;
             // Does nothing while the ghost is already entering, holding or leaving the leap, so

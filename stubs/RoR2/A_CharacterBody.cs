@@ -116,6 +116,7 @@ namespace RoR2
         public bool isSprinting { get; set; }
         public bool isElite { get; set; }
         public bool isBoss { get; set; }
+        public bool hasOneShotProtection { get; set; }
         public bool isFlying => characterMotor && characterMotor.isFlying;
         public bool isEquipmentActivationAllowed { get; set; } = true;
         public bool hasEffectiveAuthority => Util.HasEffectiveAuthority(gameObject);

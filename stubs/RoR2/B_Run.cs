@@ -43,7 +43,7 @@ namespace RoR2
         public bool isGameOverServer;
         public SceneDef nextStageScene;
         public GameEndingDef gameOverEnding;
-        public int participatingPlayerCount = 1;
+        public int participatingPlayerCount { get; set; } = 1;
         public int livingPlayerCount = 1;
         public float fixedTime;
 

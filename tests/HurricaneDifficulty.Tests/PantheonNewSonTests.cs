@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using EntityStates.BrotherMonster;
 using HurricaneDifficulty.Pantheon;
+using Mono.Cecil.Cil;
 using RoR2;
 using RoR2.Achievements;
 using RoR2.CharacterAI;
@@ -64,7 +65,7 @@ public class PantheonNewSonTests
     }
 
     [Fact]
-    public void ConcordSeedAtMeridianBringsTheMithrixGhostIntoNewSonsSecondPhase()
+    public void ConcordSeedAtMeridianBringsTheMithrixGhostIntoNewSonsSecondPhaseAndDoublesTheFinaleDrops()
     {
         using var route = new MeridianRoute();
         route.Event.HandleFSBFPhase2State();
@@ -75,11 +76,29 @@ public class PantheonNewSonTests
             .Single(driver => driver.requiredSkill.activationState.stateType == typeof(UltEnterState)).maxUserHealthFraction);
         Assert.Equal(3, PhaseCounter.instance.phase);
         Assert.True(route.PhaseTwoDirector.enabled);
+        // The statue charging Lunar Gaze sends the ghost into its sky leap.
+        EntityStateMachine ghostMachine = EntityStateMachine.FindByCustomName(PantheonHost.StartBody(ghost).gameObject, "Body");
+        new EntityStates.PrimeMeridian.LunarGazeLaserCharge().OnEnter();
+        ghostMachine.ManagedFixedUpdate(Time.fixedDeltaTime);
+        Assert.IsType<ParhelionMithrixEnterSkyLeap>(ghostMachine.state);
 
         CharacterBody converging = PantheonHost.Monster("RoR2/DLC2/FalseSonBoss/FalseSonBossMaster.prefab", "FalseSonBossBodyLunarShard(Clone)");
         Assert.Equal("RESONATORS_PANTHEON_CONVERGING_FALSE_SON_NAME", converging.baseNameToken);
         CharacterBody newSon = PantheonHost.Monster("RoR2/DLC2/FalseSonBoss/FalseSonBossMaster.prefab", "FalseSonBossBodyBrokenLunarShard(Clone)");
         Assert.Equal("RESONATORS_PANTHEON_NEW_SON_NAME", newSon.baseNameToken);
+        // New Son's death gives one Colossus item per participating player; the route doubles them.
+        var drops = PantheonHost.Patch(typeof(IL.EntityStates.FalseSonBoss.SkyJumpDeathState), "GiveColossusItem", typeof(NewSonRewards),
+            typeof(int), new[] { typeof(EntityStates.FalseSonBoss.SkyJumpDeathState) }, (il, module) =>
+            {
+                il.Emit(OpCodes.Call, module.ImportReference(typeof(Run).GetProperty(nameof(Run.instance)).GetGetMethod()));
+                il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(Run).GetProperty(nameof(Run.participatingPlayerCount)).GetGetMethod()));
+                il.Emit(OpCodes.Ret);
+            });
+        int Drops(CharacterBody body) => (int)drops.Invoke(null, new object[] {
+            new EntityStates.FalseSonBoss.SkyJumpDeathState { outer = body.gameObject.AddComponent<EntityStateMachine>() } });
+        route.Host.Run.participatingPlayerCount = 3;
+        Assert.Equal(6, Drops(newSon));
+        Assert.Equal(3, Drops(converging));
 
         route.Event.meridianEventState = MeridianEventState.Complete;
         PantheonHost.Send(route.Event.GetComponent<RegularNewSonEncounterController>(), "FixedUpdate");

@@ -32,8 +32,27 @@ public class PantheonRecordTests
         string prefix = "00000000000004D2.Test_Bandit.PantheonOfStorms";
         try
         {
-            PantheonCompletionRecords.MarkCurrentSurvivorCompleted(PantheonChallenge.Storm, PantheonGameVariant.Elite,
-                SoulSuppression.Armament | SoulSuppression.Might);
+            // A Storm run taken to its end: five arena bosses fall, then Prime Meridian's own event completes.
+            PantheonModule.ConfigureLaunchSelection(PantheonChallenge.Storm, PantheonGameVariant.Elite,
+                SoulSuppression.Armament | SoulSuppression.Might, false, 0);
+            PantheonRunController controller = host.StartRun(PantheonModule.GameModePrefabName);
+            foreach (PantheonEncounterDefinition encounter in controller.Encounters.Take(5))
+            {
+                host.EnterStage(encounter.Scene);
+                host.ReadyAndSpawnTheBoss(encounter).GetBody().healthComponent.Suicide();
+                PantheonHost.Settle(controller);
+                Assert.False(PantheonCompletionRecords.IsCompleted(profile, bandit, PantheonChallenge.Storm, PantheonGameVariant.Elite));
+            }
+            var meridian = new GameObject("MeridianEvent").AddComponent<MeridianEventTriggerInteraction>();
+            meridian.playerTPLoc1 = meridian.playerTPLoc2 = meridian.playerTPLoc3 = meridian.playerTPLoc4 = new GameObject("Teleport");
+            host.EnterStage(controller.Encounters[5].Scene);
+            PantheonLoadoutManager.RequestReady(true);
+            PantheonHost.Settle(controller);
+            Assert.True(meridian.isTriggered);
+            meridian.meridianEventState = MeridianEventState.FinalPhaseCompleted;
+            PantheonHost.Send(controller, "FixedUpdate");
+            PantheonHost.Settle(controller);
+            Assert.Equal(PantheonPhase.Complete, controller.Phase);
             Assert.True(PantheonCompletionRecords.IsCompleted(profile, bandit, PantheonChallenge.Storm, PantheonGameVariant.Elite));
             Assert.False(PantheonCompletionRecords.IsCompleted(profile, bandit, PantheonChallenge.Storm, PantheonGameVariant.Attunement));
             Assert.False(PantheonCompletionRecords.IsCompleted(profile, bandit, PantheonChallenge.Gold, PantheonGameVariant.Elite));

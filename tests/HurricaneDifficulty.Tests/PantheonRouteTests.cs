@@ -1,6 +1,8 @@
+using System;
 using System.Linq;
 using HurricaneDifficulty.Pantheon;
 using HurricaneDifficulty.Routes;
+using Mono.Cecil.Cil;
 using RoR2;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -12,7 +14,7 @@ namespace HurricaneDifficulty.Tests;
 public class PantheonRouteTests
 {
     [Fact]
-    public void TradingTheSovereignCerebellumOpensTheSolusWebAndMarksAHarderSolusHeart()
+    public void TradingTheSovereignCerebellumOpensTheSolusWebAndMarksAHarderSolusHeartWithDoubledDrops()
     {
         using var host = new PantheonHost();
         Scene previousScene = SceneManager.GetActiveScene();
@@ -42,6 +44,19 @@ public class PantheonRouteTests
             Assert.Equal(PantheonModule.AbsoluteSuperEgoSubtitleToken, heart.subtitleNameToken);
             heart.skillLocator.primary.temporaryCooldownPenalty = 20f;
             Assert.Equal(15f, heart.skillLocator.primary.CalculateFinalRechargeInterval(), 3);
+
+            // The finale's death drops one reward per participating player; the route doubles them.
+            var drops = PantheonHost.Patch(typeof(IL.EntityStates.SolusHeart.Death.SolusHeartFinaleSequence.Death), "OnEnter",
+                typeof(AbsoluteSuperEgoRoute), typeof(int), Type.EmptyTypes, (il, module) =>
+                {
+                    il.Emit(OpCodes.Call, module.ImportReference(typeof(Run).GetProperty(nameof(Run.instance)).GetGetMethod()));
+                    il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(Run).GetProperty(nameof(Run.participatingPlayerCount)).GetGetMethod()));
+                    il.Emit(OpCodes.Ret);
+                });
+            run.participatingPlayerCount = 2;
+            Assert.Equal(4, (int)drops.Invoke(null, null));
+            SceneManager.SetActiveScene(previousScene);
+            Assert.Equal(2, (int)drops.Invoke(null, null));
         }
         finally
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using HurricaneDifficulty.Pantheon;
@@ -11,6 +12,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
 using Xunit;
+using Cecil = Mono.Cecil;
 using Object = UnityEngine.Object;
 
 namespace HurricaneDifficulty.Tests;
@@ -58,6 +60,40 @@ internal sealed class PantheonHost : IDisposable
     }
 
     internal static T Load<T>(string address) where T : Object => Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
+
+    /// <summary>
+    /// The manipulator that the plugin's Awake added to a game method's IL hook event, run on a
+    /// static body shaped like the game's method; the patched body is loaded and handed back.
+    /// </summary>
+    internal static MethodInfo Patch(Type hooks, string hookedMethod, Type owner, Type returns, Type[] parameters,
+        Action<Cecil.Cil.ILProcessor, Cecil.ModuleDefinition> emit)
+    {
+        PluginHost.Load();
+        var manipulator = ((Delegate)hooks.GetField(hookedMethod, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+            .GetInvocationList().Single(d => d.Method.DeclaringType == owner);
+        var module = Cecil.ModuleDefinition.CreateModule("PantheonIL" + Guid.NewGuid().ToString("N"), Cecil.ModuleKind.Dll);
+        var type = new Cecil.TypeDefinition("Game", "Body", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Abstract | Cecil.TypeAttributes.Sealed, module.TypeSystem.Object);
+        module.Types.Add(type);
+        var method = new Cecil.MethodDefinition("Call", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.Static, module.ImportReference(returns));
+        foreach (Type parameter in parameters) method.Parameters.Add(new Cecil.ParameterDefinition(module.ImportReference(parameter)));
+        type.Methods.Add(method);
+        emit(method.Body.GetILProcessor(), module);
+        new MonoMod.Cil.ILContext(method).Invoke((MonoMod.Cil.ILContext.Manipulator)manipulator);
+        using var stream = new MemoryStream();
+        module.Write(stream);
+        return Assembly.Load(stream.ToArray()).GetType("Game.Body").GetMethod("Call");
+    }
+
+    /// <summary>The players ready up; the fight starts and its boss spawns and starts.</summary>
+    internal CharacterMaster ReadyAndSpawnTheBoss(PantheonEncounterDefinition encounter)
+    {
+        PantheonLoadoutManager.RequestReady(true);
+        Assert.Equal(PantheonPhase.Fighting, Controller.Phase);
+        Settle(Controller);
+        CharacterMaster boss = Assert.Single(Spawned(encounter.Boss));
+        StartBody(boss);
+        return boss;
+    }
 
     internal UserProfile SignIn(SurvivorDef survivor, ulong saveId)
     {
@@ -186,16 +222,6 @@ internal sealed class PantheonHost : IDisposable
 
 public class PantheonRunTests
 {
-    private static CharacterMaster ReadyAndSpawnTheBoss(PantheonHost host, PantheonEncounterDefinition encounter)
-    {
-        PantheonLoadoutManager.RequestReady(true);
-        Assert.Equal(PantheonPhase.Fighting, host.Controller.Phase);
-        PantheonHost.Settle(host.Controller);
-        CharacterMaster boss = Assert.Single(PantheonHost.Spawned(encounter.Boss));
-        PantheonHost.StartBody(boss);
-        return boss;
-    }
-
     [Fact]
     public void TrialArchiveTakesItsEncounterFromRestThroughTheFightToTheTrialEnding()
     {
@@ -210,7 +236,7 @@ public class PantheonRunTests
         Assert.Equal(PantheonPhase.Resting, controller.Phase);
         Assert.Equal(5u, TeamManager.instance.GetTeamLevel(TeamIndex.Player));
         Assert.Equal(9u, TeamManager.instance.GetTeamLevel(TeamIndex.Monster));
-        CharacterMaster boss = ReadyAndSpawnTheBoss(host, trial);
+        CharacterMaster boss = host.ReadyAndSpawnTheBoss(trial);
         CharacterMaster[] beetles = PantheonHost.Spawned(trial.Escorts[0].SpawnCard);
         Assert.Equal(5, beetles.Length);
         // The Elite variant gives the boss (not these escorts) the encounter's affix and 1.5 times its health.
@@ -234,7 +260,7 @@ public class PantheonRunTests
         PantheonEncounterDefinition[] encounters = controller.Encounters;
         Assert.Equal((0, false), (controller.CurrentEncounterIndex, controller.IsPractice));
         host.EnterStage(encounters[0].Scene);
-        ReadyAndSpawnTheBoss(host, encounters[0]).GetBody().healthComponent.Suicide();
+        host.ReadyAndSpawnTheBoss(encounters[0]).GetBody().healthComponent.Suicide();
         PantheonHost.Settle(controller);
         Assert.False(host.Run.isGameOverServer);
         Assert.Equal((1, 1), (controller.CurrentEncounterIndex, host.Run.stageClearCount));
