@@ -48,26 +48,6 @@ public class LobbyDifficultyTests
         NetworkServer.active = server;
     }
 
-    // The manipulator that the plugin's Awake added to a game method's IL hook event, run on a
-    // body shaped like the game's method; the patched body is loaded and handed back to be called.
-    private static MethodInfo Patch(Type hooks, string hookedMethod, Type owner, Type returns, Type[] parameters,
-        Action<ILProcessor, ModuleDefinition> emit)
-    {
-        var manipulator = ((Delegate)hooks.GetField(hookedMethod, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
-            .GetInvocationList().Single(d => d.Method.DeclaringType == owner);
-        var module = ModuleDefinition.CreateModule("LobbyIL" + Guid.NewGuid().ToString("N"), ModuleKind.Dll);
-        var type = new TypeDefinition("Game", "Body", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed, module.TypeSystem.Object);
-        module.Types.Add(type);
-        var method = new MethodDefinition("Call", MethodAttributes.Public | MethodAttributes.Static, module.ImportReference(returns));
-        foreach (Type parameter in parameters) method.Parameters.Add(new ParameterDefinition(module.ImportReference(parameter)));
-        type.Methods.Add(method);
-        emit(method.Body.GetILProcessor(), module);
-        new ILContext(method).Invoke((ILContext.Manipulator)manipulator);
-        using var stream = new MemoryStream();
-        module.Write(stream);
-        return Assembly.Load(stream.ToArray()).GetType("Game.Body").GetMethod("Call");
-    }
-
     [Fact]
     public void SevenDifficultiesAreCataloguedAndCutPlayerRegenerationAndMonsterCooldowns()
     {
@@ -137,7 +117,7 @@ public class LobbyDifficultyTests
         }
 
         // The director's base-card check: can its credit pay the card's cost?
-        var affordable = Patch(typeof(IL.RoR2.CombatDirector), "AttemptSpawnOnTarget", typeof(Plugin),
+        var affordable = PluginHost.Patch(typeof(IL.RoR2.CombatDirector), "AttemptSpawnOnTarget", typeof(Plugin),
             typeof(bool), new[] { typeof(CombatDirector), typeof(int) }, (il, module) =>
             {
                 var pays = il.Create(OpCodes.Ldc_I4_1);
@@ -219,7 +199,7 @@ public class LobbyDifficultyTests
         }
 
         // The game's minute calculation: one plain and one floored conversion of the run time.
-        var minutes = Patch(typeof(IL.RoR2.Run), "RecalculateDifficultyCoefficentInternal", typeof(ButianAcceleration),
+        var minutes = PluginHost.Patch(typeof(IL.RoR2.Run), "RecalculateDifficultyCoefficentInternal", typeof(ButianAcceleration),
             typeof(float), new[] { typeof(Run), typeof(float) }, (il, module) =>
             {
                 il.Emit(OpCodes.Ldarg_1); il.Emit(OpCodes.Ldc_R4, 1f / 60); il.Emit(OpCodes.Mul);
@@ -264,7 +244,7 @@ public class LobbyDifficultyTests
     {
         PluginHost.Load();
         // The game's choice-mask resolution ends by publishing the mask.
-        var publish = Patch(typeof(IL.RoR2.PreGameController), "ResolveChoiceMask", typeof(ButianVariantAvailability),
+        var publish = PluginHost.Patch(typeof(IL.RoR2.PreGameController), "ResolveChoiceMask", typeof(ButianVariantAvailability),
             typeof(void), new[] { typeof(NetworkRuleChoiceMask), typeof(RuleChoiceMask) }, (il, module) =>
             {
                 il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldarg_1);
@@ -308,7 +288,7 @@ public class LobbyDifficultyTests
 
         // The game's player setup reads the run's difficulty twice.
         var getter = typeof(Run).GetProperty(nameof(Run.selectedDifficulty)).GetGetMethod();
-        var setup = Patch(typeof(IL.RoR2.Run), "SetupUserCharacterMaster", typeof(SunnyDifficulty),
+        var setup = PluginHost.Patch(typeof(IL.RoR2.Run), "SetupUserCharacterMaster", typeof(SunnyDifficulty),
             typeof(DifficultyIndex), new[] { typeof(Run) }, (il, module) =>
             {
                 il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Callvirt, module.ImportReference(getter)); il.Emit(OpCodes.Pop);

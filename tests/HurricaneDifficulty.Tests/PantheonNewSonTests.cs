@@ -87,7 +87,7 @@ public class PantheonNewSonTests
         CharacterBody newSon = PantheonHost.Monster("RoR2/DLC2/FalseSonBoss/FalseSonBossMaster.prefab", "FalseSonBossBodyBrokenLunarShard(Clone)");
         Assert.Equal("RESONATORS_PANTHEON_NEW_SON_NAME", newSon.baseNameToken);
         // New Son's death gives one Colossus item per participating player; the route doubles them.
-        var drops = PantheonHost.Patch(typeof(IL.EntityStates.FalseSonBoss.SkyJumpDeathState), "GiveColossusItem", typeof(NewSonRewards),
+        var drops = PluginHost.Patch(typeof(IL.EntityStates.FalseSonBoss.SkyJumpDeathState), "GiveColossusItem", typeof(NewSonRewards),
             typeof(int), new[] { typeof(EntityStates.FalseSonBoss.SkyJumpDeathState) }, (il, module) =>
             {
                 il.Emit(OpCodes.Call, module.ImportReference(typeof(Run).GetProperty(nameof(Run.instance)).GetGetMethod()));

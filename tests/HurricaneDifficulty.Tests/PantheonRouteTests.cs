@@ -46,7 +46,7 @@ public class PantheonRouteTests
             Assert.Equal(15f, heart.skillLocator.primary.CalculateFinalRechargeInterval(), 3);
 
             // The finale's death drops one reward per participating player; the route doubles them.
-            var drops = PantheonHost.Patch(typeof(IL.EntityStates.SolusHeart.Death.SolusHeartFinaleSequence.Death), "OnEnter",
+            var drops = PluginHost.Patch(typeof(IL.EntityStates.SolusHeart.Death.SolusHeartFinaleSequence.Death), "OnEnter",
                 typeof(AbsoluteSuperEgoRoute), typeof(int), Type.EmptyTypes, (il, module) =>
                 {
                     il.Emit(OpCodes.Call, module.ImportReference(typeof(Run).GetProperty(nameof(Run.instance)).GetGetMethod()));

@@ -61,29 +61,6 @@ internal sealed class PantheonHost : IDisposable
 
     internal static T Load<T>(string address) where T : Object => Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
 
-    /// <summary>
-    /// The manipulator that the plugin's Awake added to a game method's IL hook event, run on a
-    /// static body shaped like the game's method; the patched body is loaded and handed back.
-    /// </summary>
-    internal static MethodInfo Patch(Type hooks, string hookedMethod, Type owner, Type returns, Type[] parameters,
-        Action<Cecil.Cil.ILProcessor, Cecil.ModuleDefinition> emit)
-    {
-        PluginHost.Load();
-        var manipulator = ((Delegate)hooks.GetField(hookedMethod, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
-            .GetInvocationList().Single(d => d.Method.DeclaringType == owner);
-        var module = Cecil.ModuleDefinition.CreateModule("PantheonIL" + Guid.NewGuid().ToString("N"), Cecil.ModuleKind.Dll);
-        var type = new Cecil.TypeDefinition("Game", "Body", Cecil.TypeAttributes.Public | Cecil.TypeAttributes.Abstract | Cecil.TypeAttributes.Sealed, module.TypeSystem.Object);
-        module.Types.Add(type);
-        var method = new Cecil.MethodDefinition("Call", Cecil.MethodAttributes.Public | Cecil.MethodAttributes.Static, module.ImportReference(returns));
-        foreach (Type parameter in parameters) method.Parameters.Add(new Cecil.ParameterDefinition(module.ImportReference(parameter)));
-        type.Methods.Add(method);
-        emit(method.Body.GetILProcessor(), module);
-        new MonoMod.Cil.ILContext(method).Invoke((MonoMod.Cil.ILContext.Manipulator)manipulator);
-        using var stream = new MemoryStream();
-        module.Write(stream);
-        return Assembly.Load(stream.ToArray()).GetType("Game.Body").GetMethod("Call");
-    }
-
     /// <summary>The players ready up; the fight starts and its boss spawns and starts.</summary>
     internal CharacterMaster ReadyAndSpawnTheBoss(PantheonEncounterDefinition encounter)
     {

@@ -32,7 +32,7 @@ public class PantheonSuppressionTests
         Assert.Equal(20f, monster.healthComponent.Heal(20f, default), 3);
 
         // The game's damage step: the final damage, then one-shot protection caps it at 90.
-        var takeDamage = PantheonHost.Patch(typeof(IL.RoR2.HealthComponent), "TakeDamageProcess", typeof(PantheonSuppressionRules),
+        var takeDamage = PluginHost.Patch(typeof(IL.RoR2.HealthComponent), "TakeDamageProcess", typeof(PantheonSuppressionRules),
             typeof(float), new[] { typeof(HealthComponent), typeof(DamageInfo) }, (il, module) =>
             {
                 var closure = new TypeDefinition("Game", "Closure", TypeAttributes.Public | TypeAttributes.Sealed, module.ImportReference(typeof(ValueType)));

@@ -1,4 +1,9 @@
+using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using Mono.Cecil;
+using MonoMod.Cil;
 using BepInEx;
 using RoR2;
 using UnityEngine;
@@ -43,5 +48,28 @@ internal static class PluginHost
             Log = captured.ToString();
         }
         return plugin;
+    }
+
+    /// <summary>
+    /// The manipulator that the plugin's Awake added to a game method's IL hook event, run on a
+    /// static body shaped like the game's method; the patched body is loaded and handed back.
+    /// </summary>
+    internal static MethodInfo Patch(Type hooks, string hookedMethod, Type owner, Type returns, Type[] parameters,
+        Action<Mono.Cecil.Cil.ILProcessor, ModuleDefinition> emit)
+    {
+        Load();
+        var manipulator = ((Delegate)hooks.GetField(hookedMethod, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))
+            .GetInvocationList().Single(d => d.Method.DeclaringType == owner);
+        var module = ModuleDefinition.CreateModule("GameIL" + Guid.NewGuid().ToString("N"), ModuleKind.Dll);
+        var type = new TypeDefinition("Game", "Body", Mono.Cecil.TypeAttributes.Public | Mono.Cecil.TypeAttributes.Abstract | Mono.Cecil.TypeAttributes.Sealed, module.TypeSystem.Object);
+        module.Types.Add(type);
+        var method = new MethodDefinition("Call", Mono.Cecil.MethodAttributes.Public | Mono.Cecil.MethodAttributes.Static, module.ImportReference(returns));
+        foreach (Type parameter in parameters) method.Parameters.Add(new ParameterDefinition(module.ImportReference(parameter)));
+        type.Methods.Add(method);
+        emit(method.Body.GetILProcessor(), module);
+        new ILContext(method).Invoke((ILContext.Manipulator)manipulator);
+        using var stream = new MemoryStream();
+        module.Write(stream);
+        return Assembly.Load(stream.ToArray()).GetType("Game.Body").GetMethod("Call");
     }
 }
