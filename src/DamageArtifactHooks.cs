@@ -80,7 +80,7 @@ namespace HurricaneDifficulty
             }
 
             ILCursor cursor = new ILCursor(il);
-            if (!cursor.TryGotoNext(MoveType.AfterLabel, instruction => instruction == calls[0]))
+            if (!cursor.TryGotoNext(MoveType.After, instruction => instruction == calls[0]))
             {
                 return 0;
             }

@@ -54,7 +54,13 @@ namespace StandIn
             },
             ["HuntressBody"] = new CharacterSpec { Components = Survivor },
             ["ToolbotBody"] = new CharacterSpec { Components = Survivor },
-            ["RailgunnerBody"] = new CharacterSpec { Components = Survivor },
+            // Railgunner's secondary scope is a RailgunSkillDef that restocks on reload; the plugin copies it.
+            ["RailgunnerBody"] = new CharacterSpec
+            {
+                Skills = new[] { null, typeof(RailgunSkillDef), null, null },
+                Components = Survivor,
+                Prefab = prefab => ((RailgunSkillDef)prefab.GetComponent<SkillLocator>().secondary.skillFamily.defaultSkillDef).restockOnReload = true,
+            },
             ["LoaderBody"] = new CharacterSpec
             {
                 States = new[] { null, null, typeof(EntityStates.Loader.ChargeFist), null },
@@ -233,9 +239,11 @@ namespace StandIn
             prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<InputBankTest>();
             // The motor drives its body through the kinematic motor beside it.
-            prefab.AddComponent<CharacterMotor>().Motor = prefab.AddComponent<KinematicCharacterController.KinematicCharacterMotor>();
+            var kinematic = (prefab.AddComponent<CharacterMotor>().Motor = prefab.AddComponent<KinematicCharacterController.KinematicCharacterMotor>());
             prefab.AddComponent<CharacterDirection>();
-            prefab.AddComponent<CapsuleCollider>();
+            // As the prefab is saved: the kinematic motor holds the body's capsule, sized to its own values.
+            kinematic.Capsule = prefab.AddComponent<CapsuleCollider>();
+            kinematic.SetCapsuleDimensions(kinematic.CapsuleRadius, kinematic.CapsuleHeight, kinematic.CapsuleYOffset);
             foreach (Type type in spec.Components) prefab.AddComponent(type);
 
             EntityStateMachine bodyMachine = Machine(prefab, "Body", spec.BodyInitialState);

@@ -1,7 +1,11 @@
 using System;
+using HurricaneDifficulty.Pantheon;
+using Mono.Cecil.Cil;
 using RoR2;
 using RoR2.Networking;
+using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace HurricaneDifficulty.Tests;
@@ -30,9 +34,52 @@ public class ArtifactBPioneeringTests
     {
         string profile = "artifacts2-" + Guid.NewGuid().ToString("N");
         using var earlier = new ArtifactBRun();
-        PioneeringArtifactNetwork.StoreOffering(Player(earlier, 1, profile), Syringe.itemIndex);
+        using (AtPioneeringShrine(earlier)) Offer(Player(earlier, 1, profile), Syringe.itemIndex);
         return profile;
     }
+
+    // The run's stage becomes the Pioneering shrine's: Prime Meridian with the expansion on, where
+    // the regular New Son route has just been cleared. The scope puts the scene back.
+    private static IDisposable AtPioneeringShrine(ArtifactBRun run)
+    {
+        SceneDef previous = SceneCatalog.mostRecentSceneDef;
+        Scene previousActive = SceneManager.GetActiveScene();
+        var meridian = ScriptableObject.CreateInstance<SceneDef>();
+        meridian.name = "meridian";
+        SceneCatalog.mostRecentSceneDef = meridian;
+        SceneManager.SetActiveScene(SceneManager.CreateScene("meridian"));
+        run.Run.expansionsEnabled.Add(ConcordSeedModule.ExpansionDef);
+        GameObject meridianEvent = run.Make("MeridianEvent");
+        meridianEvent.AddComponent<MeridianEventTriggerInteraction>();
+        meridianEvent.AddComponent<RegularNewSonEncounterController>();
+        new EntityStates.MeridianEvent.MeridianEventCleared().OnEnter();
+        return new ArtifactBRun.Scope(() =>
+        {
+            SceneCatalog.mostRecentSceneDef = previous;
+            SceneManager.SetActiveScene(previousActive);
+            UnityEngine.Object.Destroy(meridian);
+        });
+    }
+
+    // The rebirth shrine's item storage (StoreRebirthItemChoice), patched, storing the user's choice.
+    private static void Offer(NetworkUser user, ItemIndex item) =>
+        PluginHost.Patch(typeof(IL.RoR2.ShrineRebirthController), "StoreRebirthItemChoice", typeof(PioneeringShrineHooks),
+            typeof(void), new[] { typeof(NetworkUser), typeof(ItemIndex) }, (il, module) =>
+            {
+                il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldarg_1);
+                il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(NetworkUser).GetMethod(nameof(NetworkUser.CallCmdStoreRebirthItems))));
+                il.Emit(OpCodes.Ret);
+            }).Invoke(null, new object[] { user, item });
+
+    // The rebirth shrine's unlock grant (StoreRebirthItem), patched, granting the shrine's unlock.
+    private static void GrantShrineUnlock(Run run, UnlockableDef unlock) =>
+        PluginHost.Patch(typeof(IL.RoR2.ShrineRebirthController), "StoreRebirthItem", typeof(PioneeringShrineHooks),
+            typeof(void), new[] { typeof(Run), typeof(UnlockableDef) }, (il, module) =>
+            {
+                il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Ldarg_1);
+                il.Emit(OpCodes.Callvirt, module.ImportReference(typeof(Run).GetMethod(nameof(Run.GrantUnlockToAllParticipatingPlayers))));
+                il.Emit(OpCodes.Ret);
+            }).Invoke(null, new object[] { run, unlock });
 
     // Starts the run (with the expansion on) and counts the player's Syringes.
     private static int SyringesAtRunStart(ArtifactBRun run, NetworkUser user, bool expansion = true)
@@ -109,7 +156,7 @@ public class ArtifactBPioneeringTests
             using (var host = new ArtifactBRun())
             {
                 new NetworkClient().RegisterHandler(SaveMessage, message => sent = message.ReadMessage<Offering>());
-                PioneeringArtifactNetwork.StoreOffering(Player(host, 4, null, toClient), Syringe.itemIndex);
+                using (AtPioneeringShrine(host)) Offer(Player(host, 4, null, toClient), Syringe.itemIndex);
             }
             Assert.Equal(new NetworkInstanceId(4), sent.User);
 
@@ -130,6 +177,36 @@ public class ArtifactBPioneeringTests
             if (network) network.OnStopClient();
             NetworkClient.handlers.Remove(SaveMessage);
             NetworkServer.connections.Remove(toClient);
+        }
+    }
+
+    [Fact]
+    public void TheRebirthShrineAtPrimeMeridianAfterTheNewSonGrantsPioneeringAndTakesTheOffering()
+    {
+        var rebirth = ScriptableObject.CreateInstance<UnlockableDef>();
+        rebirth.cachedName = "Artifacts.Rebirth";
+        try
+        {
+            using var run = new ArtifactBRun();
+            NetworkUser user = Player(run, 6, "artifacts2-" + Guid.NewGuid().ToString("N"));
+            using (AtPioneeringShrine(run))
+            {
+                Offer(user, Syringe.itemIndex);
+                GrantShrineUnlock(run.Run, rebirth);
+            }
+            Assert.Equal("ItemIndex.Syringe", PioneeringArtifactModule.Load(user.localUser));
+            Assert.True(run.Run.IsUnlockableUnlocked(ArtifactRegistry.Pioneering.unlockableDef));
+            Assert.False(run.Run.IsUnlockableUnlocked(rebirth));
+
+            // Away from it the shrine keeps its own unlock and storage.
+            Offer(user, RoR2Content.Items.Crowbar.itemIndex);
+            GrantShrineUnlock(run.Run, rebirth);
+            Assert.Equal("ItemIndex.Syringe", PioneeringArtifactModule.Load(user.localUser));
+            Assert.True(run.Run.IsUnlockableUnlocked(rebirth));
+        }
+        finally
+        {
+            UnityEngine.Object.Destroy(rebirth);
         }
     }
 

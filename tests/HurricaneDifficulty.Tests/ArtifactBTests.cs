@@ -85,6 +85,14 @@ internal sealed class ArtifactBRun : IDisposable
         return new Scope(() => entry.Value = was);
     }
 
+    // Puts the named static fields of a type back to their values when the returned scope ends.
+    internal static IDisposable Keep(Type type, params string[] fields)
+    {
+        FieldInfo[] kept = fields.Select(f => type.GetField(f, BindingFlags.Static | BindingFlags.NonPublic)).ToArray();
+        object[] values = kept.Select(f => f.GetValue(null)).ToArray();
+        return new Scope(() => { for (int i = 0; i < kept.Length; i++) kept[i].SetValue(null, values[i]); });
+    }
+
     public void Dispose()
     {
         foreach (ArtifactDef artifact in ArtifactRegistry.All) Artifacts.SetArtifactEnabledServer(artifact, false);
@@ -92,7 +100,7 @@ internal sealed class ArtifactBRun : IDisposable
         NetworkServer.active = wasServer;
     }
 
-    private sealed class Scope(Action end) : IDisposable
+    internal sealed class Scope(Action end) : IDisposable
     {
         public void Dispose() => end();
     }
