@@ -54,12 +54,11 @@ namespace StandIn
             },
             ["HuntressBody"] = new CharacterSpec { Components = Survivor },
             ["ToolbotBody"] = new CharacterSpec { Components = Survivor },
-            // Railgunner's secondary scope is a RailgunSkillDef that restocks on reload; the plugin copies it.
+            // Railgunner's secondary scope is a RailgunSkillDef; the plugin copies it.
             ["RailgunnerBody"] = new CharacterSpec
             {
                 Skills = new[] { null, typeof(RailgunSkillDef), null, null },
                 Components = Survivor,
-                Prefab = prefab => ((RailgunSkillDef)prefab.GetComponent<SkillLocator>().secondary.skillFamily.defaultSkillDef).restockOnReload = true,
             },
             ["LoaderBody"] = new CharacterSpec
             {
@@ -76,8 +75,6 @@ namespace StandIn
                 ExtraSlots = new[] { "Passive" },
                 WeaponInitialState = typeof(EntityStates.Seeker.SeekerInitialWeaponState),
             },
-            // The Clay Dunestrider aims from high above its centre.
-            ["ClayBossBody"] = new CharacterSpec { Prefab = prefab => prefab.GetComponent<CharacterBody>().aimOriginTransform.localPosition = new Vector3(0f, 12f, 0f) },
             ["BrotherBody"] = new CharacterSpec
             {
                 States = new[] { null, null, null, typeof(EntityStates.BrotherMonster.EnterSkyLeap) },

@@ -141,6 +141,7 @@ public class HostDebugCharacterTests
         var prompt = cube.GetComponent<NetworkUIPromptController>();
 
         // The Clay Dunestrider's eyes are 12 m above the cube in front of it; its reach is 15 m.
+        clay.aimOriginTransform.localPosition = new Vector3(0f, 12f, 0f);
         clay.GetComponent<Interactor>().maxInteractionDistance = 15f;
         cube.transform.position = clay.transform.position + Vector3.forward;
         picker.OnInteractionBegin(clay.GetComponent<Interactor>());
