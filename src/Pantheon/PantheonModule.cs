@@ -323,6 +323,7 @@ namespace HurricaneDifficulty.Pantheon {
             // Must run after designCards is built, since ParhelionMithrixSpawnCard is assigned
             // above.
             ParhelionPizzaState.InitializeAssets();
+            ParhelionPhaseThreeController.InitializeAssets();
             TeleporterSpawnCard = Load<InteractableSpawnCard>("RoR2/Base/Teleporters/iscTeleporter.asset");
             // The initial safe ward card and its spawn radius are borrowed from the Simulacrum run
             // prefab. If that prefab lacks the component, startup fails instead of leaving the
@@ -434,6 +435,10 @@ namespace HurricaneDifficulty.Pantheon {
                 throw new InvalidOperationException("Could not register the rebirth shrine's initial state.");
             ContentAddition.AddEntityState<ParhelionPizzaState>(out bool pizzaEntityState);
             if (!pizzaEntityState) throw new InvalidOperationException("R2API rejected Parhelion's pizza entity state.");
+            ContentAddition.AddEntityState<ParhelionThreefoldState>(out bool threefoldState);
+            ContentAddition.AddEntityState<ParhelionOrbitOrbDeathState>(out bool orbDeathState);
+            if (!threefoldState || !orbDeathState)
+                throw new InvalidOperationException("R2API rejected Parhelion's Threefold entity states.");
             ContentAddition.AddEntityState<ParhelionMithrixEnterSkyLeap>(out bool leapEnterState);
             ContentAddition.AddEntityState<ParhelionMithrixHoldSkyLeap>(out bool leapHoldState);
             if (!leapEnterState || !leapHoldState)

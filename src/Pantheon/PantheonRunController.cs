@@ -1710,6 +1710,11 @@ namespace HurricaneDifficulty.Pantheon
                 body.gameObject.AddComponent<ParhelionPizzaController>();
                 PantheonModule.Log.LogInfo("[Parhelion test] Attached the phase-one pizza controller.");
             }
+            if (IsRainMeridianEncounter && PantheonModule.IsFalseSonBossThirdPhaseBody(body) &&
+                !body.GetComponent<ParhelionPhaseThreeController>())
+            {
+                body.gameObject.AddComponent<ParhelionPhaseThreeController>();
+            }
 
             // Player bodies re-enforce the player level on spawn and stop here.
             if (body.teamComponent && body.teamComponent.teamIndex == TeamIndex.Player)

@@ -204,4 +204,36 @@ public class PantheonNewSonTests
         Assert.IsType<ExitSkyLeap>(machine.state);
         Assert.False(mithrix.HasBuff(RoR2Content.Buffs.HiddenInvincibility));
     }
+
+    [Fact]
+    public void InTheRainPantheonNewSonsThirdPhaseCastsThreefoldParhelionAndItsOrbPairAppears()
+    {
+        using var host = new PantheonHost();
+        int meridian = PantheonModule.GetPantheon(PantheonChallenge.Rain).TrialArchiveStartIndex;
+        PantheonModule.ConfigureLaunchSelection(PantheonChallenge.Rain, PantheonGameVariant.Attunement, SoulSuppression.None, true, meridian);
+        PantheonRunController controller = host.StartRun(PantheonModule.TrialArchivePrefabName);
+        // Prime Meridian's event with its four player teleport locations.
+        var meridianEvent = new GameObject("MeridianEvent").AddComponent<MeridianEventTriggerInteraction>();
+        (meridianEvent.playerTPLoc1, meridianEvent.playerTPLoc2, meridianEvent.playerTPLoc3, meridianEvent.playerTPLoc4) =
+            (new GameObject("TP1"), new GameObject("TP2"), new GameObject("TP3"), new GameObject("TP4"));
+        host.EnterStage(controller.Encounters[meridian].Scene);
+        PantheonLoadoutManager.RequestReady(true);
+        Assert.Equal(PantheonPhase.Fighting, controller.Phase);
+
+        CharacterBody newSon = PantheonHost.Monster("RoR2/DLC2/FalseSonBoss/FalseSonBossMaster.prefab", "FalseSonBossBodyBrokenLunarShard(Clone)");
+        var phaseThree = newSon.GetComponent<ParhelionPhaseThreeController>();
+        EntityStateMachine machine = EntityStateMachine.FindByCustomName(newSon.gameObject, "Body");
+        float step = Time.fixedDeltaTime;
+        try
+        {
+            // Threefold comes 25 s into phase three; the pair appears halfway through the cast.
+            Time.fixedDeltaTime = 25f;
+            PantheonHost.Send(phaseThree, "FixedUpdate");
+            Time.fixedDeltaTime = 0.8f;
+            machine.ManagedFixedUpdate(Time.fixedDeltaTime);
+            Assert.IsType<ParhelionThreefoldState>(machine.state);
+        }
+        finally { Time.fixedDeltaTime = step; }
+        Assert.Equal(2, Object.FindObjectsOfType<ParhelionOrbitOrbController>().Count(orb => orb.gameObject.activeInHierarchy));
+    }
 }
