@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2 catalogs and definitions A..L), written from this plugin's calls.
+// Stand-in for the game (RoR2 catalogs and definitions A..L), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -446,7 +446,9 @@ namespace RoR2
 
     public static class GameModeCatalog
     {
-        private static readonly StandInCatalog<GameObject> catalog = new StandInCatalog<GameObject>(() => R2API.ContentAddition.GameModePrefabs, null);
+        // The game's own ClassicRun comes first, then the modes added through R2API.
+        private static readonly StandInCatalog<GameObject> catalog = new StandInCatalog<GameObject>(() =>
+            R2API.ContentAddition.GameModePrefabs.Prepend((GameObject)StandIn.AssetTable.Load("RoR2/Base/ClassicRun/ClassicRun.prefab", typeof(GameObject))), null);
 
         public static GameModeIndex Register(GameObject gameModePrefab) => (GameModeIndex)catalog.Register(gameModePrefab);
         public static int gameModeCount => catalog.All.Count;

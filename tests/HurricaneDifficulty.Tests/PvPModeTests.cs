@@ -226,6 +226,12 @@ public class PvPModeTests
         using (var world = new PvPWorld())
         {
             world.SetModule(false);
+            // A lobby left on the PvP mode starts the game's ClassicRun instead.
+            RoR2.Console.instance.SubmitCmd(null, "gamemode " + PvPMode.Plugin.GameModePrefabName);
+            PreGameController lobby = world.Lobby();
+            lobby.StartRun();
+            Assert.Equal(GameModeCatalog.FindGameModeIndex("ClassicRun"), lobby.gameModeIndex);
+            Assert.Equal("ClassicRun", PreGameController.GameModeConVar.instance.GetString());
             world.StartRun();
             // The switch is frozen at the run's start.
             world.SetModule(true);
@@ -366,6 +372,8 @@ public class PvPModeTests
         int player = NetworkUser.readOnlyInstancesList.Where(u => u && u.isParticipating).ToList().IndexOf(a.playerCharacterMasterController.networkUser);
         Assert.Contains("Moved A to PvP team 3.", PvPWorld.Printed(() => console.SubmitCmd(null, $"pvp_set_team {player} 10")));
         Assert.Equal(PvPTeamRegistry.GetTeamIndex(2), a.teamIndex);
+        Assert.Contains($"Moved A to PvP team {PvPTeamRegistry.Count}.", PvPWorld.Printed(() => console.SubmitCmd(null, $"pvp_set_team {player} -1")));
+        Assert.Equal(PvPTeamRegistry.GetTeamIndex(PvPTeamRegistry.Count - 1), a.teamIndex);
         Assert.Contains("Player index is out of range.", PvPWorld.Printed(() => console.SubmitCmd(null, "pvp_set_team 99 1")));
         Object.Destroy(world.Run.gameObject);
         Assert.Contains("Team change failed.", PvPWorld.Printed(() => console.SubmitCmd(null, $"pvp_set_team {player} 1")));

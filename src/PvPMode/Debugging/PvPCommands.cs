@@ -86,9 +86,9 @@ namespace PvPMode.Debugging
                 throw new ConCommandException("Team change failed.");
             }
 
-            // Printed team number uses modulo on the assumption that SetTeam wraps ids; with 3
-            // teams, id 4 prints as team 2.
-            Plugin.Log.LogMessage($"Moved {users[playerIndex].userName} to PvP team {teamId % PvPTeamRegistry.Count + 1}.");
+            // Printed team number is the one SetTeam applied after wrapping the id; with 3 teams,
+            // id 4 prints as team 2 and id -1 as team 3.
+            Plugin.Log.LogMessage($"Moved {users[playerIndex].userName} to PvP team {PvPTeamManager.GetAssignments()[users[playerIndex]] + 1}.");
         }
 
         private static void ChatCCSay(On.RoR2.Chat.orig_CCSay orig, ConCommandArgs args)
