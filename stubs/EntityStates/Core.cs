@@ -1,4 +1,4 @@
-// Stand-in for the game's EntityStates (Risk of Rain 2), written from this plugin's calls.
+// Stand-in for the game's EntityStates, written from this plugin's calls.
 using System;
 using RoR2;
 using UnityEngine;

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2.Achievements), written from this plugin's calls.
+// Stand-in for the game (RoR2.Achievements), written from this plugin's calls.
 namespace RoR2.Achievements
 {
     // A client-side achievement of one local user; Grant marks it granted, records it in the

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2.ConVar), written from this plugin's calls.
+// Stand-in for the game (RoR2.ConVar), written from this plugin's calls.
 namespace RoR2.ConVar
 {
     // A console variable: holds its value as a string.

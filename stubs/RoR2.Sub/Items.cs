@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2.Items), written from this plugin's calls.
+// Stand-in for the game (RoR2.Items), written from this plugin's calls.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (RoR2.WwiseUtils), written from this plugin's calls.
+// Stand-in for the game (RoR2.WwiseUtils), written from this plugin's calls.
 namespace RoR2.WwiseUtils
 {
     // src only imports this namespace (PvPMode/UI/PvPLobbySettingsPanel.cs); a namespace needs a type to exist.

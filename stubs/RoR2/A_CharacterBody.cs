@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (CharacterBody and the body's parts), written from this plugin's calls.
+// Stand-in for the game (CharacterBody and the body's parts), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

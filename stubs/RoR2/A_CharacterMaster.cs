@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (CharacterMaster, Inventory and notifications), written from this plugin's calls.
+// Stand-in for the game (CharacterMaster, Inventory and notifications), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (health, damage, attacks and effects), written from this plugin's calls.
+// Stand-in for the game (health, damage, attacks and effects), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (language, chat, layers, local users, instance tracking), written from this plugin's calls.
+// Stand-in for the game (language, chat, layers, local users, instance tracking), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (small RoR2 types A..L), written from this plugin's calls.
+// Stand-in for the game (small RoR2 types A..L), written from this plugin's calls.
 using System;
 using HG;
 using HG.GeneralSerializer;

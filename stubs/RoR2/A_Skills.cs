@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (EntityStateMachine, GenericSkill, EquipmentSlot), written from this plugin's calls.
+// Stand-in for the game (EntityStateMachine, GenericSkill, EquipmentSlot), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using EntityStates;

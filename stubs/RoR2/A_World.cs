@@ -1,4 +1,4 @@
-// Stand-in for Risk of Rain 2 (directors, spawn cards, interactables and scene controllers A..L), written from this plugin's calls.
+// Stand-in for the game (directors, spawn cards, interactables and scene controllers A..L), written from this plugin's calls.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -26,6 +26,7 @@ namespace RoR2
         {
             EliteDef d = Named<EliteDef>(name);
             d.eliteEquipmentDef = equipment;
+            d.modifierToken = "ELITE_MODIFIER_" + name.ToUpperInvariant();
             EliteCatalog.Register(d);
             return d;
         }

@@ -55,7 +55,7 @@ namespace StandIn
             R<GameObject>("PlayerPositionIndicator", Kit(typeof(RoR2.PositionIndicator), typeof(RoR2.UI.Nameplate))),
             R<GameObject>("ChestScanner", Networked(typeof(RoR2.DestroyOnTimer), typeof(RoR2.ChestRevealer))),
             R<GameObject>("CommandCube", CommandCube),
-            R<GameObject>("ClassicRun", Networked(typeof(RoR2.Run), typeof(RoR2.DirectorCore))),
+            R<GameObject>("ClassicRun", Networked(typeof(RoR2.Run), typeof(RoR2.RunArtifactManager), typeof(RoR2.DirectorCore))),
             R<GameObject>("InfiniteTowerRun", InfiniteTowerRun),
             R<RoR2.InteractableSpawnCard>("isc*", InteractableCard),
             R<GameObject>("*Master*", Master),

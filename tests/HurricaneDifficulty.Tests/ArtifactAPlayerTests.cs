@@ -29,9 +29,9 @@ internal sealed class ArtifactARun : IDisposable
     internal ArtifactARun(params ArtifactDef[] enabled)
     {
         NetworkServer.active = true;
-        GameObject root = Add(new GameObject("ArtifactARun"));
-        Artifacts = root.AddComponent<RunArtifactManager>();
-        Run = root.AddComponent<Run>();
+        GameObject root = Add(PluginHost.ClassicRun());
+        Artifacts = root.GetComponent<RunArtifactManager>();
+        Run = root.GetComponent<Run>();
         foreach (ArtifactDef artifact in enabled) Artifacts.SetArtifactEnabledServer(artifact, true);
     }
 

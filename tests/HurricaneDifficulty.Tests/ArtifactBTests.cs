@@ -23,9 +23,10 @@ internal sealed class ArtifactBRun : IDisposable
     {
         PluginHost.Load();
         NetworkServer.active = true;
-        GameObject runObject = Make("Run");
-        Run = runObject.AddComponent<Run>();
-        Artifacts = runObject.AddComponent<RunArtifactManager>();
+        GameObject runObject = PluginHost.ClassicRun();
+        made.Add(runObject);
+        Run = runObject.GetComponent<Run>();
+        Artifacts = runObject.GetComponent<RunArtifactManager>();
         foreach (ArtifactDef artifact in enabled) Artifacts.SetArtifactEnabledServer(artifact, true);
     }
 

@@ -40,7 +40,7 @@ public class LobbyModuleSwitchTests
         var serverHandlers = new Dictionary<short, NetworkMessageDelegate>(NetworkServer.handlers);
         var clientHandlers = new Dictionary<short, NetworkMessageDelegate>(NetworkClient.handlers);
         var toClient = new NetworkConnection { connectionId = 1 };
-        var manager = new GameObject("Artifacts").AddComponent<RunArtifactManager>();
+        RunArtifactManager manager = null;
         ConfigEntryBase[] entries = ResonatorModules.Entries;
         int changes = 0;
         Action counted = () => changes++;
@@ -51,12 +51,14 @@ public class LobbyModuleSwitchTests
             Raise("onStartServerGlobal");
             Raise("onStartClientGlobal", new NetworkClient { connection = toClient });
             NetworkServer.connections.Add(toClient);
+            // The stage text is edited in the lobby, before the run exists.
+            Assert.True(ResonatorModules.SetHostCommandStages("2-4"));
+            manager = PluginHost.ClassicRun().GetComponent<RunArtifactManager>();
             manager.SetArtifactEnabledServer(ArtifactRegistry.Cannot, true);
             Assert.True(ArtifactRegistry.IsEnabled(ArtifactRegistry.Cannot));
 
             ResonatorModules.SetHostEnabled(ResonatorModules.ModuleKind.Artifacts, false);
             Assert.False(ArtifactRegistry.IsEnabled(ArtifactRegistry.Cannot));
-            Assert.True(ResonatorModules.SetHostCommandStages("2-4"));
             Assert.True(toClient.outMessageCount >= 2);
             Assert.True(changes >= 2);
 
@@ -89,7 +91,7 @@ public class LobbyModuleSwitchTests
             NetworkClient.handlers.Clear();
             foreach (var pair in clientHandlers) NetworkClient.handlers[pair.Key] = pair.Value;
             ResonatorModules.StateChanged -= counted;
-            Object.Destroy(manager.gameObject);
+            if (manager) Object.Destroy(manager.gameObject);
         }
     }
 

@@ -24,13 +24,13 @@ public class LobbyToolsTests
     {
         ArtifactDef command = RoR2Content.Artifacts.commandArtifactDef;
         NetworkServer.active = true;
-        var manager = new GameObject("Artifacts").AddComponent<RunArtifactManager>();
         Run run = null;
         try
         {
             Assert.True(ResonatorModules.SetHostCommandStages(expression));
             ResonatorModules.SetHostEnabled(ResonatorModules.ModuleKind.Artifacts, artifactsModule);
-            run = new GameObject("Run").AddComponent<Run>();
+            run = PluginHost.ClassicRun().GetComponent<Run>();
+            var manager = run.GetComponent<RunArtifactManager>();
             var rule = RuleCatalog.FindRuleDef("Artifacts." + command.cachedName);
             run.ruleBook.ApplyChoice(rule.FindChoice(commandChosen ? "On" : "Off"));
             // The run starts with the artifacts of its rule book on.
@@ -48,7 +48,6 @@ public class LobbyToolsTests
         finally
         {
             if (run) Object.Destroy(run.gameObject);
-            Object.Destroy(manager.gameObject);
             ResonatorModules.SetHostEnabled(ResonatorModules.ModuleKind.Artifacts, true);
             ResonatorModules.SetHostCommandStages("*");
             NetworkServer.active = false;

@@ -7,6 +7,7 @@ using TMPro;
 using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -46,6 +47,11 @@ public class PantheonMenuTests
     private static CarouselController RowCarousel(GameObject overlay, string row) =>
         overlay.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row)
             .GetComponentInChildren<CarouselController>(true);
+
+    // A row with an activation (no arrows) is clicked through the button laid over it.
+    private static void Activate(Transform parent, string row) =>
+        parent.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row)
+            .GetComponentsInChildren<Button>(true).Single(button => button.name == "RowClickTarget").onClick.Invoke();
 
     [Fact]
     public void MainMenuOpensThePantheonFrontMenuWhichShowsTheRecordAndLaunchesTheChosenRun()
@@ -96,6 +102,53 @@ public class PantheonMenuTests
             SceneManager.LoadScene("title", LoadSceneMode.Additive);
             PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
             PantheonRecordTests.Forget("0000000000000077.MenuTester.PantheonOfStorms.Elite");
+            Object.Destroy(survivor);
+        }
+    }
+
+    [Fact]
+    public void TheArchiveButtonOpensTheTrialPickerWhoseChosenTrialIsTheOneThatStarts()
+    {
+        using var host = new PantheonHost();
+        if (!RoR2Application.instance) new GameObject("RoR2Application").AddComponent<RoR2Application>();
+        var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+        survivor.cachedName = "ArchiveTester";
+        host.SignIn(survivor, 0x78);
+        Scene eclipseWorld = default;
+        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> loaded = (scene, mode) => eclipseWorld = scene;
+        SceneManager.sceneLoaded += loaded;
+        try
+        {
+            var screen = new GameObject("ExtraGameModes").AddComponent<BaseMainMenuScreen>();
+            var menu = new GameObject("MainMenu").AddComponent<MainMenuController>();
+            menu.extraGameModeMenuScreen = screen;
+            Labelled<MPButton>(screen.transform, "Pantheon", PantheonModule.GameModeNameToken);
+            Labelled<MPButton>(screen.transform, "Duel", "RESONATORS_DUEL_NAME");
+            MPButton archive = Labelled<MPButton>(screen.transform, "Archive", PantheonModule.TrialArchiveNameToken);
+            screen.OnEnter(menu);
+            PantheonHost.Send(screen.GetComponent<PantheonMenuInjector>(), "Start");
+            archive.onClick.Invoke();
+            SceneManager.LoadScene("eclipseworld", LoadSceneMode.Additive);
+            GameObject overlay = EclipseMenu(eclipseWorld).gameObject;
+            PantheonHost.Frames(2, false, RoR2Application.instance);
+
+            // The current-trial row opens the picker; every Pantheon's trials are listed by boss.
+            Activate(overlay.transform, "当前试炼");
+            GameObject picker = overlay.GetComponentsInChildren<Transform>(true).Single(t => t.name == "TrialArchivePicker").gameObject;
+            Assert.True(picker.activeSelf);
+            Transform stormColumn = picker.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StormArchiveColumn");
+            Activate(stormColumn, "第 3 场");
+            Assert.False(picker.activeSelf);
+
+            overlay.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "Start").onClick.Invoke();
+            PantheonRunController run = host.StartRun(PantheonModule.TrialArchivePrefabName);
+            Assert.Equal((PantheonChallenge.Storm, 2, true), (run.Challenge, run.CurrentEncounterIndex, run.IsPractice));
+        }
+        finally
+        {
+            SceneManager.sceneLoaded -= loaded;
+            SceneManager.LoadScene("title", LoadSceneMode.Additive);
+            PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
             Object.Destroy(survivor);
         }
     }

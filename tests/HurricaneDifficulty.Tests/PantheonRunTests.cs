@@ -248,6 +248,19 @@ public class PantheonRunTests
     }
 
     [Fact]
+    public void ARadiancePantheonRunLeavesOnlyRadianceOnInItsOwnArtifactManager()
+    {
+        using var host = new PantheonHost();
+        PantheonModule.ConfigureLaunchSelection(PantheonChallenge.Gold, PantheonGameVariant.Radiance, SoulSuppression.None, false, 0);
+        PantheonRunController controller = host.StartRun(PantheonModule.GameModePrefabName);
+        var artifacts = host.Run.GetComponent<RunArtifactManager>();
+        artifacts.SetArtifactEnabledServer(RoR2Content.Artifacts.commandArtifactDef, true);
+        PantheonHost.Send(controller, "Start");
+        Assert.True(ArtifactRegistry.IsEnabled(ArtifactRegistry.Radiance));
+        Assert.False(artifacts.IsArtifactEnabled(RoR2Content.Artifacts.commandArtifactDef));
+    }
+
+    [Fact]
     public void APantheonRunPinsItsDifficultyToThePlayerCountAndDiscardsExperience()
     {
         using var host = new PantheonHost();

@@ -50,6 +50,10 @@ internal static class PluginHost
         return plugin;
     }
 
+    /// <summary>A run made from the game's ClassicRun prefab, with the prefab's artifact manager.</summary>
+    internal static GameObject ClassicRun() => UnityEngine.Object.Instantiate(
+        UnityEngine.AddressableAssets.Addressables.LoadAssetAsync<GameObject>("RoR2/Base/ClassicRun/ClassicRun.prefab").WaitForCompletion());
+
     /// <summary>
     /// The manipulator that the plugin's Awake added to a game method's IL hook event, run on a
     /// static body shaped like the game's method; the patched body is loaded and handed back.
