@@ -45,43 +45,83 @@ public class PantheonMenuTests
         (next ? RowCarousel(overlay, row).rightArrowButton : RowCarousel(overlay, row).leftArrowButton).onClick.Invoke();
 
     private static CarouselController RowCarousel(GameObject overlay, string row) =>
-        overlay.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row)
-            .GetComponentInChildren<CarouselController>(true);
+        Row(overlay.transform, row).GetComponentInChildren<CarouselController>(true);
+
+    private static PantheonCarouselRowMarker Row(Component parent, string row) =>
+        parent.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row);
 
     // A row with an activation (no arrows) is clicked through the button laid over it.
-    private static void Activate(Transform parent, string row) =>
-        parent.GetComponentsInChildren<PantheonCarouselRowMarker>(true).Single(marker => marker.name == "PantheonCarousel_" + row)
-            .GetComponentsInChildren<Button>(true).Single(button => button.name == "RowClickTarget").onClick.Invoke();
+    private static void Activate(Component parent, string row) =>
+        Row(parent, row).GetComponentsInChildren<Button>(true).Single(button => button.name == "RowClickTarget").onClick.Invoke();
 
-    [Fact]
-    public void MainMenuOpensThePantheonFrontMenuWhichShowsTheRecordAndLaunchesTheChosenRun()
+    private static void Click(Component parent, string button) =>
+        parent.GetComponentsInChildren<MPButton>(true).Single(candidate => candidate.name == button).onClick.Invoke();
+
+    /// <summary>A signed-in player who prefers a new survivor, and the application the menu's coroutines run on.</summary>
+    private static SurvivorDef SignIn(PantheonHost host, string survivorName, ulong saveId)
     {
-        using var host = new PantheonHost();
         if (!RoR2Application.instance) new GameObject("RoR2Application").AddComponent<RoR2Application>();
         var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-        survivor.cachedName = "MenuTester";
-        host.SignIn(survivor, 0x77);
-        PantheonCompletionRecords.MarkCurrentSurvivorCompleted(PantheonChallenge.Storm, PantheonGameVariant.Elite, SoulSuppression.Might);
+        survivor.cachedName = survivorName;
+        host.SignIn(survivor, saveId);
+        return survivor;
+    }
+
+    /// <summary>The main menu's extra game modes screen with the Pantheon, Duel and Archive buttons, as the game opens it.</summary>
+    private static BaseMainMenuScreen ModesScreen()
+    {
+        var screen = new GameObject("ExtraGameModes").AddComponent<BaseMainMenuScreen>();
+        var menu = new GameObject("MainMenu").AddComponent<MainMenuController>();
+        menu.extraGameModeMenuScreen = screen;
+        Labelled<MPButton>(screen.transform, "Pantheon", PantheonModule.GameModeNameToken);
+        Labelled<MPButton>(screen.transform, "Duel", "RESONATORS_DUEL_NAME");
+        Labelled<MPButton>(screen.transform, "Archive", PantheonModule.TrialArchiveNameToken);
+        screen.OnEnter(menu);
+        PantheonHost.Send(screen.GetComponent<PantheonMenuInjector>(), "Start");
+        return screen;
+    }
+
+    /// <summary>A mode button is pressed; the eclipseworld scene it opens loads and its Eclipse menu comes up.</summary>
+    private static EclipseRunScreenController Open(BaseMainMenuScreen screen, string button)
+    {
         Scene eclipseWorld = default;
         UnityEngine.Events.UnityAction<Scene, LoadSceneMode> loaded = (scene, mode) => eclipseWorld = scene;
         SceneManager.sceneLoaded += loaded;
         try
         {
-            var screen = new GameObject("ExtraGameModes").AddComponent<BaseMainMenuScreen>();
-            var menu = new GameObject("MainMenu").AddComponent<MainMenuController>();
-            menu.extraGameModeMenuScreen = screen;
-            MPButton pantheon = Labelled<MPButton>(screen.transform, "Pantheon", PantheonModule.GameModeNameToken);
-            MPButton duel = Labelled<MPButton>(screen.transform, "Duel", "RESONATORS_DUEL_NAME");
-            MPButton archive = Labelled<MPButton>(screen.transform, "Archive", PantheonModule.TrialArchiveNameToken);
-            screen.OnEnter(menu);
-            PantheonHost.Send(screen.GetComponent<PantheonMenuInjector>(), "Start");
-            Assert.Equal(new[] { pantheon, archive, duel }, screen.GetComponentsInChildren<MPButton>());
-
-            pantheon.onClick.Invoke();
-            Assert.Equal(PantheonLobbyContext.Pantheon, PantheonLobbyUI.Context);
+            Click(screen, button);
             SceneManager.LoadScene("eclipseworld", LoadSceneMode.Additive);
-            EclipseRunScreenController eclipse = EclipseMenu(eclipseWorld);
-            PantheonHost.Frames(2, false, RoR2Application.instance);
+        }
+        finally
+        {
+            SceneManager.sceneLoaded -= loaded;
+        }
+        EclipseRunScreenController eclipse = EclipseMenu(eclipseWorld);
+        PantheonHost.Frames(2, false, RoR2Application.instance);
+        return eclipse;
+    }
+
+    /// <summary>Back to the title; the lobby's selection returns to the first Gold trial.</summary>
+    private static void BackToTitle(SurvivorDef survivor)
+    {
+        SceneManager.LoadScene("title", LoadSceneMode.Additive);
+        PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
+        Object.Destroy(survivor);
+    }
+
+    [Fact]
+    public void MainMenuOpensThePantheonFrontMenuWhichShowsTheRecordAndLaunchesTheChosenRun()
+    {
+        using var host = new PantheonHost();
+        SurvivorDef survivor = SignIn(host, "MenuTester", 0x77);
+        PantheonCompletionRecords.MarkCurrentSurvivorCompleted(PantheonChallenge.Storm, PantheonGameVariant.Elite, SoulSuppression.Might);
+        try
+        {
+            BaseMainMenuScreen screen = ModesScreen();
+            Assert.Equal(new[] { "Pantheon", "Archive", "Duel" }, screen.GetComponentsInChildren<MPButton>().Select(button => button.name));
+
+            EclipseRunScreenController eclipse = Open(screen, "Pantheon");
+            Assert.Equal(PantheonLobbyContext.Pantheon, PantheonLobbyUI.Context);
             GameObject overlay = eclipse.gameObject;
             Assert.True(overlay.GetComponent<PantheonFrontMenu>());
             Assert.False(overlay.GetComponentInChildren<EclipseDifficultyMedalDisplay>(true).gameObject.activeSelf);
@@ -91,18 +131,15 @@ public class PantheonMenuTests
             Press(overlay, SoulSuppression.Armament.GetDisplayName(), false);
             Assert.Equal("完成记录：已完成\n已完成压制：威能压制", eclipse.eclipseDifficultyDescription.GetComponent<TMP_Text>().text);
 
-            overlay.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "Start").onClick.Invoke();
+            Click(overlay.transform, "Start");
             PantheonRunController run = host.StartRun(PantheonModule.GameModePrefabName);
             Assert.Equal((PantheonChallenge.Storm, PantheonGameVariant.Elite, SoulSuppression.Armament, false),
                 (run.Challenge, run.GameVariant, run.Suppressions, run.IsPractice));
         }
         finally
         {
-            SceneManager.sceneLoaded -= loaded;
-            SceneManager.LoadScene("title", LoadSceneMode.Additive);
-            PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
             PantheonRecordTests.Forget("0000000000000077.MenuTester.PantheonOfStorms.Elite");
-            Object.Destroy(survivor);
+            BackToTitle(survivor);
         }
     }
 
@@ -110,46 +147,25 @@ public class PantheonMenuTests
     public void TheArchiveButtonOpensTheTrialPickerWhoseChosenTrialIsTheOneThatStarts()
     {
         using var host = new PantheonHost();
-        if (!RoR2Application.instance) new GameObject("RoR2Application").AddComponent<RoR2Application>();
-        var survivor = ScriptableObject.CreateInstance<SurvivorDef>();
-        survivor.cachedName = "ArchiveTester";
-        host.SignIn(survivor, 0x78);
-        Scene eclipseWorld = default;
-        UnityEngine.Events.UnityAction<Scene, LoadSceneMode> loaded = (scene, mode) => eclipseWorld = scene;
-        SceneManager.sceneLoaded += loaded;
+        SurvivorDef survivor = SignIn(host, "ArchiveTester", 0x78);
         try
         {
-            var screen = new GameObject("ExtraGameModes").AddComponent<BaseMainMenuScreen>();
-            var menu = new GameObject("MainMenu").AddComponent<MainMenuController>();
-            menu.extraGameModeMenuScreen = screen;
-            Labelled<MPButton>(screen.transform, "Pantheon", PantheonModule.GameModeNameToken);
-            Labelled<MPButton>(screen.transform, "Duel", "RESONATORS_DUEL_NAME");
-            MPButton archive = Labelled<MPButton>(screen.transform, "Archive", PantheonModule.TrialArchiveNameToken);
-            screen.OnEnter(menu);
-            PantheonHost.Send(screen.GetComponent<PantheonMenuInjector>(), "Start");
-            archive.onClick.Invoke();
-            SceneManager.LoadScene("eclipseworld", LoadSceneMode.Additive);
-            GameObject overlay = EclipseMenu(eclipseWorld).gameObject;
-            PantheonHost.Frames(2, false, RoR2Application.instance);
+            Transform overlay = Open(ModesScreen(), "Archive").transform;
 
             // The current-trial row opens the picker; every Pantheon's trials are listed by boss.
-            Activate(overlay.transform, "当前试炼");
+            Activate(overlay, "当前试炼");
             GameObject picker = overlay.GetComponentsInChildren<Transform>(true).Single(t => t.name == "TrialArchivePicker").gameObject;
             Assert.True(picker.activeSelf);
-            Transform stormColumn = picker.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StormArchiveColumn");
-            Activate(stormColumn, "第 3 场");
+            Activate(picker.GetComponentsInChildren<Transform>(true).Single(t => t.name == "StormArchiveColumn"), "第 3 场");
             Assert.False(picker.activeSelf);
 
-            overlay.GetComponentsInChildren<MPButton>(true).Single(button => button.name == "Start").onClick.Invoke();
+            Click(overlay, "Start");
             PantheonRunController run = host.StartRun(PantheonModule.TrialArchivePrefabName);
             Assert.Equal((PantheonChallenge.Storm, 2, true), (run.Challenge, run.CurrentEncounterIndex, run.IsPractice));
         }
         finally
         {
-            SceneManager.sceneLoaded -= loaded;
-            SceneManager.LoadScene("title", LoadSceneMode.Additive);
-            PantheonLobbyUI.BeginLaunch(survivor, PantheonChallenge.Gold, PantheonGameVariant.Attunement, SoulSuppression.None);
-            Object.Destroy(survivor);
+            BackToTitle(survivor);
         }
     }
 }

@@ -93,7 +93,7 @@ internal sealed class PantheonHost : IDisposable
     /// <summary>A classic run with the Resonators expansion on, as the hidden routes need.</summary>
     internal Run StartRegularRun()
     {
-        Run = Object.Instantiate(Load<GameObject>("RoR2/Base/ClassicRun/ClassicRun.prefab")).GetComponent<Run>();
+        Run = PluginHost.ClassicRun().GetComponent<Run>();
         Run.expansionsEnabled.Add(ConcordSeedModule.ExpansionDef);
         return Run;
     }
