@@ -17,7 +17,7 @@ public class ItemExpansionTests
         PluginHost.Load();
         ExpansionDef expansion = ConcordSeedModule.ExpansionDef;
         Assert.Contains(expansion, ContentAddition.ExpansionDefs);
-        Assert.Equal("Resonators of the Soul", Language.GetString(expansion.nameToken));
+        Assert.Equal(Plugin.PluginName, Language.GetString(expansion.nameToken));
         Assert.True(expansion.iconSprite);
         ItemDef[] items =
         {

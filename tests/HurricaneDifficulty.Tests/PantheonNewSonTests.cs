@@ -17,7 +17,7 @@ namespace HurricaneDifficulty.Tests;
 public class PantheonNewSonTests
 {
     /// <summary>
-    /// A regular run with the Resonators expansion at Prime Meridian, the player holding the
+    /// A regular run with the plugin's expansion at Prime Meridian, the player holding the
     /// fused Concord Seed, and the Meridian event in its boss fight.
     /// </summary>
     private sealed class MeridianRoute : IDisposable

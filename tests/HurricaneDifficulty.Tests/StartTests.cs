@@ -10,7 +10,7 @@ public class StartTests
     public void AwakeRunsToItsEndAndRegistersTheDifficultiesAndArtifacts()
     {
         PluginHost.Load();
-        Assert.Contains("Resonators of the Soul 0.77.0 loaded as one modular plugin.", PluginHost.Log);
+        Assert.Contains($"{Plugin.PluginName} {Plugin.PluginVersion} loaded as one modular plugin.", PluginHost.Log);
         Assert.DoesNotContain("[Unity Exception]", PluginHost.Log);
         DifficultyIndex[] indices =
         {
