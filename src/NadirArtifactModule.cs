@@ -158,7 +158,7 @@ namespace HurricaneDifficulty {
         }
 
         static bool IsItemOrb(Orb orb) => orb is LightningOrb lightning
-            ? lightning.lightningType == LightningOrb.LightningType.Tesla || lightning.lightningType == LightningOrb.LightningType.BFG || lightning.lightningType == LightningOrb.LightningType.HuntressGlaive
+            ? lightning.lightningType == LightningOrb.LightningType.Tesla || lightning.lightningType == LightningOrb.LightningType.BFG
                 || lightning.lightningType == LightningOrb.LightningType.Ukulele || lightning.lightningType == LightningOrb.LightningType.BrilliantBehemoth
             : orb.GetType().FullName is "RoR2.Orbs.BounceOrb" or "RoR2.Orbs.MissileVoidOrb" or "RoR2.Orbs.VoidLightningOrb" or "RoR2.Orbs.MicroMissileOrb" or "RoR2.Orbs.ChainGunOrb" or "RoR2.Orbs.DevilOrb" or "RoR2.NanoBugDebuffController+NanoBugOrb";
 

@@ -186,10 +186,11 @@ public class ArtifactAPlayerTests
         var orbs = run.Add(new GameObject("Orbs")).AddComponent<OrbManager>();
         var tesla = new LightningOrb { lightningType = LightningOrb.LightningType.Tesla };
         var captain = new LightningOrb { lightningType = LightningOrb.LightningType.CaptainDefenseMatrix };
+        var glaive = new LightningOrb { lightningType = LightningOrb.LightningType.HuntressGlaive };
         orbs.AddOrb(tesla);
         orbs.AddOrb(captain);
-        Assert.Equal(0f, tesla.procCoefficient);
-        Assert.Equal(1f, captain.procCoefficient);
+        orbs.AddOrb(glaive);
+        Assert.Equal(new[] { 0f, 1f, 1f }, new[] { tesla.procCoefficient, captain.procCoefficient, glaive.procCoefficient });
 
         ProjectileController dagger = Projectile(run, "DaggerProjectile(Clone)", DamageColorIndex.Default);
         ProjectileController itemMissile = Projectile(run, "MissileProjectile", DamageColorIndex.Item);
