@@ -56,7 +56,7 @@ internal static class ForegoneConclusionBlackHoleControl
             // A running vacuum is replaced by a fresh instance of the machine's main state, and a
             // queued one is cleared, so neither can fire once the summon begins.
             if (machine.state is BaseVacuumAttackState) machine.SetState(EntityStateCatalog.InstantiateState(ref machine.mainStateType));
-            else if (PendingStateField?.GetValue(machine) is BaseVacuumAttackState) machine.SetNextState(null);
+            else if (PendingStateField?.GetValue(machine) is BaseVacuumAttackState) PendingStateField.SetValue(machine, null);
         }
     }
 }
