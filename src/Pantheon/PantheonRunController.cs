@@ -2448,6 +2448,11 @@ namespace HurricaneDifficulty.Pantheon
             }
 
             encounterMembers.Remove(parhelionMithrixGhost);
+            CharacterBody ghostBody = parhelionMithrixGhost.GetBody();
+            if (ghostBody)
+            {
+                NetworkServer.Destroy(ghostBody.gameObject);
+            }
             NetworkServer.Destroy(parhelionMithrixGhost.gameObject);
             parhelionMithrixGhost = null;
             RestoreParhelionMithrixPhase();

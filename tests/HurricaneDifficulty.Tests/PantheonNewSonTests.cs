@@ -235,5 +235,13 @@ public class PantheonNewSonTests
         }
         finally { Time.fixedDeltaTime = step; }
         Assert.Equal(2, Object.FindObjectsOfType<ParhelionOrbitOrbController>().Count(orb => orb.gameObject.activeInHierarchy));
+
+        // Phase three removes the phase-two Mithrix ghost, body and all.
+        meridianEvent.arenaCenter = new GameObject("ArenaCenter").transform;
+        meridianEvent.HandleFSBFPhase2State();
+        CharacterBody ghost = PantheonHost.StartBody(Assert.Single(PantheonHost.Spawned(PantheonModule.ParhelionMithrixSpawnCard)));
+        meridianEvent.meridianEventState = MeridianEventState.ThirdPhase;
+        PantheonHost.Send(controller, "FixedUpdate");
+        Assert.False(ghost);
     }
 }
