@@ -137,11 +137,12 @@ namespace HurricaneDifficulty.Debugging
             this.Scale = size;
             Interactor stockInteractor = base.GetComponent<Interactor>();
             // The stock reach is recorded once, the first time only, so repeated resizes keep the
-            // unscaled original.
+            // unscaled original. It is read from the prefab, since a selected body's reach may
+            // already be widened before its first resize.
             if (stockInteractor && !base.GetComponent<AugmentedPlayerInteraction>())
             {
                 AugmentedPlayerInteraction augmented = base.gameObject.AddComponent<AugmentedPlayerInteraction>();
-                augmented.OriginalReach = stockInteractor.maxInteractionDistance;
+                augmented.OriginalReach = BodyCatalog.GetBodyPrefab(body.bodyIndex).GetComponent<Interactor>().maxInteractionDistance;
             }
             PlayerBodyInteraction.Configure(body);
             DebugCharacterModule.Log.LogInfo(
