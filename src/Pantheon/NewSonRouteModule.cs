@@ -220,7 +220,12 @@ namespace HurricaneDifficulty.Pantheon
         {
             if (cleanedUp) return;
             cleanedUp = true;
-            if (mithrixGhost && NetworkServer.active) NetworkServer.Destroy(mithrixGhost.gameObject);
+            if (mithrixGhost && NetworkServer.active)
+            {
+                CharacterBody ghostBody = mithrixGhost.GetBody();
+                if (ghostBody) NetworkServer.Destroy(ghostBody.gameObject);
+                NetworkServer.Destroy(mithrixGhost.gameObject);
+            }
             mithrixGhost = null;
             if (borrowedPhaseCounter) borrowedPhaseCounter.phase = borrowedPhase;
             borrowedPhaseCounter = null;

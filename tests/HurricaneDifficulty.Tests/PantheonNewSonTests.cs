@@ -77,7 +77,8 @@ public class PantheonNewSonTests
         Assert.Equal(3, PhaseCounter.instance.phase);
         Assert.True(route.PhaseTwoDirector.enabled);
         // The statue charging Lunar Gaze sends the ghost into its sky leap.
-        EntityStateMachine ghostMachine = EntityStateMachine.FindByCustomName(PantheonHost.StartBody(ghost).gameObject, "Body");
+        CharacterBody ghostBody = PantheonHost.StartBody(ghost);
+        EntityStateMachine ghostMachine = EntityStateMachine.FindByCustomName(ghostBody.gameObject, "Body");
         new EntityStates.PrimeMeridian.LunarGazeLaserCharge().OnEnter();
         ghostMachine.ManagedFixedUpdate(Time.fixedDeltaTime);
         Assert.IsType<ParhelionMithrixEnterSkyLeap>(ghostMachine.state);
@@ -103,6 +104,7 @@ public class PantheonNewSonTests
         route.Event.meridianEventState = MeridianEventState.Complete;
         PantheonHost.Send(route.Event.GetComponent<RegularNewSonEncounterController>(), "FixedUpdate");
         Assert.False(ghost);
+        Assert.False(ghostBody);
         Assert.False(PhaseCounter.instance);
     }
 
