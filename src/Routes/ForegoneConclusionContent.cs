@@ -67,8 +67,7 @@ namespace HurricaneDifficulty.Routes
             Transform orb = teleporter.GetComponent<ModelLocator>().modelTransform
                 .GetComponent<ChildLocator>().FindChild("ShopPortalIndicator")
                 .Find("SmallOrb");
-            // Cast to UnityEngine.Object so a destroyed transform also counts as missing.
-            if (!((UnityEngine.Object)orb)) throw new InvalidOperationException(
+            if (!orb) throw new InvalidOperationException(
                 "Primordial teleporter orb visual was not found.");
             OrbPrefab = PrefabAPI.InstantiateClone(orb.gameObject,
                 "ForegoneConclusionPortalOrb", false);
@@ -93,14 +92,14 @@ namespace HurricaneDifficulty.Routes
         private void Awake()
         {
             // Only the server picks the destination; clients keep the null set at registration.
-            if (!UnityEngine.Networking.NetworkServer.active || !(bool)(UnityEngine.Object)Run.instance) return;
+            if (!UnityEngine.Networking.NetworkServer.active || !Run.instance) return;
             var destination = ForegoneConclusionRunState.Instance?.ContinuationScene;
             // Falls back from the saved scene to the run's next stage, then to the first pickable
             // stage with stageOrder 1; voidraid is rejected each time so the portal never loops
             // back into the arena.
-            if (!(bool)(UnityEngine.Object)destination || destination.baseSceneName == "voidraid")
+            if (!destination || destination.baseSceneName == "voidraid")
                 destination = Run.instance.nextStageScene;
-            if (!(bool)(UnityEngine.Object)destination || destination.baseSceneName == "voidraid")
+            if (!destination || destination.baseSceneName == "voidraid")
                 destination = System.Linq.Enumerable.First(SceneCatalog.allStageSceneDefs,
                     scene => scene.stageOrder == 1 && Run.instance.CanPickStage(scene));
             GetComponent<SceneExitController>().destinationScene = destination;
@@ -124,10 +123,10 @@ namespace HurricaneDifficulty.Routes
         {
             var card = ForegoneConclusionPortalContent.PortalCard;
             var director = DirectorCore.instance;
-            if (!(bool)(UnityEngine.Object)director ||
-                !(bool)(UnityEngine.Object)SceneInfo.instance) return null;
+            if (!director ||
+                !SceneInfo.instance) return null;
             var graph = SceneInfo.instance.GetNodeGraph(card.nodeGraphType);
-            if (!(bool)(UnityEngine.Object)graph) return null;
+            if (!graph) return null;
             var center = teleporter.gameObject.transform.position;
             var exits = UnityEngine.Object.FindObjectsOfType<SceneExitController>();
             // Searches a 10 to 40 ring first and widens to 10 to 70 only if every node there
@@ -152,13 +151,13 @@ namespace HurricaneDifficulty.Routes
                     {
                         // Only exits in the teleporter's scene count, since FindObjectsOfType can
                         // return objects from other loaded scenes.
-                        if (!(bool)(UnityEngine.Object)exit ||
+                        if (!exit ||
                             exit.gameObject.scene != teleporter.gameObject.scene) continue;
                         var distance = exit.gameObject.transform.position - position;
                         // Horizontal distance only, so an exit on a ledge above or below still
                         // blocks a node within 10 units.
                         distance.y = 0f;
-                        if (distance.sqrMagnitude < 10f * 10f) { clear = false; break; }
+                        if (distance.sqrMagnitude < ForegoneConclusionProgress.PortalSeparation * ForegoneConclusionProgress.PortalSeparation) { clear = false; break; }
                     }
                     if (!clear) continue;
                     var spawned = director.TrySpawnObject(new DirectorSpawnRequest(card,
@@ -166,7 +165,7 @@ namespace HurricaneDifficulty.Routes
                         {
                             placementMode = DirectorPlacementRule.PlacementMode.Direct, position = position
                         }, rng));
-                    if ((bool)(UnityEngine.Object)spawned)
+                    if (spawned)
                     {
                         // Marks the node taken so later director spawns do not land on the portal.
                         director.AddOccupiedNode(graph, node);

@@ -17,7 +17,7 @@ namespace HurricaneDifficulty.Routes
         /// Kernighan bit count: each pass clears the lowest set bit, so 0b101 takes two passes and
         /// returns 2.
         /// </summary>
-        internal static int Count(byte deeds) { int count = 0; for (int bits = deeds & 63; bits != 0; bits &= bits - 1) count++; return count; }
+        internal static int Count(byte deeds) { int count = 0; for (int bits = deeds & AllDeeds; bits != 0; bits &= bits - 1) count++; return count; }
         internal static bool TryAdd(ref byte deeds, ForegoneConclusionDeed deed)
         {
             int bit = (byte)deed;
@@ -45,7 +45,7 @@ namespace HurricaneDifficulty.Routes
         internal static string ProgressToken(int count) => $"RESONATORS_FOREGONE_PROGRESS_{count}";
 
         internal static bool IsSelectedVisit => ConcordSeedModule.IsEnabledForCurrentRun() &&
-            (bool)(UnityEngine.Object)ForegoneConclusionRunState.Instance &&
+            ForegoneConclusionRunState.Instance &&
             ForegoneConclusionRunState.Instance.SelectedVisit;
 
         internal static void Install()
@@ -82,7 +82,7 @@ namespace HurricaneDifficulty.Routes
             On.RoR2.VoidRaidGauntletController.SpawnOutroPortal -= SpawnContinuationPortal;
             On.RoR2.Run.AdvanceStage -= AdvanceStage;
             RoR2.RoR2Application.onLoad -= AuditPortals;
-            if ((bool)(UnityEngine.Object)ForegoneConclusionRunState.Instance && UnityEngine.Networking.NetworkServer.active)
+            if (ForegoneConclusionRunState.Instance && UnityEngine.Networking.NetworkServer.active)
                 UnityEngine.Networking.NetworkServer.Destroy(ForegoneConclusionRunState.Instance.gameObject);
         }
 
@@ -101,7 +101,7 @@ namespace HurricaneDifficulty.Routes
         private static void RunDestroyed(RoR2.Run run)
         {
             if (UnityEngine.Networking.NetworkServer.active &&
-                (bool)(UnityEngine.Object)ForegoneConclusionRunState.Instance)
+                ForegoneConclusionRunState.Instance)
                 UnityEngine.Networking.NetworkServer.Destroy(
                     ForegoneConclusionRunState.Instance.gameObject);
         }
@@ -121,7 +121,7 @@ namespace HurricaneDifficulty.Routes
 
         private static void CharacterDied(RoR2.DamageReport report)
         {
-            if (!UnityEngine.Networking.NetworkServer.active || !(bool)(UnityEngine.Object)report.victimBody ||
+            if (!UnityEngine.Networking.NetworkServer.active || !report.victimBody ||
                 report.victimTeamIndex == RoR2.TeamIndex.Player || !PlayerCredit(report)) return;
             var id = report.victimBodyIndex;
             if (id == RoR2.BodyCatalog.FindBodyIndex("VagrantBody")) Award(ForegoneConclusionDeed.Vagrant);
@@ -139,10 +139,10 @@ namespace HurricaneDifficulty.Routes
         {
             if (report.attackerTeamIndex == RoR2.TeamIndex.Player) return true;
             var master = report.attackerMaster;
-            for (int walked = 0; (bool)(UnityEngine.Object)master && walked < 8; walked++)
+            for (int walked = 0; master && walked < 8; walked++)
             {
                 if (master.teamIndex == RoR2.TeamIndex.Player) return true;
-                master = (bool)(UnityEngine.Object)master.minionOwnership
+                master = master.minionOwnership
                     ? master.minionOwnership.ownerMaster : null;
             }
             return false;
@@ -169,7 +169,7 @@ namespace HurricaneDifficulty.Routes
             var exit = self.explicitTargetSceneExitController;
             if (!exit && self.fallBackToFirstActiveExitController)
                 exit = RoR2.InstanceTracker.FirstOrNull<RoR2.SceneExitController>();
-            if ((bool)(UnityEngine.Object)target && (bool)(UnityEngine.Object)exit &&
+            if (target && exit &&
                 !exit.useRunNextStageScene && exit.destinationScene == target)
                 Award(ForegoneConclusionDeed.BazaarDream);
         }
@@ -177,13 +177,13 @@ namespace HurricaneDifficulty.Routes
         private static void ExitFinished(RoR2.SceneExitController exit)
         {
             if (!UnityEngine.Networking.NetworkServer.active ||
-                !(bool)(UnityEngine.Object)ForegoneConclusionRunState.Instance) return;
+                !ForegoneConclusionRunState.Instance) return;
             // Leaving through the continuation portal is skipped here; the selected flag is kept
             // until the next non-voidraid stage begins.
-            if (IsSelectedVisit && (bool)(UnityEngine.Object)
+            if (IsSelectedVisit &&
                 exit.GetComponent<ForegoneConclusionContinuationPortal>()) return;
-            bool selected = (bool)(UnityEngine.Object)exit.GetComponent<ForegoneConclusionPortalMarker>() &&
-                (bool)(UnityEngine.Object)exit.destinationScene && exit.destinationScene.baseSceneName == "voidraid";
+            bool selected = exit.GetComponent<ForegoneConclusionPortalMarker>() &&
+                exit.destinationScene && exit.destinationScene.baseSceneName == "voidraid";
             // The next stage is saved before the flag is set, while nextStageScene still holds the
             // stage the run was heading to.
             if (selected) ForegoneConclusionRunState.Instance.CaptureContinuation();
@@ -195,7 +195,7 @@ namespace HurricaneDifficulty.Routes
             var current = RoR2.SceneCatalog.GetSceneDefForCurrentScene();
             if (!UnityEngine.Networking.NetworkServer.active ||
                 HurricaneDifficulty.Pantheon.PantheonModule.IsActive || !IsSelectedVisit ||
-                !(bool)(UnityEngine.Object)current || current.baseSceneName != "voidraid")
+                !current || current.baseSceneName != "voidraid")
             { orig(run, nextScene); return; }
             // The flag is set on the shared SceneDef, so it is restored in finally even if orig
             // throws; leaving it set would stop every later voidraid visit from counting.
@@ -212,11 +212,11 @@ namespace HurricaneDifficulty.Routes
 
         private static void TeleporterCharged(RoR2.TeleporterInteraction teleporter)
         {
-            if (!UnityEngine.Networking.NetworkServer.active || !(bool)(UnityEngine.Object)teleporter ||
-                !(bool)(UnityEngine.Object)ForegoneConclusionRunState.Instance ||
+            if (!UnityEngine.Networking.NetworkServer.active || !teleporter ||
+                !ForegoneConclusionRunState.Instance ||
                 !ForegoneConclusionRunState.Instance.Qualified) return;
             // Adds the component only once; FixedUpdate adds it too if this event was missed.
-            if (!(bool)(UnityEngine.Object)teleporter.GetComponent<ForegoneConclusionTeleporter>())
+            if (!teleporter.GetComponent<ForegoneConclusionTeleporter>())
                 teleporter.gameObject.AddComponent<ForegoneConclusionTeleporter>();
         }
 
@@ -297,7 +297,7 @@ namespace HurricaneDifficulty.Routes
 
         internal void CaptureContinuation()
         {
-            if (!UnityEngine.Networking.NetworkServer.active || !(bool)(UnityEngine.Object)RoR2.Run.instance) return;
+            if (!UnityEngine.Networking.NetworkServer.active || !RoR2.Run.instance) return;
             ContinuationScene = RoR2.Run.instance.nextStageScene;
             HurricaneDifficulty.Pantheon.PantheonModule.Log.LogInfo(
                 "Foregone Conclusion continuation saved: " + ContinuationScene?.baseSceneName + ".");
@@ -336,17 +336,17 @@ namespace HurricaneDifficulty.Routes
 
         private void FixedUpdate()
         {
-            if (!(bool)(UnityEngine.Object)RoR2.Run.instance) return;
+            if (!RoR2.Run.instance) return;
             scanTimer -= UnityEngine.Time.fixedDeltaTime;
             if (scanTimer > 0f) return;
             // Checks every 0.25 seconds; OnDeserialize zeroes the timer so a client checks right
             // after an update.
             scanTimer = 0.25f;
             var teleporter = RoR2.TeleporterInteraction.instance;
-            if (Qualified && (bool)(UnityEngine.Object)teleporter &&
-                !(bool)(UnityEngine.Object)teleporter.GetComponent<ForegoneConclusionTeleporter>())
+            if (Qualified && teleporter &&
+                !teleporter.GetComponent<ForegoneConclusionTeleporter>())
                 teleporter.gameObject.AddComponent<ForegoneConclusionTeleporter>();
-            if (selectedVisit && (bool)(UnityEngine.Object)RoR2.VoidRaidGauntletController.instance)
+            if (selectedVisit && RoR2.VoidRaidGauntletController.instance)
                 ForegoneConclusionRouteModule.TryEnableEncounter(RoR2.VoidRaidGauntletController.instance);
         }
 
@@ -359,7 +359,7 @@ namespace HurricaneDifficulty.Routes
 
         public override void OnDeserialize(UnityEngine.Networking.NetworkReader reader, bool initialState)
         {
-            deeds = (byte)(reader.ReadByte() & 63); selectedVisit = reader.ReadBoolean(); scanTimer = 0f;
+            deeds = (byte)(reader.ReadByte() & ForegoneConclusionProgress.AllDeeds); selectedVisit = reader.ReadBoolean(); scanTimer = 0f;
         }
     }
 }
