@@ -112,8 +112,7 @@ namespace HurricaneDifficulty.Debugging
                 var tested = 0;
                 foreach (var body in BodyCatalog.allBodyPrefabs.Where(DebugCharacterModule.Controllable))
                 {
-                    var slot = body.GetComponent<EquipmentSlot>();
-                    playersEnabled &= slot;
+                    playersEnabled &= body.GetComponent<EquipmentSlot>();
                     tested++;
                 }
 

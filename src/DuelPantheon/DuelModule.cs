@@ -286,8 +286,7 @@ namespace HurricaneDifficulty.DuelPantheon
         private static void Choose(RuleChoiceDef chosen, ref RuleOverrideRequest request)
         {
             if (chosen == null) return;
-            var rule = chosen.ruleDef;
-            foreach (var choice in rule.choices)
+            foreach (var choice in chosen.ruleDef.choices)
             {
                 request.include[choice.globalIndex] = choice == chosen;
                 request.exclude[choice.globalIndex] = choice != chosen;

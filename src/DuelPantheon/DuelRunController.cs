@@ -86,8 +86,8 @@ namespace HurricaneDifficulty.DuelPantheon
             foreach (SpawnPoint existing in SpawnPoint.readOnlyInstancesList.ToArray()) if (existing) Destroy(existing.gameObject);
             // Always at least 16 spawn points, and two more than the connected users. Late joiners
             // and respawns then still find a point near the challengers.
-            int participants = Math.Max(16, RoR2.NetworkUser.readOnlyInstancesList.Count + 2);
-            for (int index = 0; index < participants; index++)
+            int spawnPointCount = Math.Max(16, RoR2.NetworkUser.readOnlyInstancesList.Count + 2);
+            for (int index = 0; index < spawnPointCount; index++)
             {
                 // Golden-angle spiral: each point turns 137.5° and moves 1 m further out, starting
                 // at 4 m. Points never stack, and Nearest snaps each one onto a usable ground

@@ -71,8 +71,8 @@ internal sealed class ForegoneConclusionTeleporter : MonoBehaviour
         var radius = ForegoneConclusionProgress.OrbRadius(distance);
         // The orbit turns at 0.6 radians per second of run time, roughly one full circle every
         // 10.5 seconds.
-        var time = (Run.instance ? Run.instance.GetRunStopwatch() : Time.time) * 0.6f;
-        orb.transform.position = center + new Vector3(Mathf.Cos(time) * radius, 3.25f, Mathf.Sin(time) * radius);
+        var angle = (Run.instance ? Run.instance.GetRunStopwatch() : Time.time) * 0.6f;
+        orb.transform.position = center + new Vector3(Mathf.Cos(angle) * radius, 3.25f, Mathf.Sin(angle) * radius);
     }
 
     private void OnDestroy() { if (orb) Destroy(orb); }

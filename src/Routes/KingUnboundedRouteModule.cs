@@ -140,7 +140,7 @@ internal static class KingUnboundedRouteModule
     /// EncounterSelected is reset at stage start.
     /// </summary>
     internal static bool IsSelectedMoon
-    { get { if (IsEligibleRun && KingUnboundedRunState.Instance && (KingUnboundedRunState.Instance.EncounterSelected || UnboundedCovenantModule.AnyPlayerHas())) { var scene = SceneCatalog.GetSceneDefForCurrentScene(); return IsMoon(scene); } return false; } }
+    { get { if (IsEligibleRun && KingUnboundedRunState.Instance && (KingUnboundedRunState.Instance.EncounterSelected || UnboundedCovenantModule.AnyPlayerHas())) { return IsMoon(SceneCatalog.GetSceneDefForCurrentScene()); } return false; } }
     /// <summary>
     /// Phases 1 to 5 of the moon fight count as the encounter; outside them ghost spawning and the
     /// victory do nothing.
@@ -270,13 +270,13 @@ internal static class KingUnboundedRouteModule
         // The trigger sits on the pickups layer so interaction spherecasts can hit it.
         trigger.layer = LayerIndex.pickups.intVal;
         var capsule = trigger.AddComponent<CapsuleCollider>();
-        var body = newt.GetComponent<CapsuleCollider>();
+        var bodyCapsule = newt.GetComponent<CapsuleCollider>();
         // Copies the body capsule when there is one; otherwise uses a 6-tall, radius-3 upright
         // capsule centred 3 up.
-        capsule.center = body ? body.center : Vector3.up * 3f;
-        capsule.radius = body ? body.radius : 3f;
-        capsule.height = body ? body.height : 6f;
-        capsule.direction = body ? body.direction : 1;
+        capsule.center = bodyCapsule ? bodyCapsule.center : Vector3.up * 3f;
+        capsule.radius = bodyCapsule ? bodyCapsule.radius : 3f;
+        capsule.height = bodyCapsule ? bodyCapsule.height : 6f;
+        capsule.direction = bodyCapsule ? bodyCapsule.direction : 1;
         capsule.isTrigger = true;
         // The EntityLocator points interaction from the trigger back to the shopkeeper that holds
         // the IInteractable.
