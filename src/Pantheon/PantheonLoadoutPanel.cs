@@ -355,7 +355,7 @@ namespace HurricaneDifficulty.Pantheon
             {
                 // A fresh local for each loop pass, so every listener captures its own category
                 // rather than the final loop value.
-                var buttonCategory = (PantheonLoadoutCategory)(byte)index;
+                var buttonCategory = (PantheonLoadoutCategory)index;
                 MPButton button = CloneButton(categoryRow, PantheonLoadoutManager.GetCategoryName(buttonCategory), 110f);
                 button.onClick.AddListener(() =>
                 {

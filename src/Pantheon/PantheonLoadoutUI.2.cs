@@ -203,8 +203,7 @@ namespace HurricaneDifficulty.Pantheon {
             if (profile == null || survivor == null || !survivor)
                 return false;
 
-            var entry = GetEntry(profile, survivor, challenge, gameVariant);
-            return entry.Value;
+            return GetEntry(profile, survivor, challenge, gameVariant).Value;
         }
 
         internal static void MarkCurrentSurvivorCompleted(
@@ -356,15 +355,13 @@ namespace HurricaneDifficulty.Pantheon {
                 var duelButton = FindModeButton("RESONATORS_DUEL_NAME");
 
                 if (pantheonButton && practiceButton && duelButton) {
-                    var pantheon = pantheonButton;
-                    var practice = practiceButton;
-                    WireButton(pantheon, PantheonLobbyUI.OpenPantheonScene);
-                    WireButton(practice, PantheonLobbyUI.OpenTrialArchiveScene);
+                    WireButton(pantheonButton, PantheonLobbyUI.OpenPantheonScene);
+                    WireButton(practiceButton, PantheonLobbyUI.OpenTrialArchiveScene);
                     WireButton(duelButton, () => RoR2.Console.instance.SubmitCmd(
                         null,
                         "transition_command \"gamemode ResonatorsDuelPantheonRun; host 1;\""));
-                    PlaceImmediatelyAfter(pantheon.transform, practice.transform);
-                    PlaceImmediatelyAfter(practice.transform, duelButton.transform);
+                    PlaceImmediatelyAfter(pantheonButton.transform, practiceButton.transform);
+                    PlaceImmediatelyAfter(practiceButton.transform, duelButton.transform);
                     yield break;
                 }
 
@@ -399,12 +396,12 @@ namespace HurricaneDifficulty.Pantheon {
         /// the second button's branch right after the first's. If none is found within that depth,
         /// the order is left unchanged.
         /// </summary>
-        static void PlaceImmediatelyAfter(Transform pantheon, Transform archive) {
-            var source = pantheon;
+        static void PlaceImmediatelyAfter(Transform anchor, Transform follower) {
+            var source = anchor;
             for (int i = 0;
                 i < 4 && source.parent;
                 source = source.parent, i++) {
-                var target = archive;
+                var target = follower;
                 for (int j = 0;
                     j < 4 && target.parent;
                     target = target.parent, j++) {

@@ -12,7 +12,6 @@ using RoR2;
 using RoR2.ExpansionManagement;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using Unit = UnityEngine.Networking;
 
 namespace HurricaneDifficulty.Pantheon {
     internal static class PantheonModule {
@@ -692,7 +691,7 @@ namespace HurricaneDifficulty.Pantheon {
         /// </summary>
         private static void TeleporterInteractionOnInteractionBegin(On.RoR2.TeleporterInteraction.orig_OnInteractionBegin orig, RoR2.TeleporterInteraction self, Interactor activator) {
             var controller = PantheonRunController.Instance;
-            if (Unit.NetworkServer.active && controller && controller.IsPantheonTeleporter(self)) {
+            if (UnityEngine.Networking.NetworkServer.active && controller && controller.IsPantheonTeleporter(self)) {
                 controller.TryBeginEncounter(activator);
             } else {
                 orig(self, activator);
@@ -737,8 +736,8 @@ namespace HurricaneDifficulty.Pantheon {
                 var rule = artifact ? RuleCatalog.FindRuleDef("Artifacts." + artifact.cachedName) : null;
                 // Every artifact is forced off, except that Radiance is forced on when the variant
                 // uses it.
-                bool hidesRadiance = PantheonGameVariantRules.UsesRadiance(controller.GameVariant) && artifact == ArtifactRegistry.Radiance;
-                ForceChoice(mustInclude, mustExclude, rule?.FindChoice(hidesRadiance ? "On" : "Off"));
+                bool forcesRadianceOn = PantheonGameVariantRules.UsesRadiance(controller.GameVariant) && artifact == ArtifactRegistry.Radiance;
+                ForceChoice(mustInclude, mustExclude, rule?.FindChoice(forcesRadianceOn ? "On" : "Off"));
             }
             foreach (var expansion in ExpansionCatalog.expansionDefs) {
                 var rule = expansion ? RuleCatalog.FindRuleDef("Expansions." + expansion.name) : null;
@@ -859,7 +858,7 @@ namespace HurricaneDifficulty.Pantheon {
         private static void RunOnPlayerSpawnPointsPlaced(On.RoR2.Run.orig_OnPlayerSpawnPointsPlaced orig, RoR2.Run self, SceneDirector sceneDirector) {
             orig(self, sceneDirector);
             var controller = self.GetComponent<PantheonRunController>();
-            if (Unit.NetworkServer.active && controller && sceneDirector) controller.PrepareStageArena(sceneDirector);
+            if (UnityEngine.Networking.NetworkServer.active && controller && sceneDirector) controller.PrepareStageArena(sceneDirector);
         }
 
         /// <summary>
@@ -911,7 +910,7 @@ namespace HurricaneDifficulty.Pantheon {
             // phase two. Either one converting enables the phase-two combat directors.
             bool converted = (controller && controller.BeginParhelionPhaseTwo(self))
                 || NewSonRouteModule.BeginPhaseTwo(self);
-            if (converted && Unit.NetworkServer.active && self.phase2CombatDirector) {
+            if (converted && UnityEngine.Networking.NetworkServer.active && self.phase2CombatDirector) {
                 CombatDirector[] directors = self.phase2CombatDirector.GetComponentsInChildren<CombatDirector>(true);
                 foreach (CombatDirector director in directors) director.enabled = true;
                 PantheonModule.Log.LogInfo($"New Son phase two: native Stone Golem directors enabled={directors.Length}; Mithrix ghost retained.");

@@ -729,7 +729,7 @@ namespace HurricaneDifficulty.Pantheon
 
             // This is a target point 60 units toward -z from the ring center, used to pick a
             // single side of the ring.
-            Vector3 entranceDirection = ringCenter + Vector3.back * 60f;
+            Vector3 entrancePoint = ringCenter + Vector3.back * 60f;
             bool foundEdge = false;
             Vector3 edgeCenter = Vector3.zero;
             float bestEntranceDistanceSqr = float.PositiveInfinity;
@@ -739,7 +739,7 @@ namespace HurricaneDifficulty.Pantheon
                 {
                     continue;
                 }
-                float distanceSqr = (position - entranceDirection).sqrMagnitude;
+                float distanceSqr = (position - entrancePoint).sqrMagnitude;
                 if (!foundEdge || distanceSqr < bestEntranceDistanceSqr)
                 {
                     foundEdge = true;
@@ -946,9 +946,9 @@ namespace HurricaneDifficulty.Pantheon
 
                 if (locator.TryFindChild("Phase1", out Transform phaseOne) &&
                     locator.TryFindChild("Phase2", out Transform _) &&
-                    locator.TryFindChild("Phase3", out Transform __) &&
-                    locator.TryFindChild("Phase4", out Transform ___) &&
-                    locator.TryFindChild("ArenaNodes", out Transform ____))
+                    locator.TryFindChild("Phase3", out Transform _) &&
+                    locator.TryFindChild("Phase4", out Transform _) &&
+                    locator.TryFindChild("ArenaNodes", out Transform _))
                 {
                     EntityStateMachine controller = locator.GetComponent<EntityStateMachine>();
                     ScriptedCombatEncounter encounter = phaseOne
@@ -2413,19 +2413,19 @@ namespace HurricaneDifficulty.Pantheon
             }
 
             CharacterBody body = parhelionMithrixGhost.GetBody();
-            EntityStateMachine state = body
+            EntityStateMachine bodyStateMachine = body
                 ? EntityStateMachine.FindByCustomName(body.gameObject, "Body")
                 : null;
             if (!body || !body.healthComponent || !body.healthComponent.alive ||
-                !state ||
-                state.state is ParhelionMithrixEnterSkyLeap ||
-                state.state is ParhelionMithrixHoldSkyLeap ||
-                state.state is EntityStates.BrotherMonster.ExitSkyLeap)
+                !bodyStateMachine ||
+                bodyStateMachine.state is ParhelionMithrixEnterSkyLeap ||
+                bodyStateMachine.state is ParhelionMithrixHoldSkyLeap ||
+                bodyStateMachine.state is EntityStates.BrotherMonster.ExitSkyLeap)
             {
                 return;
             }
 
-            state.SetNextState(new ParhelionMithrixEnterSkyLeap());
+            bodyStateMachine.SetNextState(new ParhelionMithrixEnterSkyLeap());
             PantheonModule.Log.LogInfo(
                 "Parhelion's statue began charging Lunar Gaze; forcing the Mithrix ghost into its eleven-second sky leap.");
         }
@@ -2886,8 +2886,8 @@ namespace HurricaneDifficulty.Pantheon
             {
                 return true;
             }
-            var teleporterPrefab = PantheonModule.GetTeleporterSpawnCard();
-            if (!teleporterPrefab)
+            var teleporterSpawnCard = PantheonModule.GetTeleporterSpawnCard();
+            if (!teleporterSpawnCard)
             {
                 PantheonModule.Log.LogError("Pantheon teleporter spawn card is unavailable.");
                 return false;
@@ -2904,16 +2904,15 @@ namespace HurricaneDifficulty.Pantheon
                 position = center + Vector3.back * 7f,
                 preventOverhead = true
             };
-            var request = new DirectorSpawnRequest(teleporterPrefab, placement, run.stageRng)
+            var request = new DirectorSpawnRequest(teleporterSpawnCard, placement, run.stageRng)
             {
                 ignoreTeamMemberLimit = true
             };
             GameObject spawnedTeleporter = null;
-            float[] lateralOffsets = { 0f, 4f, -4f, 8f, -8f };
-            for (int i = 0; i < lateralOffsets.Length && !spawnedTeleporter; i++)
+            for (int i = 0; i < LateralSpawnOffsets.Length && !spawnedTeleporter; i++)
             {
                 placement.position = center + Vector3.back * 7f +
-                                     Vector3.right * lateralOffsets[i];
+                                     Vector3.right * LateralSpawnOffsets[i];
                 spawnedTeleporter = DirectorCore.instance.TrySpawnObject(request);
             }
             teleporter = spawnedTeleporter

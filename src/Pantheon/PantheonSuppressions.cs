@@ -81,7 +81,7 @@ namespace HurricaneDifficulty.Pantheon {
         /// With no live run controller, every suppression reads as off.
         /// </summary>
         static bool IsEnabled(SoulSuppression suppression) {
-            var suppressions = PantheonRunController.Instance; return suppressions && (suppressions.Suppressions & suppression) != 0;
+            var controller = PantheonRunController.Instance; return controller && (controller.Suppressions & suppression) != 0;
         }
         /// <summary>
         /// Only bodies whose master has a PlayerCharacterMasterController count, so minions and

@@ -6,7 +6,6 @@ using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Networking;
-using UnityEngine.ResourceManagement.AsyncOperations;
 
 namespace HurricaneDifficulty.Pantheon
 {
@@ -250,9 +249,7 @@ namespace HurricaneDifficulty.Pantheon
 
         private static void CreateOrbPrefab()
         {
-            AsyncOperationHandle<GameObject> loadOperation =
-                Addressables.LoadAssetAsync<GameObject>(OrbBodyAddress);
-            OrbPrefab = PrefabAPI.InstantiateClone(loadOperation.WaitForCompletion(),
+            OrbPrefab = PrefabAPI.InstantiateClone(Addressables.LoadAssetAsync<GameObject>(OrbBodyAddress).WaitForCompletion(),
                 "ParhelionOrbitOrbBody", true);
             OrbPrefab.name = "ParhelionOrbitOrbBody";
             // All original visuals are hidden; the orb's look comes only from the face-orb visual
@@ -317,8 +314,8 @@ namespace HurricaneDifficulty.Pantheon
             hurtBoxObject.SetActive(true);
             if (locator && locator.modelTransform)
             {
-                Transform hurtBoxParent = locator.modelTransform;
-                CharacterModel original = hurtBoxParent.GetComponent<CharacterModel>();
+                Transform modelTransform = locator.modelTransform;
+                CharacterModel original = modelTransform.GetComponent<CharacterModel>();
                 // Emptying the list means the model no longer tracks the original renderers hidden
                 // above.
                 if (original) original.baseRendererInfos = Array.Empty<CharacterModel.RendererInfo>();
@@ -326,7 +323,7 @@ namespace HurricaneDifficulty.Pantheon
                 // changes instead of one same-value assignment, after the hurt box and renderer
                 // list were replaced.
                 locator.modelTransform = null;
-                locator.modelTransform = hurtBoxParent;
+                locator.modelTransform = modelTransform;
             }
             GameObject visual = ResonatorPrototypeModule.CreateFaceOrbVisual(visualParent,
                 "ParhelionOrbitOrbVisual", Vector3.zero, Vector3.zero, 1f);
