@@ -26,9 +26,9 @@ internal static class ForegoneConclusionRules
     {
         for (int phase = 1; phase <= 3; phase++)
         {
-            string raidRainName = $"MiniVoidRaidCrabBodyPhase{phase}";
-            if (string.Equals(bodyName, raidRainName, StringComparison.Ordinal)
-                || string.Equals(bodyName, raidRainName + "(Clone)", StringComparison.Ordinal)) return phase;
+            string phaseBodyName = $"MiniVoidRaidCrabBodyPhase{phase}";
+            if (string.Equals(bodyName, phaseBodyName, StringComparison.Ordinal)
+                || string.Equals(bodyName, phaseBodyName + "(Clone)", StringComparison.Ordinal)) return phase;
         }
         return 0;
     }

@@ -166,7 +166,7 @@ namespace HurricaneDifficulty.Pantheon
             CharacterSpawnCard card = ForegoneConclusionSummonContent.GetCard(phase);
             if (!card || !Run.instance || !owner.teamComponent) return;
 
-            Vector3 position = owner.corePosition + Vector3.up * 10f;
+            Vector3 position = owner.corePosition + Vector3.up * ForegoneConclusionSummonRules.SpawnHeight;
             DirectorPlacementRule placement = new DirectorPlacementRule
             {
                 placementMode = DirectorPlacementRule.PlacementMode.Direct,

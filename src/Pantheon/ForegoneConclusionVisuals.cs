@@ -87,10 +87,10 @@ namespace HurricaneDifficulty.Pantheon
                 }
                 ParticleSystem.MainModule main = particles.main;
                 main.startColor = Purple(main.startColor);
-                ParticleSystem.ColorOverLifetimeModule over = particles.colorOverLifetime;
-                if (over.enabled) over.color = Purple(over.color);
-                ParticleSystem.ColorBySpeedModule by = particles.colorBySpeed;
-                if (by.enabled) by.color = Purple(by.color);
+                ParticleSystem.ColorOverLifetimeModule colorOverLifetime = particles.colorOverLifetime;
+                if (colorOverLifetime.enabled) colorOverLifetime.color = Purple(colorOverLifetime.color);
+                ParticleSystem.ColorBySpeedModule colorBySpeed = particles.colorBySpeed;
+                if (colorBySpeed.enabled) colorBySpeed.color = Purple(colorBySpeed.color);
             }
 
             foreach (Light light in root.GetComponentsInChildren<Light>(true))

@@ -49,8 +49,8 @@ internal sealed class KingUnboundedFifthPhase : BrotherEncounterPhaseBaseState
     {
         durationBeforeEnablingCombatEncounter = 2f;
         var locator = outer.GetComponent<ChildLocator>();
-        Transform director = locator ? locator.FindChild("Phase1") : null;
-        openingCamera = director ? director.Find("PhaseObjects/Forced Camera") : null;
+        Transform phaseRoot = locator ? locator.FindChild("Phase1") : null;
+        openingCamera = phaseRoot ? phaseRoot.Find("PhaseObjects/Forced Camera") : null;
         if (openingCamera)
         {
             openingCameraWasActive = openingCamera.gameObject.activeSelf;
@@ -228,10 +228,10 @@ internal sealed class KingUnboundedFifthPhase : BrotherEncounterPhaseBaseState
 
         // This checks that the non-public property has a setter that reflection can call, since
         // EnterVacuum depends on it.
-        bool killSphereLinked = VacuumOrigin?.GetSetMethod(true) != null;
+        bool vacuumOriginSettable = VacuumOrigin?.GetSetMethod(true) != null;
         bool bossMemoryReset = BossMemoryCount != null;
         PantheonModule.Log.LogInfo(
-            $"King Unbounded P5 audit: muzzle={hasMuzzle}, vacuumOriginSetter={killSphereLinked}, bossMemoryReset={bossMemoryReset}, " +
+            $"King Unbounded P5 audit: muzzle={hasMuzzle}, vacuumOriginSetter={vacuumOriginSettable}, bossMemoryReset={bossMemoryReset}, " +
             $"spawnSkipReady={spawnSkipReady}, " +
             $"aoeShots={small.numFireBeforeFinale}, blastRadius={small.blastRadius}, " +
             $"blastDamageCoefficient={small.blastDamageCoefficient}, " +
@@ -273,8 +273,8 @@ internal static class KingUnboundedFinalPhase
         if (KingUnboundedModule.IsEncounterActive)
         {
             var locator = self.outer.GetComponent<ChildLocator>();
-            Transform director = locator ? locator.FindChild("Phase4") : null;
-            Transform controls = director ? director.Find("PhaseObjects/CompletionEvents") : null;
+            Transform phaseRoot = locator ? locator.FindChild("Phase4") : null;
+            Transform controls = phaseRoot ? phaseRoot.Find("PhaseObjects/CompletionEvents") : null;
             OnDisableEvent disableControls = controls ? controls.GetComponent<OnDisableEvent>() : null;
             // If the component is missing, the escape is still stopped by the BeginEscape hook
             // below.
@@ -343,8 +343,8 @@ internal static class KingUnboundedFinalPhase
         // stays off.
         if (!IsFinalPhase(body) || !body.healthComponent || !body.healthComponent.alive) return;
         var locator = body.GetComponent<ModelLocator>();
-        var child = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
-        Transform hammer = child ? child.FindChild("HammerRenderer") : null;
+        var childLocator = locator && locator.modelTransform ? locator.modelTransform.GetComponent<ChildLocator>() : null;
+        Transform hammer = childLocator ? childLocator.FindChild("HammerRenderer") : null;
         if (hammer) hammer.gameObject.SetActive(true);
         // This undoes PauseAI. Only the server changes AI, because clients run no BaseAI.
         if (NetworkServer.active && body.master)
@@ -451,14 +451,14 @@ internal static class KingUnboundedFinalPhase
         var nativeSkills = LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/BrotherBody")
             .GetComponents<GenericSkill>().Select(skill => skill.skillFamily);
         bool sameSkills = finalBody.GetComponents<GenericSkill>().Select(skill => skill.skillFamily).SequenceEqual(nativeSkills);
-        bool state = EntityStateMachine.FindByCustomName(finalBody, "Body").initialStateType.stateType == typeof(SpellChannelEnterState);
-        bool death = finalBody.GetComponent<CharacterDeathBehavior>().deathState.stateType == typeof(KingUnboundedTransitionDeath);
-        bool deathState = EntityStateCatalog.GetStateIndex(typeof(KingUnboundedTransitionDeath)) >= 0;
+        bool stealStateSet = EntityStateMachine.FindByCustomName(finalBody, "Body").initialStateType.stateType == typeof(SpellChannelEnterState);
+        bool deathStateSet = finalBody.GetComponent<CharacterDeathBehavior>().deathState.stateType == typeof(KingUnboundedTransitionDeath);
+        bool transitionDeathRegistered = EntityStateCatalog.GetStateIndex(typeof(KingUnboundedTransitionDeath)) >= 0;
         PantheonModule.Log.LogInfo(
             $"King Unbounded P4 audit: registered={registered}, nativeSkills={sameSkills}, " +
-            $"stealState={state}, " +
-            $"deathState={death}, " +
-            $"transitionDeathRegistered={deathState}, " +
+            $"stealState={stealStateSet}, " +
+            $"deathState={deathStateSet}, " +
+            $"transitionDeathRegistered={transitionDeathRegistered}, " +
             $"drivers={finalMaster.GetComponents<AISkillDriver>().Length}.");
     }
 }

@@ -80,7 +80,7 @@ namespace HurricaneDifficulty.Pantheon
             // Waves are spawned only by the authority, so each wave appears once.
             if (!isAuthority) { return; }
 
-            var spawned = 0;
+            var spireWaves = 0;
             // Every wave fires at once in the same frame; the normal channel would space them out
             // over time.
             for (var wave = 0; wave < UltChannelState.totalWaves; wave++)
@@ -101,12 +101,12 @@ namespace HurricaneDifficulty.Pantheon
                         FireNativeWave(spire.footPosition, true);
                         // Counts spire waves over all waves, so two live spires and 4 waves log
                         // spireWaves=8.
-                        spawned++;
+                        spireWaves++;
                     }
                 }
             }
             PantheonModule.Log.LogInfo($"King Unbounded P3 instant pizza: waves={UltChannelState.totalWaves}, "
-                + $"spireWaves={spawned}, nativeKarmaEntry=True, "
+                + $"spireWaves={spireWaves}, nativeKarmaEntry=True, "
                 + $"cooldown={(special ? special.CalculateFinalRechargeInterval() : 0f)}, actingAfter={StandUpDuration}s.");
         }
 
@@ -143,29 +143,28 @@ namespace HurricaneDifficulty.Pantheon
                 PantheonModule.Log.LogInfo($"King Unbounded native skill: {definition.skillName}, "
                     + $"state={definition.activationState.stateType}, cooldown={definition.baseRechargeInterval}.");
             }
-            PantheonModule.Log.LogInfo($"King Unbounded pizza audit: registered={(int)EntityStateCatalog.GetStateIndex(typeof(KingUnboundedPizzaState)) >= 0}, "
+            PantheonModule.Log.LogInfo($"King Unbounded pizza audit: registered={EntityStateCatalog.GetStateIndex(typeof(KingUnboundedPizzaState)) >= 0}, "
                 + $"waves={UltChannelState.totalWaves}, "
                 + $"nativePatterns={(UltChannelState.patternLeft && UltChannelState.patternRight && UltChannelState.patternStatic)}, "
                 + $"phantomKarma={UltEnterState.requiredKarmaForPhantom}.");
 
             // Reads a non-public method by name and returns null if the method is renamed, so the
             // Invoke calls below would throw.
-            var statHandler = typeof(RecalculateStatsAPI.StatHookEventArgs).GetMethod("CalculateFinalSkillCooldownScale", BindingFlags.Instance | BindingFlags.NonPublic);
+            var cooldownScaleMethod = typeof(RecalculateStatsAPI.StatHookEventArgs).GetMethod("CalculateFinalSkillCooldownScale", BindingFlags.Instance | BindingFlags.NonPublic);
             for (var phase = 1; phase <= 5; phase++)
             {
                 var args = new RecalculateStatsAPI.StatHookEventArgs();
                 KingUnboundedModule.ApplyPhaseStats(phase, args);
-                var primary = (float)statHandler.Invoke(args, new object[] { SkillSlot.Primary });
-                var secondary = (float)statHandler.Invoke(args, new object[] { SkillSlot.Secondary });
-                var utility = (float)statHandler.Invoke(args, new object[] { SkillSlot.Utility });
-                var special = (float)statHandler.Invoke(args, new object[] { SkillSlot.Special });
+                var primary = (float)cooldownScaleMethod.Invoke(args, new object[] { SkillSlot.Primary });
+                var secondary = (float)cooldownScaleMethod.Invoke(args, new object[] { SkillSlot.Secondary });
+                var utility = (float)cooldownScaleMethod.Invoke(args, new object[] { SkillSlot.Utility });
+                var special = (float)cooldownScaleMethod.Invoke(args, new object[] { SkillSlot.Special });
                 // Expected cooldown scales: phases 1 and 5 halve, phase 3 quarters, and the others
                 // leave it unchanged. Utility is halved in phases 1, 3 and 5.
                 var expectedBase = phase switch { 1 or 5 => 0.5f, 3 => 0.25f, _ => 1f };
                 var expectedUtility = phase switch { 1 or 3 or 5 => 0.5f, _ => 1f };
-                var expectedSpecial = expectedBase;
                 var cooldownCorrect = Mathf.Approximately(primary, expectedBase) && Mathf.Approximately(secondary, expectedBase)
-                    && Mathf.Approximately(special, expectedSpecial) && Mathf.Approximately(utility, expectedUtility);
+                    && Mathf.Approximately(special, expectedBase) && Mathf.Approximately(utility, expectedUtility);
                 var statsCorrect = cooldownCorrect
                     && Mathf.Approximately(args.moveSpeedMultAdd, phase is 1 or 3 or 5 ? 0.6f : 0f)
                     && Mathf.Approximately(args.attackSpeedMultAdd, phase is 1 or 3 or 5 ? 2f : 0f)
@@ -182,7 +181,7 @@ namespace HurricaneDifficulty.Pantheon
 
             var pizzaArgs = new RecalculateStatsAPI.StatHookEventArgs();
             KingUnboundedModule.ApplyPhaseStats(3, pizzaArgs);
-            var pizzaCooldown = (float)statHandler.Invoke(pizzaArgs, new object[] { SkillSlot.Special });
+            var pizzaCooldown = (float)cooldownScaleMethod.Invoke(pizzaArgs, new object[] { SkillSlot.Special });
             PantheonModule.Log.LogInfo($"King Unbounded pizza cooldown audit: passed={Mathf.Approximately(pizzaCooldown, 0.25f)}, multiplier={pizzaCooldown}.");
 
             var healthIsolationCorrect = true;
@@ -190,10 +189,10 @@ namespace HurricaneDifficulty.Pantheon
             {
                 var nativeBody = BodyCatalog.FindBodyPrefab(bodyName).GetComponent<CharacterBody>();
                 // Seven state values across three bodies make the 21 cases logged below.
-                for (var states = 0; states <= 6; states++)
+                for (var phase = 0; phase <= 6; phase++)
                 {
                     var args = new RecalculateStatsAPI.StatHookEventArgs();
-                    KingUnboundedModule.ApplyBodyStats(nativeBody, states, args);
+                    KingUnboundedModule.ApplyBodyStats(nativeBody, phase, args);
                     healthIsolationCorrect &= Mathf.Approximately(
                         args.healthTotalMult,
                         bodyName == "KingUnboundedFinalBody" ? 0.1f : 1f);

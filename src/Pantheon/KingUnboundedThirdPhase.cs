@@ -122,7 +122,7 @@ namespace HurricaneDifficulty.Pantheon {
         {
             PantheonModule.Log.LogInfo($"King Unbounded barrage audit: state={fistSkill.activationState.stateType}, "
                 + $"baseCooldown={fistSkill.baseRechargeInterval}, machine={fistSkill.activationStateMachineName}, "
-                + $"shardsBaseCooldown={shardSkill.baseRechargeInterval}, volleyRegistered={(int)EntityStateCatalog.GetStateIndex(typeof(KingUnboundedShardVolley)) >= 0}, "
+                + $"shardsBaseCooldown={shardSkill.baseRechargeInterval}, volleyRegistered={EntityStateCatalog.GetStateIndex(typeof(KingUnboundedShardVolley)) >= 0}, "
                 + $"shardsMachine={EntityStateMachine.FindByCustomName(BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex("BrotherBody")), shardSkill.activationStateMachineName) != null}, "
                 + $"pizzaBaseCooldown={UltChannelState.replacementSkillDef.baseRechargeInterval}, "
                 + $"completionField={FistHasAttacked != null}.");

@@ -63,7 +63,7 @@ namespace HurricaneDifficulty.Pantheon
             {
                 foreach (CharacterMaster summon in summons)
                 {
-                    CharacterBody summonBody = (bool)summon ? summon.GetBody() : null;
+                    CharacterBody summonBody = summon ? summon.GetBody() : null;
                     if (IsAliveEnemy(summonBody))
                         aliveCount++;
                 }

@@ -187,8 +187,7 @@ namespace HurricaneDifficulty.Pantheon
             CopyBoostItem(originalMaster, summonedMaster, RoR2Content.Items.BoostHp);
             LunarAurelioniteArmor.RegisterSummon(summonedMaster);
             CopyBoostItem(originalMaster, summonedMaster, RoR2Content.Items.BoostDamage);
-            LunarAurelionitePhaseLifetime lifetime = summonedObject.AddComponent<LunarAurelionitePhaseLifetime>();
-            lifetime.Initialize(originalMaster);
+            summonedObject.AddComponent<LunarAurelionitePhaseLifetime>().Initialize(originalMaster);
             summonedMaster.GetBody()?.RecalculateStats();
             PantheonModule.Log.LogInfo(string.Format("New Son summoned a second Lunar Aurelionite near {0}.", position));
         }

@@ -140,7 +140,7 @@ namespace HurricaneDifficulty.Pantheon
                 return;
             }
             // Relies on the enum order: every state from Complete onward ends the ghost.
-            if ((int)eventController.meridianEventState >= (int)MeridianEventState.Complete) Cleanup();
+            if (eventController.meridianEventState >= MeridianEventState.Complete) Cleanup();
         }
 
         private void SpawnMithrixGhost()
@@ -207,8 +207,7 @@ namespace HurricaneDifficulty.Pantheon
             else
             {
                 temporaryPhaseCounterObject = new GameObject("RegularNewSonMithrixPhaseCounter");
-                var counter = temporaryPhaseCounterObject.AddComponent<PhaseCounter>();
-                counter.phase = 3;
+                temporaryPhaseCounterObject.AddComponent<PhaseCounter>().phase = 3;
             }
         }
 

@@ -67,8 +67,8 @@ namespace HurricaneDifficulty.Pantheon
             int previous;
             // Passes the last index used for this cue (-1 when none), presumably so SelectLine can
             // avoid an immediate repeat.
-            int salt = previousLines.TryGetValue(spoken.Cue, out previous) ? previous : -1;
-            int index = NewSonSpeechRules.SelectLine(NewSonSpeechLanguage.Count(spoken.Cue), salt, random.Next());
+            int lastIndex = previousLines.TryGetValue(spoken.Cue, out previous) ? previous : -1;
+            int index = NewSonSpeechRules.SelectLine(NewSonSpeechLanguage.Count(spoken.Cue), lastIndex, random.Next());
             previousLines[spoken.Cue] = index;
             Chat.SendBroadcastChat(new Chat.NpcChatMessage
             {

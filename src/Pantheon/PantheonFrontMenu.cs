@@ -23,7 +23,7 @@ namespace HurricaneDifficulty.Pantheon
         private TMP_Text pantheonHeading;
         private TMP_Text pantheonValue;
         private HGTextMeshProUGUI pantheonDescription;
-        private readonly List<(SoulSuppression val, TMP_Text title, TMP_Text state)> suppressionRows = new List<(SoulSuppression, TMP_Text, TMP_Text)>();
+        private readonly List<(SoulSuppression suppression, TMP_Text title, TMP_Text state)> suppressionRows = new List<(SoulSuppression, TMP_Text, TMP_Text)>();
         private TMP_Text gameVariantHeading;
         private TMP_Text gameVariantValue;
         private HGTextMeshProUGUI gameVariantDescription;
@@ -297,16 +297,16 @@ namespace HurricaneDifficulty.Pantheon
             foreach (SoulSuppression suppression in SoulSuppressionCatalog.Values)
             {
                 SoulSuppression captured = suppression;
-                TMP_Text title = CreateCarouselRow(selector.transform,
+                TMP_Text stateLabel = CreateCarouselRow(selector.transform,
                     SoulSuppressionCatalog.GetDisplayName(suppression),
                     43f,
                     () => ToggleSuppression(captured),
                     () => ToggleSuppression(captured),
-                    out TMP_Text state);
+                    out TMP_Text titleLabel);
                 // The row marker is found from the title label, so this relies on
                 // CreateCarouselRow having added PantheonCarouselRowMarker to the row root.
-                AddSuppressionTooltip(title.GetComponentInParent<PantheonCarouselRowMarker>(true).gameObject, suppression);
-                suppressionRows.Add((suppression, state, title));
+                AddSuppressionTooltip(stateLabel.GetComponentInParent<PantheonCarouselRowMarker>(true).gameObject, suppression);
+                suppressionRows.Add((suppression, titleLabel, stateLabel));
             }
 
             RefreshPantheon();
@@ -957,8 +957,7 @@ namespace HurricaneDifficulty.Pantheon
         {
             // The prefab is loaded synchronously on every call by blocking on the Addressables
             // handle. If it is missing, the exception ends the caller's setup.
-            var loadHandle = Addressables.LoadAssetAsync<GameObject>(CarouselAddress);
-            GameObject prefab = loadHandle.WaitForCompletion();
+            GameObject prefab = Addressables.LoadAssetAsync<GameObject>(CarouselAddress).WaitForCompletion();
             if (!prefab)
             {
                 throw new InvalidOperationException("The vanilla carousel prefab is unavailable.");

@@ -142,7 +142,7 @@ namespace HurricaneDifficulty.Pantheon
                     skill.SetBlockedCooldownSkillState(skillSnapshot.CooldownBlocked);
                 }
 
-                var queuesByEquipment = new Dictionary<EquipmentIndex, int>();
+                var consumedByEquipment = new Dictionary<EquipmentIndex, int>();
                 int slotCount = inventory.GetEquipmentSlotCount();
                 for (uint slot = 0; slot < slotCount; slot++)
                 {
@@ -155,8 +155,8 @@ namespace HurricaneDifficulty.Pantheon
                         // slot order. A local counter is used instead of dequeuing, so the queue
                         // stays intact for the next frame. Copies beyond the number captured keep
                         // their live state.
-                        queuesByEquipment.TryGetValue(equipment.equipmentIndex, out var consumedCount);
-                        queuesByEquipment[equipment.equipmentIndex] = consumedCount + 1;
+                        consumedByEquipment.TryGetValue(equipment.equipmentIndex, out var consumedCount);
+                        consumedByEquipment[equipment.equipmentIndex] = consumedCount + 1;
                         if (consumedCount >= queue.Count) continue;
                         var equipmentSnapshot = queue.ElementAt(consumedCount);
                         var finishTime = equipmentSnapshot.PositiveInfinity ? Run.FixedTimeStamp.positiveInfinity
@@ -253,14 +253,14 @@ namespace HurricaneDifficulty.Pantheon
         internal static int GetClientUsedEquipmentShares() => Math.Min(FreeEquipmentShares,
             GetCategoryCount(ClientSelection, PantheonLoadoutCategory.Equipment));
 
-        internal static void RequestSync() => SendRequest(new LoadoutRequestMessage { Operation = 0 });
+        internal static void RequestSync() => SendRequest(new LoadoutRequestMessage { Operation = LoadoutRequestMessage.Sync });
 
         internal static void RequestChange(PantheonLoadoutOption option, int delta) =>
-            SendRequest(new LoadoutRequestMessage { Operation = 1, DefinitionIndex = option.DefinitionIndex, Kind = option.Kind, Delta = delta });
+            SendRequest(new LoadoutRequestMessage { Operation = LoadoutRequestMessage.Change, DefinitionIndex = option.DefinitionIndex, Kind = option.Kind, Delta = delta });
 
-        internal static void RequestClear() => SendRequest(new LoadoutRequestMessage { Operation = 2 });
+        internal static void RequestClear() => SendRequest(new LoadoutRequestMessage { Operation = LoadoutRequestMessage.Clear });
 
-        internal static void RequestReady(bool ready) => SendRequest(new LoadoutRequestMessage { Operation = 3, Ready = ready });
+        internal static void RequestReady(bool ready) => SendRequest(new LoadoutRequestMessage { Operation = LoadoutRequestMessage.ReadyOperation, Ready = ready });
 
         private static void OnStartServer() => NetworkServer.RegisterHandler(RequestMessageType, ServerHandleRequest);
 
@@ -277,18 +277,18 @@ namespace HurricaneDifficulty.Pantheon
 
             switch (request.Operation)
             {
-                case 0: SendState(message.conn, user); return;
-                case 1:
+                case LoadoutRequestMessage.Sync: SendState(message.conn, user); return;
+                case LoadoutRequestMessage.Change:
                     TryChangeSelection(user, request.DefinitionIndex, request.Kind, request.Delta);
                     // Any change to the selection clears the user's ready flag, so readiness
                     // always refers to the current picks.
                     ReadyStates[user] = false;
                     break;
-                case 2:
+                case LoadoutRequestMessage.Clear:
                     GetOrCreateSelection(user).Clear();
                     ReadyStates[user] = false;
                     break;
-                case 3:
+                case LoadoutRequestMessage.ReadyOperation:
                     ReadyStates[user] = request.Ready;
                     break;
                 // Unknown operations return without broadcasting, so they never touch readiness or
@@ -689,7 +689,7 @@ namespace HurricaneDifficulty.Pantheon
                 // Every category index is walked, including ones that never hold counts. Their
                 // pricedCount is zero, so they add nothing even though GetPointCost falls back to
                 // int.MaxValue.
-                var category = (PantheonLoadoutCategory)(byte)index;
+                var category = (PantheonLoadoutCategory)index;
                 int freeShareCount = category switch
                 {
                     PantheonLoadoutCategory.White => whiteItemShares, PantheonLoadoutCategory.Green => greenItemShares,
@@ -781,14 +781,14 @@ namespace HurricaneDifficulty.Pantheon
             if (stepThreshold > 0)
             {
                 // Stepped pricing: every full block of stepThreshold copies adds one extra point
-                // per copy after it. For White (base 1, threshold 10), 11 copies give one cheap
+                // per copy after it. For White (base 1, threshold 10), 11 copies give one full
                 // step and a remainder of 1, so the cost is 1*11 + 10*1*0/2 + 1*1 = 12. Twenty
                 // copies give 20 + 10*2*1/2 + 0 = 30.
-                int cheapStepCount = count / stepThreshold;
+                int fullStepCount = count / stepThreshold;
                 int remainder = count % stepThreshold;
-                int discountFromCheapSteps = stepThreshold * cheapStepCount * (cheapStepCount - 1) / 2 +
-                    cheapStepCount * remainder;
-                return baseCost * count + discountFromCheapSteps;
+                int stepSurcharge = stepThreshold * fullStepCount * (fullStepCount - 1) / 2 +
+                    fullStepCount * remainder;
+                return baseCost * count + stepSurcharge;
             }
 
             int increment = GetPointIncrement(category);
@@ -1090,7 +1090,7 @@ namespace HurricaneDifficulty.Pantheon
                 GameVariant = (PantheonGameVariant)reader.ReadByte();
                 // Only the low four bits of the suppression byte are kept. Any suppression flag
                 // above that range cannot travel to clients through this message.
-                Suppressions = (SoulSuppression)(byte)(reader.ReadByte() & 15);
+                Suppressions = (SoulSuppression)reader.ReadByte() & SoulSuppression.All;
                 IsPractice = reader.ReadBoolean();
                 Budget = reader.ReadInt32();
                 WhiteItemShares = reader.ReadInt32();
