@@ -47,7 +47,7 @@ internal static class EclipseLevelSelection {
     /// </summary>
     internal static bool IsEclipseScreen(EclipseRunScreenController screen) =>
         screen && screen.isActiveAndEnabled && Pantheon.PantheonLobbyUI.Context == Pantheon.PantheonLobbyContext.None
-        && !((Component)screen).GetComponent<Pantheon.PantheonFrontMenu>();
+        && !screen.GetComponent<Pantheon.PantheonFrontMenu>();
 
     /// <summary>
     /// The next level after the highest completed one is unlocked, kept within the Eclipse range.
@@ -59,12 +59,12 @@ internal static class EclipseLevelSelection {
     static void UpdateScreen(On.RoR2.UI.EclipseRunScreenController.orig_UpdateDisplayedSurvivor orig, EclipseRunScreenController self) {
         orig(self);
         if (!IsEclipseScreen(self)) return;
-        EclipseLevelPicker picker = ((Component)self).GetComponent<EclipseLevelPicker>();
+        EclipseLevelPicker picker = self.GetComponent<EclipseLevelPicker>();
         // A new picker means a fresh screen, so any pending launch from an earlier screen is
         // dropped.
         if (!picker) {
             ClearLaunch();
-            picker = ((Component)self).gameObject.AddComponent<EclipseLevelPicker>();
+            picker = self.gameObject.AddComponent<EclipseLevelPicker>();
             picker.Initialize(self);
         }
         picker.Refresh();
@@ -74,7 +74,7 @@ internal static class EclipseLevelSelection {
         // Cleared first, so a start without a valid selection never reuses an earlier one.
         ClearLaunch();
         if (IsEclipseScreen(self)) {
-            EclipseLevelPicker picker = ((Component)self).GetComponent<EclipseLevelPicker>();
+            EclipseLevelPicker picker = self.GetComponent<EclipseLevelPicker>();
             if (picker && picker.TryGetSelection(out LocalUser user, out SurvivorDef survivor, out int level)) {
                 launchProfile = user.userProfile;
                 launchSurvivor = survivor;

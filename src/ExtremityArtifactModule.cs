@@ -47,11 +47,11 @@ namespace HurricaneDifficulty
         {
             // Levels below 1 are clamped to 1 and levels above the cap to the cap.
             level = Math.Min(LevelCap, Math.Max(1u, level));
-            if (level <= ExactCap) return (WideExperience)thresholds[(int)level];
+            if (level <= ExactCap) return thresholds[(int)level];
             if (cache.TryGetValue(level, out var result)) return result;
             // The step x -> 1.55x + 20 becomes a pure scaling once shifted by 400/11, so the value
             // is multiplied by 11, shifted by 400, scaled, then mapped back.
-            result = (WideExperience)(thresholds[ExactCap] * 11 + 400);
+            result = thresholds[ExactCap] * 11 + 400;
             var distance = level - ExactCap;
             for (var bit = 0; distance != 0; distance >>= 1, bit++)
                 if ((distance & 1) != 0) result *= powers[bit];
@@ -70,7 +70,7 @@ namespace HurricaneDifficulty
             var min = 1u;
             // When the value is within the exact table, the search stays under ExactCap and never
             // reaches the wide-number path.
-            var max = value <= (WideExperience)thresholds[ExactCap] ? ExactCap : LevelCap;
+            var max = value <= thresholds[ExactCap] ? ExactCap : LevelCap;
             while (min < max)
             {
                 // The +1 rounds the midpoint up; with min = middle, rounding down could loop
@@ -115,7 +115,7 @@ namespace HurricaneDifficulty
         /// natural cap, so it matches them there exactly.
         /// </summary>
         private static ExtremityExperience Curve => curve ??= new(Enumerable.Range(0, (int)TeamManager.naturalLevelCap + 1).Select(i => TeamManager.GetExperienceForLevel((uint)i)).ToArray());
-        private static WideExperience Shared => shared ??= new WideExperience((BigInteger)(TeamManager.instance ? TeamManager.instance.GetTeamExperience(TeamIndex.Player) : 0UL), 0);
+        private static WideExperience Shared => shared ??= new WideExperience(TeamManager.instance ? TeamManager.instance.GetTeamExperience(TeamIndex.Player) : 0UL, 0);
 
         internal static void Install(ManualLogSource logger)
         {
@@ -192,24 +192,24 @@ namespace HurricaneDifficulty
             }
             // In personal mode, every player master gets the same wide value, and the shared total
             // is left alone.
-            var level64 = Curve.AtLevel(level);
+            var levelExperience = Curve.AtLevel(level);
             if (PersonalMode)
             {
                 foreach (var player in PlayerCharacterMasterController.instances)
                     if (player && player.master)
                     {
-                        Personal[player.master.netId] = level64;
+                        Personal[player.master.netId] = levelExperience;
                         Dirty(player.master);
-                        Send(player.master.netId, level64);
+                        Send(player.master.netId, levelExperience);
                     }
                 return;
             }
             var before = Curve.Level(Shared);
-            shared = level64;
+            shared = levelExperience;
             nativeWrite++;
             // The native setter is reached by reflection with the mirrored ulong, because the wide
             // value cannot fit in the native field.
-            try { SetNativeExperience.Invoke(manager, new object[] { team, NativeMirror(level64) }); }
+            try { SetNativeExperience.Invoke(manager, new object[] { team, NativeMirror(levelExperience) }); }
             finally { nativeWrite--; }
             SharedChanged(before);
         }
@@ -310,7 +310,7 @@ namespace HurricaneDifficulty
                 var bytes = reader.ReadBytesAndSize();
                 // Oversized mantissas or out-of-range exponents become the default value, which
                 // stops a bad packet from making a huge BigInteger.
-                Value = bytes.Length <= 801 && exponent >= 0 && exponent <= (int)ExtremityExperience.LevelCap
+                Value = bytes.Length <= WideExperience.MaxBytes && exponent >= 0 && exponent <= (int)ExtremityExperience.LevelCap
                     ? new WideExperience(new BigInteger(bytes), exponent)
                     : default;
             }

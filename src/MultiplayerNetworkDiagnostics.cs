@@ -380,7 +380,7 @@ namespace HurricaneDifficulty {
             var body = user.GetCurrentBody();
             var serverConnection = user.connectionToClient;
             return $"user={Value(user.userName)} netId={user.netId} local={user.localUser != null} " +
-                $"participating={user.isParticipating} master={ObjectId(user.master)} body={Value(((UnityEngine.Object)body)?.name)} " +
+                $"participating={user.isParticipating} master={ObjectId(user.master)} body={Value(body?.name)} " +
                 "serverConnId=" + (serverConnection == null ? "none" : serverConnection.connectionId.ToString(CultureInfo.InvariantCulture));
         }
 

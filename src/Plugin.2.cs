@@ -785,15 +785,15 @@ namespace HurricaneDifficulty
         internal static float GetMonsterThreshold(DifficultyIndex difficulty)
         {
             if (difficulty == DifficultyIndex.Invalid) return 1f;
-            if (difficulty == CycloneDifficultyIndex) return 0.85f;
-            if (difficulty == HurricaneDifficultyIndex) return 0.70f;
+            if (difficulty == CycloneDifficultyIndex) return DifficultyScalingRules.CycloneThreshold;
+            if (difficulty == HurricaneDifficultyIndex) return DifficultyScalingRules.HurricaneThreshold;
             if (difficulty == TempestDifficultyIndex ||
                 difficulty == CataclysmDifficultyIndex ||
                 difficulty == SolarStormDifficultyIndex ||
                 difficulty == RuinDustwindDifficultyIndex ||
                 IsButianDifficulty(difficulty))
             {
-                return 0.50f;
+                return DifficultyScalingRules.AdvancedThreshold;
             }
             return 1f;
         }

@@ -102,7 +102,7 @@ namespace HurricaneDifficulty {
         /// </summary>
         internal ulong Mirror(ulong maximum) {
             if (CompareTo(new WideExperience(maximum)) >= 0) return maximum;
-            return (ulong)(Exponent >= 0 ? (BigInteger)(Mantissa << Exponent)
+            return (ulong)(Exponent >= 0 ? (Mantissa << Exponent)
                 : (Mantissa >> -Exponent));
         }
         internal static float Ratio(WideExperience numerator, WideExperience denominator) {
@@ -271,11 +271,11 @@ namespace HurricaneDifficulty {
             if (suffix <= 0f) return nativeMinutes;
             // The catalog coefficient is 15.32 * (1 + suffix/2); for Drizzle (suffix 1) that is
             // 22.98, the same value each variant registers as its scaling.
-            float catalog = DifficultyScalingRules.CatalogScaling(15.32f, suffix);
+            float catalog = DifficultyScalingRules.CatalogScaling(Plugin.ButianScalingValue, suffix);
             // Returns the minutes at which catalog-rate linear growth equals 15.32*t +
             // suffix*t²/2; at t = 10 with suffix 1, progress is 203.2 and the result is about
             // 8.84.
-            return DifficultyScalingRules.EquivalentMinutes(minutes, 15.32f, suffix, catalog);
+            return DifficultyScalingRules.EquivalentMinutes(minutes, Plugin.ButianScalingValue, suffix, catalog);
         }
 
         internal static void Uninstall() {
@@ -357,7 +357,7 @@ namespace HurricaneDifficulty {
             // If the Difficulty rule is absent the mask is returned unchanged.
             if (rule != null) foreach (var choice in rule.choices)
                 if (ButianVariants.Contains(choice.difficultyIndex))
-                    ((SerializableBitArray)mask)[choice.globalIndex] = false;
+                    mask[choice.globalIndex] = false;
             return mask;
         }
     }
@@ -367,13 +367,13 @@ namespace HurricaneDifficulty {
             new Variant("drizzle","Drizzle","细雨",1),
             new Variant("rainstorm","Rainstorm","暴雨",2),
             new Variant("monsoon","Monsoon","季风",3),
-            new Variant("cyclone","Cyclone","气旋",3.7f),
-            new Variant("hurricane","Hurricane","飓风",4.4f),
-            new Variant("tempest","Tempest","荒风",5.6f),
-            new Variant("cataclysm","Cataclysm","灾变",7),
-            new Variant("solarstorm","Solar","日耀",8.4f),
-            new Variant("ruindustwind","Ruin","破灭",10),
-            new Variant("infinite","Infinite","无限",15.32f)
+            new Variant("cyclone","Cyclone","气旋",Plugin.CycloneScalingValue),
+            new Variant("hurricane","Hurricane","飓风",Plugin.HurricaneScalingValue),
+            new Variant("tempest","Tempest","荒风",Plugin.TempestScalingValue),
+            new Variant("cataclysm","Cataclysm","灾变",Plugin.CataclysmScalingValue),
+            new Variant("solarstorm","Solar","日耀",Plugin.SolarStormScalingValue),
+            new Variant("ruindustwind","Ruin","破灭",Plugin.RuinDustwindScalingValue),
+            new Variant("infinite","Infinite","无限",Plugin.ButianScalingValue)
         };
         internal static bool Contains(DifficultyIndex index) =>
             index != DifficultyIndex.Invalid && Variants.Any(v => v.Index == index);
@@ -442,7 +442,7 @@ namespace HurricaneDifficulty {
                 variant.Index = DifficultyAPI.AddDifficulty(difficulty, sprite);
                 if (variant.Index == DifficultyIndex.Invalid)
                     throw new InvalidOperationException("Could not register " + variant.NameToken);
-                log.LogInfo($"Registered Butian {variant.English}: index={variant.Index}, initialScaling={15.32f}, acceleration={variant.Acceleration} Drizzle rates/min, extraSpeedBonuses=False.");
+                log.LogInfo($"Registered Butian {variant.English}: index={variant.Index}, initialScaling={Plugin.ButianScalingValue}, acceleration={variant.Acceleration} Drizzle rates/min, extraSpeedBonuses=False.");
             }
             ButianAcceleration.Install();
             // Runs once after load, then unsubscribes itself; the checks depend on catalogs filled
@@ -454,13 +454,13 @@ namespace HurricaneDifficulty {
                 bool ok = !Plugin.IsButianDifficulty(DifficultyIndex.Invalid)
                        && !Plugin.IsButianDifficulty(DifficultyIndex.Hard);
                 foreach (var variant in Variants) {
-                    var d = DifficultyCatalog.GetDifficultyDef(variant.Index);
+                    var difficultyDef = DifficultyCatalog.GetDifficultyDef(variant.Index);
                     var rule = RuleCatalog.FindRuleDef("Difficulty");
-                    bool registered = d != null && d.countsAsHardMode == butian.countsAsHardMode
-                       && d.GetIconSprite() && Math.Abs(d.scalingValue - variant.Scaling) < 0.0001f
+                    bool registered = difficultyDef != null && difficultyDef.countsAsHardMode == butian.countsAsHardMode
+                       && difficultyDef.GetIconSprite() && Math.Abs(difficultyDef.scalingValue - variant.Scaling) < 0.0001f
                        && ButianAcceleration.ClassicSites == 2
                        && ButianAcceleration.TowerSites == 1
-                       && Plugin.GetMonsterThreshold(variant.Index) == 0.5f
+                       && Plugin.GetMonsterThreshold(variant.Index) == DifficultyScalingRules.AdvancedThreshold
                        && Plugin.IsButianDifficulty(variant.Index)
                        && Plugin.GetMonsterCooldownMultiplier(variant.Index) == 0.5f
                        && rule != null && rule.choices.Any(c => c.difficultyIndex == variant.Index);
@@ -474,7 +474,7 @@ namespace HurricaneDifficulty {
         private sealed class Variant {
             internal readonly string Suffix, English, Chinese;
             internal readonly float SourceScaling;
-            internal float Scaling => DifficultyScalingRules.CatalogScaling(15.32f, SourceScaling);
+            internal float Scaling => DifficultyScalingRules.CatalogScaling(Plugin.ButianScalingValue, SourceScaling);
             internal string Acceleration => SourceScaling.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
             internal string ReferenceName(bool chinese) => Suffix switch {
                 "solarstorm" => chinese ? "太阳风暴" : "Solar Storm",

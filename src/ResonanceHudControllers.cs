@@ -49,7 +49,7 @@ namespace HurricaneDifficulty
                        LocalUserManager.GetFirstLocalUser()?.cachedBody;
             // Resonance units are scaled so that 1000 units fill the meter. For example, 250 units
             // gives a fill of 0.25. The value is not clamped here.
-            var value = ResonatorSkillModule.GetResonanceUnits(body) / 1000f;
+            var value = ResonatorSkillModule.GetResonanceUnits(body) / (float)ResonatorSkillModule.MaxResonanceUnits;
             for (var i = 0; i < fillControllers.Length; i++)
             {
                 fillControllers[i].SetTValue(value);
