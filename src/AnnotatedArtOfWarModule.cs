@@ -25,7 +25,7 @@ namespace HurricaneDifficulty
         /// 12.15s. Zero or negative count returns infinity, so Ready can never become true without
         /// the item.
         /// </summary>
-        internal static double RequiredSeconds(int count) => count <= 0 ? double.PositiveInfinity : 15.0 * Math.Pow(0.9, (double)(count - 1));
+        internal static double RequiredSeconds(int count) => count <= 0 ? double.PositiveInfinity : 15.0 * Math.Pow(0.9, count - 1);
         /// <summary>
         /// Only finite, positive damage with a positive proc coefficient counts, both for resetting
         /// the idle timer and for spending the charge.
@@ -144,8 +144,8 @@ namespace HurricaneDifficulty
             // Fires after damage lands. Any qualifying hit from the attacker resets that
             // attacker's idle timer.
             if (!NetworkServer.active || !report.attackerBody || !AnnotatedArtOfWarCharge.RelevantDamage(report.damageDealt, report.damageInfo.procCoefficient)) return;
-            var check = report.attackerBody.GetComponent<AnnotatedArtOfWarBehavior>();
-            if (check) check.DamageDealt(report);
+            var behavior = report.attackerBody.GetComponent<AnnotatedArtOfWarBehavior>();
+            if (behavior) behavior.DamageDealt(report);
         }
         private static void PatchDamage(ILContext il)
         {
@@ -166,8 +166,8 @@ namespace HurricaneDifficulty
         {
             // Rejected hits and hits without a real proc coefficient never spend the charge.
             if (!NetworkServer.active || !info.attacker || info.rejected || !AnnotatedArtOfWarCharge.RelevantDamage(info.damage, info.procCoefficient)) return;
-            var stateCheck = info.attacker.GetComponent<AnnotatedArtOfWarBehavior>();
-            if (!stateCheck || !stateCheck.TryConsume(info)) return;
+            var behavior = info.attacker.GetComponent<AnnotatedArtOfWarBehavior>();
+            if (!behavior || !behavior.TryConsume(info)) return;
             // Marks the proc chain so the game's own sure-proc handling applies to this hit.
             info.procChainMask.AddProc((ProcType)26);
             if (impact) EffectManager.SpawnEffect(impact, new EffectData { origin = info.position, start = info.position, rotation = Quaternion.identity }, true);
@@ -189,11 +189,11 @@ namespace HurricaneDifficulty
             // of the frame.
             foreach (var body in CharacterBody.readOnlyInstancesList)
             {
-                var item = body.GetComponent<AnnotatedArtOfWarBehavior>();
-                if (item)
+                var behavior = body.GetComponent<AnnotatedArtOfWarBehavior>();
+                if (behavior)
                 {
-                    item.enabled = false;
-                    UnityEngine.Object.Destroy(item);
+                    behavior.enabled = false;
+                    UnityEngine.Object.Destroy(behavior);
                 }
             }
         }

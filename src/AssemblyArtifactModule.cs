@@ -32,8 +32,7 @@ internal static class AssemblyArtifactModule
             return;
         }
 
-        GameObject currentMaster = summon.masterPrefab;
-        var currentBodyMaster = currentMaster.GetComponent<CharacterMaster>();
+        var currentBodyMaster = summon.masterPrefab.GetComponent<CharacterMaster>();
         DroneIndex droneIndex = currentBodyMaster
             ? DroneCatalog.GetDroneIndexFromBodyIndex(BodyCatalog.FindBodyIndex(currentBodyMaster.bodyPrefab))
             : DroneIndex.None;

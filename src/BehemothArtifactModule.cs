@@ -50,8 +50,7 @@ internal static class BehemothArtifactModule
 
         // stageRng keeps the pick tied to the stage's seeded random stream.
         DirectorCard selected = available[Run.instance.stageRng.RangeInt(0, available.Count)];
-        GameObject selectionOwner = teleporter.gameObject;
-        var selection = selectionOwner.AddComponent<BehemothTeleporterSelection>();
+        var selection = teleporter.gameObject.AddComponent<BehemothTeleporterSelection>();
         selection.Initialize(teleporter, selected, log);
         log?.LogInfo($"Behemoth additional teleporter boss selected: {selected.spawnCard.prefab.name}.");
     }

@@ -48,8 +48,7 @@ namespace HurricaneDifficulty
         private static float BeforeHealthWrite(float value, HealthComponent health, DamageInfo info)
         {
             if (!NetworkServer.active || !health.body || !health.body.inventory || info.rejected) return value;
-            var check = health.body.inventory;
-            var state = BloodGodCrownModule.State(check);
+            var state = BloodGodCrownModule.State(health.body.inventory);
             if (state == null) return value;
             state.TryActivate(health, value);
             // Records the last attacker, inflictor and damage type only for hits that lower health

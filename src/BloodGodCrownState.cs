@@ -35,7 +35,7 @@ namespace HurricaneDifficulty {
         internal bool TryActivate(HealthComponent health,float projectedHealth){
             // Only a hit that both lowers health and lands below 10% of full health can trigger
             // the crown, once per scene, and only on the server while the expansion is enabled.
-            if(!NetworkServer.active||used||Ending||changing||!health.body||health.health<=0f||!(projectedHealth<health.health)||!(projectedHealth<health.fullHealth*0.1f)||!ConcordSeedModule.IsEnabledForCurrentRun())return false;
+            if(!NetworkServer.active||used||Ending||changing||!health.body||health.health<=0f||!(projectedHealth<health.health)||!(projectedHealth<health.fullHealth*BloodGodCrownModule.Threshold)||!ConcordSeedModule.IsEnabledForCurrentRun())return false;
             int stacks=inventory.GetItemCountEffective(BloodGodCrownModule.Item);
             if(stacks<=0)return false;
             used=true;

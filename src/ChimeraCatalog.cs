@@ -51,17 +51,17 @@ namespace HurricaneDifficulty {
             foreach (GameObject body in Bodies) {
                 SkillLocator locator = body.GetComponent<SkillLocator>();
                 for (int slot = 0; slot < 4; slot++) {
-                    GenericSkill general = GetSlot(locator, slot);
-                    if (!general || !general.skillFamily) continue;
-                    foreach (SkillFamily.Variant variant in general.skillFamily.variants) {
+                    GenericSkill genericSkill = GetSlot(locator, slot);
+                    if (!genericSkill || !genericSkill.skillFamily) continue;
+                    foreach (SkillFamily.Variant variant in genericSkill.skillFamily.variants) {
                         SkillDef def = variant.skillDef;
                         // Variants with no activation state are skipped because they have nothing
                         // to run.
                         if (!def || def.activationState.stateType == null) continue;
-                        Skill item = new(body, def, slot);
+                        Skill skill = new(body, def, slot);
                         // A repeated key overwrites the earlier entry instead of throwing, so
                         // duplicate variants collapse into one.
-                        ByKey[item.Key] = item;
+                        ByKey[skill.Key] = skill;
                     }
                 }
             }

@@ -59,15 +59,15 @@ namespace HurricaneDifficulty {
                 group.hitBoxes = source.hitBoxes.Where(hit => hit).Select(hit => {
                     Transform original = hit.gameObject.transform;
                     GameObject bone = new("Chimera" + source.groupName + "HitBox") { layer = hit.gameObject.layer };
-                    Transform parent = bone.transform;
-                    parent.SetParent(targetModel, false);
+                    Transform boxTransform = bone.transform;
+                    boxTransform.SetParent(targetModel, false);
                     // Each box keeps its pose relative to the donor model root. Scale is divided
                     // by the donor model's scale, so a box of world scale 2 on a model scaled 0.5
                     // gets local scale 4 under the target model.
-                    parent.localPosition = sourceModel.InverseTransformPoint(original.position);
-                    parent.localRotation = Quaternion.Inverse(sourceModel.rotation) * original.rotation;
-                    Vector3 scale = original.lossyScale, model = sourceModel.lossyScale;
-                    parent.localScale = new(scale.x / model.x, scale.y / model.y, scale.z / model.z);
+                    boxTransform.localPosition = sourceModel.InverseTransformPoint(original.position);
+                    boxTransform.localRotation = Quaternion.Inverse(sourceModel.rotation) * original.rotation;
+                    Vector3 scale = original.lossyScale, modelScale = sourceModel.lossyScale;
+                    boxTransform.localScale = new(scale.x / modelScale.x, scale.y / modelScale.y, scale.z / modelScale.z);
                     return bone.AddComponent<HitBox>();
                 }).ToArray();
             }

@@ -62,11 +62,11 @@ namespace HurricaneDifficulty {
                     }
                     ChimeraCatalog.Skill next = ChimeraCatalog.FindSkill(selection.Skills[slot]);
                     if (next == selected[slot] || failed.Contains(slot)) continue;
-                    GenericSkill general = slots[slot];
-                    if (!general) continue;
+                    GenericSkill genericSkill = slots[slot];
+                    if (!genericSkill) continue;
                     try {
                         any = true;
-                        if (selected[slot] != null) general.UnsetSkillOverride(this, selected[slot].Def, GenericSkill.SkillOverridePriority.Loadout);
+                        if (selected[slot] != null) genericSkill.UnsetSkillOverride(this, selected[slot].Def, GenericSkill.SkillOverridePriority.Loadout);
                         selected[slot] = next;
                         if (next != null) {
                             ChimeraGeometry.Prepare(body, next);
@@ -74,7 +74,7 @@ namespace HurricaneDifficulty {
                             // slot's button and skill, so setup code reading the donor slot sees
                             // the right one.
                             using var map = new InputScope(body.inputBank, body.skillLocator, next.Slot, slot);
-                            general.SetSkillOverride(this, next.Def, GenericSkill.SkillOverridePriority.Loadout);
+                            genericSkill.SetSkillOverride(this, next.Def, GenericSkill.SkillOverridePriority.Loadout);
                         }
                     } catch (Exception e) {
                         Disable(slot, e);
@@ -167,12 +167,12 @@ namespace HurricaneDifficulty {
             if (previous == null) return;
             selected[slot] = null;
             if (previous != null) {
-                GenericSkill general = slots[slot];
-                try { general.UnsetSkillOverride(this, previous.Def, GenericSkill.SkillOverridePriority.Loadout); }
+                GenericSkill genericSkill = slots[slot];
+                try { genericSkill.UnsetSkillOverride(this, previous.Def, GenericSkill.SkillOverridePriority.Loadout); }
                 catch (Exception cleanup) { ChimeraModule.Log.LogError($"Chimera skill cleanup failed: {cleanup}"); }
                 // The base skill is forced back only when the def is still the borrowed one after
                 // the override is removed.
-                if (general.skillDef == previous.Def) ChimeraRecovery.RestoreBaseSkill(general);
+                if (genericSkill.skillDef == previous.Def) ChimeraRecovery.RestoreBaseSkill(genericSkill);
             }
         }
 

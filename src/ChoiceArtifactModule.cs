@@ -80,13 +80,13 @@ static class ChoiceArtifactModule
         // gets it.
         if (il.Method.Parameters[0].ParameterType.IsByReference)
             cursor.Emit(OpCodes.Ldobj, il.Import(typeof(GenericPickupController.CreatePickupInfo)));
-        cursor.EmitDelegate<Action<GameObject, GenericPickupController.CreatePickupInfo>>((obj, info) =>
+        cursor.EmitDelegate<Action<GameObject, GenericPickupController.CreatePickupInfo>>((spawned, info) =>
         {
             // Only the server attaches contexts, and only when a scope or the drone artifact is
             // active.
             if (!NetworkServer.active || (pending == null && !AssemblyArtifactModule.Active))
                 return;
-            obj.AddComponent<ChoicePickupContext>().Value = CapturePending(info);
+            spawned.AddComponent<ChoicePickupContext>().Value = CapturePending(info);
         });
     }
 
@@ -275,8 +275,8 @@ static class ChoiceArtifactModule
             {
                 // Only offered labels map to a group; the real pickup is rolled only after a group
                 // is chosen.
-                if (!options.TryGetValue(chosen.pickupIndex, out var source)) return false;
-                var result = ChoicePickupPools.Roll(source, original);
+                if (!options.TryGetValue(chosen.pickupIndex, out var entries)) return false;
+                var result = ChoicePickupPools.Roll(entries, original);
                 if (!result.isValid) return false;
                 Reward(info, original.WithPickupIndex(result));
                 return true;

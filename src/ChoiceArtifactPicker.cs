@@ -29,9 +29,9 @@ internal sealed class ChoiceArtifactPicker : MonoBehaviour
     {
         // Both prefabs share this one source. They differ only in name, context token and whether
         // colours cycle.
-        GameObject preview = LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/CommandCube");
-        AssemblyPrefab = Make(preview, "ResonatorsAssemblyChoice", "ROS_ASSEMBLY_CHOICE");
-        DominionPrefab = Make(preview, "ResonatorsDominionChoice", "ROS_DOMINION_CHOICE");
+        GameObject commandCube = LegacyResourcesAPI.Load<GameObject>("Prefabs/NetworkedObjects/CommandCube");
+        AssemblyPrefab = Make(commandCube, "ResonatorsAssemblyChoice", "ROS_ASSEMBLY_CHOICE");
+        DominionPrefab = Make(commandCube, "ResonatorsDominionChoice", "ROS_DOMINION_CHOICE");
         DominionPrefab.GetComponent<ChoiceArtifactPicker>().cycleColors = true;
     }
 

@@ -1,7 +1,6 @@
 using MonoMod.Cil;
 using Mono.Cecil.Cil;
 using RoR2;
-using RoR2.ConVar;
 using RoR2.UI;
 using System.Collections.Generic;
 using System.Reflection;
@@ -64,10 +63,10 @@ internal static class DifficultySelectionUI {
             // the root canvas camera when the nested canvas has none.
             if (!camera && canvas && canvas.rootCanvas.renderMode != RenderMode.ScreenSpaceOverlay) camera = canvas.rootCanvas.worldCamera;
             // Anchors the tooltip at the centre of the hovered rect rather than at the cursor.
-            screen = RectTransformUtility.WorldToScreenPoint(camera, ((Transform)target).TransformPoint(target.rect.center));
+            screen = RectTransformUtility.WorldToScreenPoint(camera, target.TransformPoint(target.rect.center));
         } else if (eventSystem.GetCursorPosition(out Vector2 cursor)) screen = cursor;
-        Vector3 initial = ((Transform)current.tooltipCenterTransform).position;
-        ((Transform)current.tooltipCenterTransform).position = screen;
+        Vector3 initial = current.tooltipCenterTransform.position;
+        current.tooltipCenterTransform.position = screen;
         // Layout is rebuilt and logged only when a new tooltip controller appeared. Logging is
         // capped at six entries per strip.
         if (previous != current) {
@@ -114,7 +113,7 @@ internal static class DifficultySelectionUI {
         if (choice == null || choice.ruleDef.globalName != "Difficulty") return native;
         return choice.difficultyIndex == DifficultyIndex.Easy
             && PreGameController.instance && PreGameController.GameModeConVar.instance != null && RoR2Application.isInSinglePlayer && !RoR2Application.isInLocalMultiPlayer
-            && ((BaseConVar)PreGameController.GameModeConVar.instance).GetString() == "ClassicRun";
+            && PreGameController.GameModeConVar.instance.GetString() == "ClassicRun";
     }
 }
 
@@ -142,32 +141,32 @@ internal sealed class DifficultyScrollViewport : MonoBehaviour, ILayoutElement, 
     /// strip's layout does not match the expected shape, so the strip is left untouched.
     /// </summary>
     internal static DifficultyScrollViewport Attach(RuleBookViewerStrip strip) {
-        if (!strip.choiceContainer || !((Transform)strip.choiceContainer).parent) return null;
+        if (!strip.choiceContainer || !strip.choiceContainer.parent) return null;
         RectTransform originalContent = strip.choiceContainer;
-        DifficultyScrollViewport existingHost = ((Component)((Transform)originalContent).parent).GetComponent<DifficultyScrollViewport>();
+        DifficultyScrollViewport existingHost = originalContent.parent.GetComponent<DifficultyScrollViewport>();
         if (existingHost) return existingHost;
         LayoutGroup layout = strip.GetComponent<LayoutGroup>();
-        if (((Transform)originalContent).parent != ((Component)strip).transform || !layout || !layout.enabled) return null;
+        if (originalContent.parent != strip.transform || !layout || !layout.enabled) return null;
         if (ScrollPosition == null || ScrollVelocity == null) { Debug.LogError("Resonators difficulty viewport: native scroll fields unavailable."); return null; }
 
-        Vector3 localPosition = ((Transform)originalContent).localPosition;
+        Vector3 localPosition = originalContent.localPosition;
         GameObject host = new GameObject("ResonatorsDifficultyViewport", typeof(RectTransform));
-        RectTransform rect = (RectTransform)(object)host.transform;
-        ((Transform)rect).SetParent(((Component)strip).transform, false);
-        ((Transform)rect).SetSiblingIndex(((Transform)originalContent).GetSiblingIndex());
+        RectTransform rect = (RectTransform)host.transform;
+        rect.SetParent(strip.transform, false);
+        rect.SetSiblingIndex(originalContent.GetSiblingIndex());
         // The host takes over the container's old placement in the strip. The container is then
         // stretched to fill the host.
         rect.anchorMin = originalContent.anchorMin; rect.anchorMax = originalContent.anchorMax; rect.pivot = originalContent.pivot; rect.sizeDelta = originalContent.sizeDelta; rect.anchoredPosition3D = originalContent.anchoredPosition3D;
-        ((Transform)rect).localScale = ((Transform)originalContent).localScale; ((Transform)rect).localRotation = ((Transform)originalContent).localRotation;
+        rect.localScale = originalContent.localScale; rect.localRotation = originalContent.localRotation;
         DifficultyScrollViewport viewport = host.AddComponent<DifficultyScrollViewport>();
         viewport.owner = strip; viewport.content = originalContent;
 
-        ((Transform)originalContent).SetParent((Transform)rect, false);
-        ((Transform)originalContent).localScale = Vector3.one; ((Transform)originalContent).localRotation = Quaternion.identity;
+        originalContent.SetParent(rect, false);
+        originalContent.localScale = Vector3.one; originalContent.localRotation = Quaternion.identity;
         originalContent.anchorMin = Vector2.zero; originalContent.anchorMax = Vector2.one;
         originalContent.pivot = new Vector2(0.5f, 0.5f);
         originalContent.sizeDelta = Vector2.zero;
-        ((Transform)originalContent).localPosition = strip.movementAxis == RectTransform.Axis.Horizontal ? new Vector3(localPosition.x, 0, 0) : new Vector3(0, localPosition.y, 0);
+        originalContent.localPosition = strip.movementAxis == RectTransform.Axis.Horizontal ? new Vector3(localPosition.x, 0, 0) : new Vector3(0, localPosition.y, 0);
         host.AddComponent<RectMask2D>();
         return viewport;
     }
@@ -178,18 +177,18 @@ internal sealed class DifficultyScrollViewport : MonoBehaviour, ILayoutElement, 
         int displayed = choices.FindIndex(c => c.localIndex == selected);
         if (!owner || !content || displayed < 0 || displayed >= owner.choiceControllers.Count) return;
         owner.currentDisplayChoiceIndex = displayed;
-        LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)(object)((Component)owner).transform);
+        LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)owner.transform);
         // The snap needs an active hierarchy. If it is inactive here, LateUpdate retries every
         // frame until the first snap succeeds.
         if (!initialized && owner.isActiveAndEnabled && gameObject.activeInHierarchy) SnapInitialPosition();
         // Log output is capped at twelve selection changes.
-        if (lastSelected != selected && loggedChanges++ < 12) Debug.Log($"Resonators difficulty strip: rule={selected}, display={displayed}, difficulty={choices[displayed].difficultyIndex}, scroll={content.localPosition}, isolated={((Transform)content).parent == ((Component)this).transform}.");
+        if (lastSelected != selected && loggedChanges++ < 12) Debug.Log($"Resonators difficulty strip: rule={selected}, display={displayed}, difficulty={choices[displayed].difficultyIndex}, scroll={content.localPosition}, isolated={content.parent == transform}.");
         lastSelected = selected;
     }
 
     void LateUpdate() {
         if (initialized || !owner || !owner.isActiveAndEnabled || owner.choiceControllers.Count == 0) return;
-        LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)(object)((Component)owner).transform);
+        LayoutRebuilder.ForceRebuildLayoutImmediate((RectTransform)owner.transform);
         SnapInitialPosition();
     }
 
@@ -202,7 +201,7 @@ internal sealed class DifficultyScrollViewport : MonoBehaviour, ILayoutElement, 
         float value = owner.movementAxis == RectTransform.Axis.Horizontal ? -position.x : -position.y;
         ScrollPosition.SetValue(owner, value);
         ScrollVelocity.SetValue(owner, 0f);
-        ((Transform)content).localPosition = owner.movementAxis == RectTransform.Axis.Horizontal ? new Vector3(value, 0, 0) : new Vector3(0, value, 0);
+        content.localPosition = owner.movementAxis == RectTransform.Axis.Horizontal ? new Vector3(value, 0, 0) : new Vector3(0, value, 0);
         initialized = true;
     }
 

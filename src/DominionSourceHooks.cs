@@ -90,7 +90,7 @@ namespace HurricaneDifficulty; internal static class DominionSourceHooks { priva
             if(info.pickerOptions!=null&&optionPools.TryGetValue(info.pickerOptions,out var selected))return selected;
             // Delusion pickups do not fall back to the chest's table. With no match at all, the
             // result is empty.
-            if((bool)info.chest && (bool)info.chest.dropTable && !info.artifactFlag.HasFlag(GenericPickupController.PickupArtifactFlag.DELUSION)) return ChoicePickupPools.Read(info.chest.dropTable);
+            if(info.chest && info.chest.dropTable && !info.artifactFlag.HasFlag(GenericPickupController.PickupArtifactFlag.DELUSION)) return ChoicePickupPools.Read(info.chest.dropTable);
             return Array.Empty<ChoicePickupPools.Entry>();
         }
         private static void Shrine(orig_AddShrineStack orig, ShrineChanceBehavior shrine, Interactor buyer)

@@ -42,8 +42,8 @@ sealed class EchoFistsReplay : MonoBehaviour
         try
         {
             box.SetPositionAndRotation(pulse.Position, pulse.Rotation);
-            var parent = box.parent.lossyScale;
-            box.localScale = new(pulse.Scale.x / parent.x, pulse.Scale.y / parent.y, pulse.Scale.z / parent.z);
+            var parentScale = box.parent.lossyScale;
+            box.localScale = new(pulse.Scale.x / parentScale.x, pulse.Scale.y / parentScale.y, pulse.Scale.z / parentScale.z);
             attack.Fire();
         }
         finally { box.localPosition = position; box.localRotation = rotation; box.localScale = scale; }

@@ -31,8 +31,8 @@ namespace HurricaneDifficulty
         {
             EchoRoundSkill.CopySettings(new EntityStates.Loader.SwingChargedFist(), this);
             // Lunge speeds are cut to a tenth of the copied values, which keeps the lunge short.
-            minLungeSpeed *= 0.1f;
-            maxLungeSpeed *= 0.1f;
+            minLungeSpeed *= EchoFistsSkill.LungeSpeedRatio;
+            maxLungeSpeed *= EchoFistsSkill.LungeSpeedRatio;
             swingEffectMuzzleString = "MuzzleRight";
         }
 

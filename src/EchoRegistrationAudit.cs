@@ -103,7 +103,7 @@ internal static class EchoRegistrationAudit
             = EchoRoundSkill.Projectile.GetComponent<ProjectileOverlapAttack>();
         bool roundProjectile = ProjectileCatalog.GetProjectileIndex(EchoRoundSkill.Projectile) >= 0
             && Mathf.Approximately(roundController.procCoefficient
-                * roundOverlap.overlapProcCoefficient, 0.8f)
+                * roundOverlap.overlapProcCoefficient, EchoRoundFireState.ProcCoefficient)
             && roundOverlap.onServerHit.GetPersistentEventCount() == 0
             && EchoRoundSkill.Projectile.GetComponent<EchoRoundPiercing>()
             && roundController.ghostPrefab.GetComponent<EchoRoundGhostVisual>();
@@ -158,9 +158,9 @@ internal static class EchoRegistrationAudit
             + $"separateOutline={separateOutline}, stats={stats}, ghostVisual={ghostVisual}, "
             + $"master={master}, customIcons={customIcons}, keywords={keywords}; "
             + $"health={echo.baseMaxHealth}+{echo.levelMaxHealth}/level, damage={echo.baseDamage}+{echo.levelDamage}/level, "
-            + $"basePrimaryRate={0.65f}, baseShotInterval={EchoUncertainTapState.BaseShotInterval}, proc={0.8f}; "
-            + $"roundBaseSpeed={0.5f}, roundDamage={2f}, "
-            + $"reloadBonus={1f}, pierceBonus={0.2f}; "
+            + $"basePrimaryRate={EchoUncertainTapState.BaseFireRateRatio}, baseShotInterval={EchoUncertainTapState.BaseShotInterval}, proc={EchoUncertainTapState.ProcCoefficient}; "
+            + $"roundBaseSpeed={EchoRoundFireState.BaseSpeedRatio}, roundDamage={EchoRoundFireState.DamageCoefficient}, "
+            + $"reloadBonus={EchoRoundFireState.ReloadBonusCoefficient}, pierceBonus={EchoRoundPiercing.PierceBonus}; "
             + $"conjunctionDelay={EchoReplayWindow.Conjunction.Delay}, conjunctionDuration={EchoReplayWindow.Conjunction.Duration}, "
             + $"conjunctionCooldown={EchoResonanceSkill.Conjunction.baseRechargeInterval}.";
         if (catalog && primary && primaryFamilyIndependence && presenceSkill && round

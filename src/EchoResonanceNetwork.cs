@@ -126,7 +126,7 @@ internal static class EchoResonanceNetwork
                 origin = Origin, aimVector = Direction,
                 damage = Damage, force = Force, isCrit = Crit, minSpread = 0f, maxSpread = 0f,
                 allowTrajectoryAimAssist = false, radius = 0.1f, smartCollision = true,
-                procCoefficient = 0.8f,
+                procCoefficient = EchoUncertainTapState.ProcCoefficient,
                 tracerEffectPrefab = EntityStates.Commando.CommandoWeapon.FirePistol2.tracerEffectPrefab,
                 hitEffectPrefab = EntityStates.Commando.CommandoWeapon.FirePistol2.hitEffectPrefab,
                 muzzleName = Left ? "MuzzleLeft" : "MuzzleRight",
