@@ -4,7 +4,7 @@ using EntityStates;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
-using EtermesocordInit = global::EntityStates.Seeker.SeekerInitialWeaponState;
+using SeekerInitialWeaponState = global::EntityStates.Seeker.SeekerInitialWeaponState;
 
 namespace HurricaneDifficulty
 {
@@ -25,7 +25,7 @@ namespace HurricaneDifficulty
             int replaced = 0;
             foreach (EntityStateMachine machine in bodyPrefab.GetComponents<EntityStateMachine>())
             {
-                if (machine.initialStateType.stateType != typeof(EtermesocordInit))
+                if (machine.initialStateType.stateType != typeof(SeekerInitialWeaponState))
                     continue;
                 // Skipping the initializer is only done when the main state is Idle; any other
                 // main state stops loading rather than starting the machine in an unknown state.
@@ -53,7 +53,7 @@ namespace HurricaneDifficulty
                 int mainIndex = main == null ? -1 : (int)EntityStateCatalog.GetStateIndex(main);
                 // A machine passes only when both states are catalogued, so the index can be sent
                 // over the network, and the Seeker initializer is no longer its entry state.
-                bool valid = initialIndex >= 0 && mainIndex >= 0 && initial != typeof(EtermesocordInit);
+                bool valid = initialIndex >= 0 && mainIndex >= 0 && initial != typeof(SeekerInitialWeaponState);
                 string message = "Resonator network state audit: machine=" + machine.customName
                     + ", " + $"initial={initial?.FullName}, initialIndex={initialIndex}, main={main?.FullName}, mainIndex={mainIndex}, valid={valid}.";
                 if (valid)

@@ -118,7 +118,7 @@ namespace HurricaneDifficulty
                 SurvivorDef.descriptionToken = SurvivorDescriptionToken;
                 SurvivorDef.outroFlavorToken = SurvivorOutroToken;
                 SurvivorDef.mainEndingEscapeFailureFlavorToken = SurvivorFailureToken;
-                SurvivorDef.primaryColor = new Color(0.18f, 0.66f, 1f, 1f);
+                SurvivorDef.primaryColor = ResonatorBlue;
                 // The entry sorts just after Drifter when that survivor is loaded, and otherwise
                 // falls to position 1000.
                 SurvivorDef.desiredSortPosition = DLC3Content.Survivors.Drifter
@@ -586,10 +586,9 @@ namespace HurricaneDifficulty
 
         private static void AttachPermanentLotus(Transform modelRoot, bool isDisplayModel)
         {
-            Transform existingLotus = isDisplayModel
+            Transform lotusTransform = isDisplayModel
                 ? FindDescendant(modelRoot, "mdlSeekerLotus")
                 : null;
-            Transform lotusTransform = existingLotus;
             if (!lotusTransform)
             {
                 // The fresh lotus hangs under "Root" when that bone exists, and otherwise under
@@ -810,21 +809,20 @@ namespace HurricaneDifficulty
         private static Texture2D CreateBlueTexture(Texture source, string textureName)
         {
             if (!source) return null;
-            Texture readable = source;
             RenderTexture target = RenderTexture.GetTemporary(
-                readable.width, readable.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+                source.width, source.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
             RenderTexture previous = RenderTexture.active;
             try
             {
-                Graphics.Blit(readable, target);
+                Graphics.Blit(source, target);
                 RenderTexture.active = target;
-                var texture = new Texture2D(readable.width, readable.height, TextureFormat.RGBA32, false)
+                var texture = new Texture2D(source.width, source.height, TextureFormat.RGBA32, false)
                 {
                     name = textureName,
-                    filterMode = readable.filterMode,
+                    filterMode = source.filterMode,
                     wrapMode = TextureWrapMode.Clamp,
                 };
-                texture.ReadPixels(new Rect(0, 0, readable.width, readable.height), 0, 0);
+                texture.ReadPixels(new Rect(0, 0, source.width, source.height), 0, 0);
 
                 Color[] pixels = texture.GetPixels();
                 for (int i = 0; i < pixels.Length; i++)

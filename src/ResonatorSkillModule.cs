@@ -2015,12 +2015,12 @@ namespace HurricaneDifficulty
                 ?? throw new InvalidOperationException(
                     "Warbanner's ward prefab has no BuffWard component.");
             ward.shape = BuffWard.BuffWardShape.Sphere;
-            ward.radius = 20f;
+            ward.radius = ResonatorSoulDomainController.Radius;
             // The ward grants no buff; it only provides a timed 20 m area.
             // ResonatorSoulDomainController handles the effects.
             ward.buffDef = null;
             ward.expires = true;
-            ward.expireDuration = 12f;
+            ward.expireDuration = ResonatorSoulDomainController.Duration;
             ward.animateRadius = false;
             DisableWardVisuals(SoulDomainPrefab, ward.rangeIndicator);
 

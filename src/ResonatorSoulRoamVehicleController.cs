@@ -106,11 +106,11 @@ namespace HurricaneDifficulty
             pendingResonanceCost += ResonanceCostPerSecond
                 * Mathf.Max(interval, 0f);
             int displayedUnitsToSpend = Mathf.FloorToInt(
-                pendingResonanceCost * 10f + 0.0001f);
+                pendingResonanceCost * ResonatorSkillModule.ResonanceUnitsPerPoint + 0.0001f);
             if (displayedUnitsToSpend <= 0)
                 return true;
 
-            float resonanceToSpend = displayedUnitsToSpend / 10f;
+            float resonanceToSpend = displayedUnitsToSpend / (float)ResonatorSkillModule.ResonanceUnitsPerPoint;
             // Only the spent part is removed, so leftover fractions carry over to later ticks.
             pendingResonanceCost -= resonanceToSpend;
 

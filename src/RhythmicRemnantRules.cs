@@ -14,6 +14,6 @@ static class RhythmicRemnantRules
         // NaN or non-positive values and infinite health skip the cap and return the damage as is.
         if (count <= 0 || damage <= 0f || float.IsNaN(damage)
             || fullHealth <= 0f || float.IsNaN(fullHealth) || float.IsInfinity(fullHealth)) return damage;
-        return (float)Math.Min(damage, (double)fullHealth * Fraction(count));
+        return (float)Math.Min(damage, fullHealth * Fraction(count));
     }
 }

@@ -186,7 +186,7 @@ namespace HurricaneDifficulty
             // wrapping, then is capped at the game's hard experience limit.
             ulong value = ExtremityArtifactModule.Active
                 ? ExtremityArtifactModule.AddPersonal(master, before, amount)
-                : (ulong)Math.Min(TeamManager.hardExpCap, ulong.MaxValue - before < amount ? ulong.MaxValue : before + amount);
+                : Math.Min(TeamManager.hardExpCap, ulong.MaxValue - before < amount ? ulong.MaxValue : before + amount);
             Experience[master.netId] = value;
             master.TrackBeadExperience(amount);
             Dirty(master);

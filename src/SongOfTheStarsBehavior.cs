@@ -50,10 +50,10 @@ sealed class SongOfTheStarsBehavior : CharacterBody.ItemBehavior
             // once.
             if (owned && owned.teamComponent && owned.teamComponent.teamIndex == body.teamComponent.teamIndex)
             {
-                var owner = owned.healthComponent;
-                if (owner && owner.alive && owner.fullHealth > 0f && !participants.Contains(owner))
+                var participant = owned.healthComponent;
+                if (participant && participant.alive && participant.fullHealth > 0f && !participants.Contains(participant))
                 {
-                    participants.Add(owner); health.Add(owner.health); maximum.Add(owner.fullHealth);
+                    participants.Add(participant); health.Add(participant.health); maximum.Add(participant.fullHealth);
                 }
             }
             var group = MinionOwnership.MinionGroup.FindGroup(master.netId);

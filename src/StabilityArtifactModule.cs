@@ -317,26 +317,26 @@ namespace HurricaneDifficulty
         /// A toggle counts as a shop statue if it is one, spawns one, or has children that all
         /// qualify recursively; an object with no children and no statue is rejected.
         /// </summary>
-        private static bool IsNewtToggle(GameObject obj)
+        private static bool IsNewtToggle(GameObject toggleObject)
         {
-            if (!obj)
+            if (!toggleObject)
             {
                 return false;
             }
-            if (IsNewtPrefab(obj))
+            if (IsNewtPrefab(toggleObject))
             {
                 return true;
             }
-            if (obj.GetComponent<InstantiatePrefabBehavior>() is InstantiatePrefabBehavior spawnPoint &&
+            if (toggleObject.GetComponent<InstantiatePrefabBehavior>() is InstantiatePrefabBehavior spawnPoint &&
                 IsNewtPrefab(spawnPoint.prefab))
             {
                 return true;
             }
-            if (obj.transform.childCount == 0)
+            if (toggleObject.transform.childCount == 0)
             {
                 return false;
             }
-            foreach (Transform child in obj.transform)
+            foreach (Transform child in toggleObject.transform)
             {
                 if (!IsNewtToggle(child.gameObject))
                 {

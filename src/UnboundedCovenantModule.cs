@@ -109,10 +109,10 @@ namespace HurricaneDifficulty
         {
             // Runs once loading finishes, logging whether both items got indices, whether the
             // steal filter accepts both, and the combined multipliers.
-            var c = $"registered={Item.itemIndex != ItemIndex.None && NoticedItem.itemIndex != ItemIndex.None}, ";
-            c += $"stealable={RoR2.ItemStealController.BrotherItemFilter(Item.itemIndex) && RoR2.ItemStealController.BrotherItemFilter(NoticedItem.itemIndex)}, ";
-            c += $"combinedDamage={new RouteDamagePenalty(.6f,true).Multiplier}/{new RouteDamagePenalty(.25f, true).Multiplier}.";
-            Pantheon.PantheonModule.Log.LogInfo("Covenant audit: " + c);
+            var summary = $"registered={Item.itemIndex != ItemIndex.None && NoticedItem.itemIndex != ItemIndex.None}, ";
+            summary += $"stealable={RoR2.ItemStealController.BrotherItemFilter(Item.itemIndex) && RoR2.ItemStealController.BrotherItemFilter(NoticedItem.itemIndex)}, ";
+            summary += $"combinedDamage={new RouteDamagePenalty(.6f,true).Multiplier}/{new RouteDamagePenalty(.25f, true).Multiplier}.";
+            Pantheon.PantheonModule.Log.LogInfo("Covenant audit: " + summary);
         }
     }
 }
