@@ -810,11 +810,11 @@ namespace PvPMode.Compatibility
 
             // Skip targets that are already alive.
             {
-                CharacterBody alreadyAlive = targetMaster.GetBody();
-                if (alreadyAlive is not null
-                    && alreadyAlive
-                    && alreadyAlive.healthComponent
-                    && alreadyAlive.healthComponent.alive)
+                CharacterBody targetBody = targetMaster.GetBody();
+                if (targetBody is not null
+                    && targetBody
+                    && targetBody.healthComponent
+                    && targetBody.healthComponent.alive)
                 {
                     return false;
                 }

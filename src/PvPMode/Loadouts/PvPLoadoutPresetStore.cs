@@ -21,7 +21,7 @@ namespace PvPMode.Loadouts {
         /// Must cover every StartingLoadoutCategory value; save and load both use it as the
         /// category bound.
         /// </summary>
-        private const int CategoryCount = 9;
+        private const int CategoryCount = (int)StartingLoadoutCategory.Count;
         private const int MaxCopiesPerEntry = 99;
 
         private static readonly ConfigEntry<string>[] Slots =
@@ -51,9 +51,8 @@ namespace PvPMode.Loadouts {
 
             var entries = new List<SerializedPresetEntry>();
             int category = 0;
-            int materialized = CategoryCount;
-            while (category < materialized) {
-                var loadoutCategory = (StartingLoadoutCategory)(byte)category;
+            while (category < CategoryCount) {
+                var loadoutCategory = (StartingLoadoutCategory)category;
                 foreach (var option in PvPStartingLoadoutManager.GetAvailableDefinitions(loadoutCategory)) {
                     int count = PvPStartingLoadoutManager.GetClientChoiceCount(
                         loadoutCategory,
@@ -97,14 +96,14 @@ namespace PvPMode.Loadouts {
                     return new LoadoutPresetLoadResult(false, selections, 0, 0);
                 }
 
-                int save = 0;
+                int savedCount = 0;
                 int missing = 0;
                 foreach (var entry in payload.entries) {
                     if (entry == null || entry.count <= 0) continue;
 
                     // Edited or corrupt counts are clamped to 1..99 before counting.
                     int cappedSaveCount = Math.Clamp(entry.count, 1, MaxCopiesPerEntry);
-                    save += cappedSaveCount;
+                    savedCount += cappedSaveCount;
                     if (!TryResolveEntry(entry, out StartingLoadoutChoice choice)) {
                         // Missing entries still count toward the saved total, so the caller can
                         // report, for example, 2 of 7 not found.
@@ -117,7 +116,7 @@ namespace PvPMode.Loadouts {
                     // 99.
                     selections[choice] = Math.Clamp(currentCount + cappedSaveCount, 1, MaxCopiesPerEntry);
                 }
-                return new LoadoutPresetLoadResult(true, selections, save, missing);
+                return new LoadoutPresetLoadResult(true, selections, savedCount, missing);
             } catch (Exception exception) {
                 Plugin.Log.LogWarning($"Could not read local PvP loadout preset slot {slotIndex + 1}: {exception.Message}");
                 return new LoadoutPresetLoadResult(false, selections, 0, 0);
@@ -131,8 +130,8 @@ namespace PvPMode.Loadouts {
                 return false;
             }
 
-            // Category was range-checked above, so the byte cast cannot wrap.
-            StartingLoadoutCategory category = (StartingLoadoutCategory)(byte)entry.category;
+            // Category was range-checked above, so the cast cannot wrap.
+            StartingLoadoutCategory category = (StartingLoadoutCategory)entry.category;
             foreach (var option in PvPStartingLoadoutManager.GetAvailableDefinitions(category)) {
                 if (option.IsEquipment != entry.equipment) continue;
 

@@ -18,7 +18,7 @@ internal static class PvPStartingLoadoutManager
     private static readonly Dictionary<NetworkUser, Dictionary<StartingLoadoutChoice, int>> LobbySelections = new();
     private static readonly Dictionary<StartingLoadoutChoice, int> ClientSelection = new();
     private static readonly HashSet<CharacterMaster> GrantedMasters = new();
-    private static readonly int[] ClientBudgets = new int[9];
+    private static readonly int[] ClientBudgets = new int[(int)StartingLoadoutCategory.Count];
     private static bool installed;
 
     internal static event Action? ClientStateChanged;
@@ -115,9 +115,9 @@ internal static class PvPStartingLoadoutManager
 
         if (request.Operation == LoadoutRequestMessage.ClearCategoryOperation)
         {
-            // The cast to byte also rejects values above the nine real categories, including the
-            // Count marker.
-            if ((byte)request.Category < 9)
+            // This also rejects values above the nine real categories, including the Count
+            // marker.
+            if (request.Category < StartingLoadoutCategory.Count)
             {
                 ClearServerCategory(user, request.Category);
                 SendState(networkMessage.conn, user);
@@ -155,7 +155,7 @@ internal static class PvPStartingLoadoutManager
         {
             // Entries with zero or negative counts or an out-of-range category are dropped from
             // the client's view.
-            if (entry.Count > 0 && (byte)entry.Category < 9)
+            if (entry.Count > 0 && entry.Category < StartingLoadoutCategory.Count)
             {
                 ClientSelection[new StartingLoadoutChoice(entry.Category, entry.DefinitionIndex, entry.IsEquipment)] = entry.Count;
             }
@@ -355,7 +355,7 @@ internal static class PvPStartingLoadoutManager
         // reads.
         foreach (LoadoutStateEntry entry in entries.Take(MaxReplacementEntries))
         {
-            if (entry.Count <= 0 || (byte)entry.Category >= 9)
+            if (entry.Count <= 0 || entry.Category >= StartingLoadoutCategory.Count)
             {
                 continue;
             }
@@ -380,7 +380,7 @@ internal static class PvPStartingLoadoutManager
         // The valid set is rebuilt from the catalogs on each call, so choices that are no longer
         // offered are dropped.
         HashSet<StartingLoadoutChoice> validChoices = BuildValidChoiceSet();
-        int[] remainingByCategory = new int[9];
+        int[] remainingByCategory = new int[(int)StartingLoadoutCategory.Count];
         for (int index = 0; index < remainingByCategory.Length; index++)
         {
             // A negative configured budget is treated as zero.
@@ -397,7 +397,7 @@ internal static class PvPStartingLoadoutManager
         {
             StartingLoadoutChoice choice = pair.Key;
             int requestedCount = pair.Value;
-            if ((byte)choice.Category >= 9
+            if (choice.Category >= StartingLoadoutCategory.Count
                 || requestedCount <= 0
                 || !validChoices.Contains(choice))
             {
@@ -423,7 +423,7 @@ internal static class PvPStartingLoadoutManager
     private static HashSet<StartingLoadoutChoice> BuildValidChoiceSet()
     {
         HashSet<StartingLoadoutChoice> validChoices = new();
-        for (int categoryIndex = 0; categoryIndex < 9; categoryIndex++)
+        for (int categoryIndex = 0; categoryIndex < (int)StartingLoadoutCategory.Count; categoryIndex++)
         {
             StartingLoadoutCategory category = (StartingLoadoutCategory)categoryIndex;
             foreach (StartingLoadoutOption option in GetAvailableDefinitions(category))
@@ -589,7 +589,7 @@ internal static class PvPStartingLoadoutManager
 
     private static int[] GetServerBudgets()
     {
-        int[] budgets = new int[9];
+        int[] budgets = new int[(int)StartingLoadoutCategory.Count];
         for (int index = 0; index < budgets.Length; index++)
         {
             budgets[index] = GetServerBudget((StartingLoadoutCategory)index);

@@ -186,14 +186,14 @@ namespace PvPMode.Match {
             foreach (var (user, teamId) in PvPTeamManager.GetAssignments()) {
                 // A player on zero lives still keeps the team viable while their body is alive,
                 // covering a Seeker revive that already happened.
-                bool givenSeekerWouldRespawn = user &&
+                bool hasLivingBody = user &&
                     user.master &&
                     user.master.hasBody &&
                     user.master.GetBody() &&
                     user.master.GetBody().healthComponent &&
                     user.master.GetBody().healthComponent.alive;
                 if (user && user.isParticipating && !DisconnectedUsers.Contains(user) &&
-                    (GetRemainingLives(user) > 0 || givenSeekerWouldRespawn)) {
+                    (GetRemainingLives(user) > 0 || hasLivingBody)) {
                     viableTeams.Add(teamId);
                 }
             }

@@ -215,9 +215,9 @@ namespace PvPMode.Spawn
             {
                 if (teamSpawnPlanPrepared &&
                     CanUseMapWideTeamSpawns() &&
-                    TryConsumeUnreservedSpawnPoint(out Transform reservedTransform))
+                    TryConsumeUnreservedSpawnPoint(out Transform unreservedPointTransform))
                 {
-                    return reservedTransform;
+                    return unreservedPointTransform;
                 }
 
                 return orig(self);
@@ -423,7 +423,7 @@ namespace PvPMode.Spawn
             // The seed mixes the run seed with the stage clear count, so the same run and stage
             // always give the same extra spawn points, and each stage gives a different layout.
             plannedSpawnRng = new Xoroshiro128Plus(
-                (Run.instance ? (ulong)Run.instance.seed : 0UL) ^
+                (Run.instance ? Run.instance.seed : 0UL) ^
                 ((ulong)(uint)stageStamp << 32) ^
                 5788902689790318414UL);
 

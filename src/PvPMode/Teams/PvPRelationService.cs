@@ -56,11 +56,10 @@ namespace PvPMode.Teams
             if (!gameObject)
                 return false;
 
-            GameObject root = gameObject;
-            var body = root.GetComponent<CharacterBody>();
+            var body = gameObject.GetComponent<CharacterBody>();
             // Objects without a CharacterBody, such as a bare master object, use their own
             // CharacterMaster.
-            var directMaster = body != null && body ? body.master : root.GetComponent<CharacterMaster>();
+            var directMaster = body != null && body ? body.master : gameObject.GetComponent<CharacterMaster>();
             CharacterMaster ownerMaster = ResolveRootOwner(directMaster);
 
             // Prefer the root owner's PvP team, then the body's team component,
@@ -73,7 +72,7 @@ namespace PvPMode.Teams
             else if (body != null && body && body.teamComponent)
                 teamIndex = body.teamComponent.teamIndex;
             else
-                teamIndex = TeamComponent.GetObjectTeam(root);
+                teamIndex = TeamComponent.GetObjectTeam(gameObject);
 
             combatant = new Combatant(teamIndex, directMaster, ownerMaster);
             // Returns false for TeamIndex.None, but the combatant is still filled in.

@@ -605,9 +605,9 @@ namespace PvPMode.UI
 
         private static bool IsPvPModeSelected()
         {
-            var selectedMode = PreGameController.instance;
-            if (!selectedMode) return false;
-            var modePrefab = GameModeCatalog.GetGameModePrefabComponent(selectedMode.gameModeIndex);
+            var preGameController = PreGameController.instance;
+            if (!preGameController) return false;
+            var modePrefab = GameModeCatalog.GetGameModePrefabComponent(preGameController.gameModeIndex);
             // The PvP run is recognised by its game-mode prefab name, so this string must match
             // that prefab.
             return modePrefab && modePrefab.gameObject.name == "PritaNorPvPModeRun";
@@ -898,7 +898,7 @@ namespace PvPMode.UI
 
             CreateSectionHeader(content, "PRITANOR_PVP_LOADOUT_PRESETS");
             var presetRow = CreateRow(content);
-            for (int presetIndex = 0; presetIndex < 5; presetIndex++)
+            for (int presetIndex = 0; presetIndex < PvPMode.Loadouts.PvPLoadoutPresetStore.SlotCount; presetIndex++)
             {
                 // The loop variable is copied so each closure keeps its own slot index.
                 int capturedSlot = presetIndex;
@@ -1029,7 +1029,7 @@ namespace PvPMode.UI
         {
             // Nine categories, matching the arms in GetLoadoutCategoryToken; wraps both ways, so
             // from category 0, -1 gives 8.
-            int count = 9;
+            int count = (int)PvPMode.Loadouts.StartingLoadoutCategory.Count;
             int next = ((int)loadoutCategory + direction) % count;
             if (next < 0) next += count;
             loadoutCategory = (PvPMode.Loadouts.StartingLoadoutCategory)next;
