@@ -37,5 +37,15 @@ namespace HurricaneDifficulty.Pantheon
             }
             PantheonModule.Log.LogInfo($"Mithrix ghost: removed pizza health gate on {replaced} driver(s); leap and cooldown unchanged.");
         }
+
+        /// <summary>
+        /// Server only. The body is destroyed before its master, so neither outlives the other.
+        /// </summary>
+        internal static void DestroyWithBody(CharacterMaster master)
+        {
+            CharacterBody body = master.GetBody();
+            if (body) NetworkServer.Destroy(body.gameObject);
+            NetworkServer.Destroy(master.gameObject);
+        }
     }
 }

@@ -219,12 +219,7 @@ namespace HurricaneDifficulty.Pantheon
         {
             if (cleanedUp) return;
             cleanedUp = true;
-            if (mithrixGhost && NetworkServer.active)
-            {
-                CharacterBody ghostBody = mithrixGhost.GetBody();
-                if (ghostBody) NetworkServer.Destroy(ghostBody.gameObject);
-                NetworkServer.Destroy(mithrixGhost.gameObject);
-            }
+            if (mithrixGhost && NetworkServer.active) MithrixGhostSkills.DestroyWithBody(mithrixGhost);
             mithrixGhost = null;
             if (borrowedPhaseCounter) borrowedPhaseCounter.phase = borrowedPhase;
             borrowedPhaseCounter = null;

@@ -2224,12 +2224,7 @@ namespace HurricaneDifficulty.Pantheon
             if (NetworkServer.active && kingUnboundedGhost)
             {
                 encounterMembers.Remove(kingUnboundedGhost);
-                CharacterBody body = kingUnboundedGhost.GetBody();
-                if (body)
-                {
-                    NetworkServer.Destroy(body.gameObject);
-                }
-                NetworkServer.Destroy(kingUnboundedGhost.gameObject);
+                MithrixGhostSkills.DestroyWithBody(kingUnboundedGhost);
                 PantheonModule.Log.LogInfo("King Unbounded removed its phase-two Mithrix ghost.");
             }
             kingUnboundedGhost = null;
@@ -2448,12 +2443,7 @@ namespace HurricaneDifficulty.Pantheon
             }
 
             encounterMembers.Remove(parhelionMithrixGhost);
-            CharacterBody ghostBody = parhelionMithrixGhost.GetBody();
-            if (ghostBody)
-            {
-                NetworkServer.Destroy(ghostBody.gameObject);
-            }
-            NetworkServer.Destroy(parhelionMithrixGhost.gameObject);
+            MithrixGhostSkills.DestroyWithBody(parhelionMithrixGhost);
             parhelionMithrixGhost = null;
             RestoreParhelionMithrixPhase();
             PantheonModule.Log.LogInfo(

@@ -51,12 +51,7 @@ internal sealed class KingUnboundedRunState : NetworkBehaviour
     {
         // The body is destroyed before its master so neither outlives the other; the field is
         // cleared even on clients.
-        if (NetworkServer.active && Ghost)
-        {
-            var body = Ghost.GetBody();
-            if (body) NetworkServer.Destroy(body.gameObject);
-            NetworkServer.Destroy(Ghost.gameObject);
-        }
+        if (NetworkServer.active && Ghost) MithrixGhostSkills.DestroyWithBody(Ghost);
         Ghost = null;
     }
     internal void GrantCovenant(NetworkUser user)
