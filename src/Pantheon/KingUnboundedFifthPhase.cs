@@ -118,10 +118,10 @@ internal sealed class KingUnboundedFifthPhase : BrotherEncounterPhaseBaseState
             else if (state is EntityStates.VoidRaidCrab.VacuumExit) state = new UltExitState();
             else if (state is SkyLeapDeathState) state = new TrueDeathState();
             // These fields are changed after the swap above, so a WeaponSlam turned into
-            // ChargeMultiBeam also gets the ult muzzle and animations before orig enters it.
+            // ChargeMultiBeam also gets the ult animations before orig enters it; its muzzle is
+            // the shared static one that WithBeamMuzzle swaps while the beam state enters.
             if (state is EntityStates.VoidRaidCrab.Weapon.ChargeMultiBeam beam)
             {
-                beam.muzzleName = "MuzzleUlt";
                 beam.animationLayerName = "Body";
                 beam.animationStateName = "UltEnter";
                 beam.animationPlaybackRateParam = "Ult.playbackRate";

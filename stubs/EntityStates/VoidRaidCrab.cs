@@ -54,7 +54,6 @@ namespace EntityStates.VoidRaidCrab.Weapon
 
     public class ChargeMultiBeam : BaseMultiBeamState
     {
-        public new string muzzleName;
     }
 
     public class BaseFireMultiBeam : BaseMultiBeamState
